@@ -1,0 +1,9 @@
+using CommunityToolkit.Mvvm.Input;
+using Telrenor.SharePointImport.Models;
+
+namespace GarveRa.WPF.ViewModels
+{
+    public partial class ImportExecutionViewModel
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using GarveRa.Domain.Entities;
+using GarveRa.Licensing.Contracts;
+
+namespace GarveRa.Core.Utilities;
+
+/// <summary>Pro licenses backed by a Stripe subscription only.</summary>
+public static class LicensePaidSubscriptionGuard
+{
+    /// <summary>
+    /// A Pro license with an empty or whitespace subscription id does not count, so manually issued
+    /// Pro licenses are excluded.
+    /// </summary>
+    public static bool IsStripeBackedPaidSeat(License license) =>
+        license.Plan == LicensePlan.Pro && !string.IsNullOrWhiteSpace(license.StripeSubscriptionId);
+}
