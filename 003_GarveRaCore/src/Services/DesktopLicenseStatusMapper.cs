@@ -56,7 +56,7 @@ public static class DesktopLicenseStatusMapper
             StripeBillingPeriod: string.IsNullOrWhiteSpace(picked.StripeBillingPeriod)
                 ? null
                 : picked.StripeBillingPeriod.Trim(),
-            HasActiveSubscription: plan == LicensePlan.Pro
+            HasActiveSubscription: plan == LicensePlan.Paid
                                    && !string.IsNullOrWhiteSpace(picked.StripeSubscriptionId)
                                    && SubscriptionStatusPolicy.AllowsOperationalSeat(picked.Status));
     }

@@ -43,7 +43,7 @@ public sealed class DesktopLicenseStatusSigningService
         int ttlSeconds = DefaultTtlSeconds)
     {
         var payload = new DesktopLicenseStatusPayloadDto(
-            Email: string.IsNullOrWhiteSpace(subjectEmailNormalized) ? string.Empty : subjectEmailNormalized.Trim().ToLowerInvariant(),
+            SubjectEmailNormalized: string.IsNullOrWhiteSpace(subjectEmailNormalized) ? string.Empty : subjectEmailNormalized.Trim().ToLowerInvariant(),
             Plan: status.Plan,
             SubscriptionStatus: status.SubscriptionStatus,
             StripeSubscriptionId: status.StripeSubscriptionId,

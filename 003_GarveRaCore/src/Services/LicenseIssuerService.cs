@@ -65,11 +65,11 @@ public sealed class LicenseIssuerService
         var stripePaymentIntentId = NormalizeOptional(request.StripePaymentIntentId);
         var stripeSubscriptionId = NormalizeOptional(request.StripeSubscriptionId);
         var stripeBillingPeriod = NormalizeOptional(request.StripeBillingPeriod);
-        // The Stripe status is kept only for Paid or Lifetime plans that have a subscription id,
+        // The Stripe status is kept only for Paid plans that have a subscription id,
         // and a blank status defaults to "active".
         var stripeSubscriptionStatus =
             stripeSubscriptionId is not null
-            && request.Plan is LicensePlan.Paid or LicensePlan.Lifetime
+            && request.Plan is LicensePlan.Paid
                 ? string.IsNullOrWhiteSpace(request.StripeSubscriptionStatus)
                     ? "active"
                     : request.StripeSubscriptionStatus.Trim()
@@ -164,7 +164,7 @@ public sealed class LicenseIssuerService
             return SubscriptionStatus.Active;
         }
 
-        if (plan is not LicensePlan.Paid and not LicensePlan.Lifetime)
+        if (plan is not LicensePlan.Paid)
         {
             return SubscriptionStatus.Active;
         }

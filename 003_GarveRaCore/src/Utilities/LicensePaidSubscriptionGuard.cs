@@ -11,5 +11,5 @@ public static class LicensePaidSubscriptionGuard
     /// Pro licenses are excluded.
     /// </summary>
     public static bool IsStripeBackedPaidSeat(License license) =>
-        license.Plan == LicensePlan.Pro && !string.IsNullOrWhiteSpace(license.StripeSubscriptionId);
+        license.Plan == LicensePlan.Paid && !string.IsNullOrWhiteSpace(license.StripeSubscriptionId);
 }

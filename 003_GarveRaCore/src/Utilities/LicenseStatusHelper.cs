@@ -23,7 +23,7 @@ public static class LicenseStatusHelper
             return "expired";
 
         // Free licenses never report "past_due", even when their stored status is PastDue.
-        if (license.Plan == LicensePlan.Pro && IsDelinquentSubscription(license))
+        if (license.Plan == LicensePlan.Paid && IsDelinquentSubscription(license))
             return "past_due";
 
         return "active";
