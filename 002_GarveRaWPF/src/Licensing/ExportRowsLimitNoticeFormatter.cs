@@ -15,7 +15,7 @@ public static class ExportRowsLimitNoticeFormatter
     /// <param name="rowsSelectedTotal">Total rows selected in the UI before caps.</param>
     /// <returns>
     /// <c>ShowNotice</c> is true only when
-    /// <see cref="LicenseService.GetLimit"/> for <see cref="LicenseLimit.ExportRowsPerRun"/> is non-null
+    /// <see cref="LicenseService.GetLimit"/> for <see cref="LicenseLimit.MaxExportRows"/> is non-null
     /// and <paramref name="rowsSelectedTotal"/> is positive.
     /// <c>Message</c> is the banner copy appended to the successful export notification.
     /// </returns>
@@ -23,7 +23,7 @@ public static class ExportRowsLimitNoticeFormatter
     {
         ArgumentNullException.ThrowIfNull(licenseService);
 
-        var globalCap = licenseService.GetLimit(LicenseLimit.ExportRowsPerRun);
+        var globalCap = licenseService.GetLimit(LicenseLimit.MaxExportRows);
         // No notice when the plan has no export cap or when nothing was selected; with zero
         // selected the count text would read oddly.
         if (globalCap is null || rowsSelectedTotal <= 0)

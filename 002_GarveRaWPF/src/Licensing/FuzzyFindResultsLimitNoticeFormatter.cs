@@ -15,14 +15,14 @@ public static class FuzzyFindResultsLimitNoticeFormatter
     /// <param name="totalMatchesFound">Total matching rows before display capping.</param>
     /// <returns>
     /// <c>ShowNotice</c> is true when <see cref="LicenseService.GetLimit"/> for
-    /// <see cref="LicenseLimit.FuzzyFindResultItems"/> is non-null and matches were found.
+    /// <see cref="LicenseLimit.MaxFuzzyFindResults"/> is non-null and matches were found.
     /// <c>Message</c> is the banner copy appended to the search notification.
     /// </returns>
     public static (bool ShowNotice, string Message) Build(ILicenseService licenseService, int matchesDisplayed, int totalMatchesFound)
     {
         ArgumentNullException.ThrowIfNull(licenseService);
 
-        var cap = licenseService.GetLimit(LicenseLimit.FuzzyFindResultItems);
+        var cap = licenseService.GetLimit(LicenseLimit.MaxFuzzyFindResults);
         // Shown when either count is positive, so a capped display with zero shown but matches
         // found still explains the limit.
         if (cap is null || (matchesDisplayed <= 0 && totalMatchesFound <= 0))

@@ -13,7 +13,7 @@ public static class ImportRowLimitNoticeFormatter
     /// <param name="licenseService">Resolved license service.</param>
     /// <returns>
     /// <c>ShowNotice</c> is true when <see cref="LicenseService.GetLimit"/> for
-    /// <see cref="LicenseLimit.ImportMaxRowsPerRun"/> is non-null.
+    /// <see cref="LicenseLimit.MaxImportRows"/> is non-null.
     /// <c>Message</c> is the full nav-bar notification text.
     /// </returns>
     public static (bool ShowNotice, string Message) Build(ILicenseService licenseService)
@@ -22,7 +22,7 @@ public static class ImportRowLimitNoticeFormatter
 
         // Only the presence of a cap decides the notice; the cap value itself is printed with
         // thousands separators, for example 1000 as "1,000".
-        var cap = licenseService.GetLimit(LicenseLimit.ImportMaxRowsPerRun);
+        var cap = licenseService.GetLimit(LicenseLimit.MaxImportRows);
         if (cap is null)
         {
             return (false, string.Empty);

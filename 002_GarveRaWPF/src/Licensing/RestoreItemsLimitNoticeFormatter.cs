@@ -15,14 +15,14 @@ public static class RestoreItemsLimitNoticeFormatter
     /// <param name="itemsSelectedTotal">Total rows selected before caps.</param>
     /// <returns>
     /// <c>ShowNotice</c> is true when <see cref="LicenseService.GetLimit"/> for
-    /// <see cref="LicenseLimit.RestoreItemsPerRun"/> is non-null.
+    /// <see cref="LicenseLimit.MaxRestoreItemsPerRun"/> is non-null.
     /// <c>Message</c> is the banner copy appended to the restore results notification.
     /// </returns>
     public static (bool ShowNotice, string Message) Build(ILicenseService licenseService, int itemsProcessingThisRun, int itemsSelectedTotal)
     {
         ArgumentNullException.ThrowIfNull(licenseService);
 
-        var globalCap = licenseService.GetLimit(LicenseLimit.RestoreItemsPerRun);
+        var globalCap = licenseService.GetLimit(LicenseLimit.MaxRestoreItemsPerRun);
         // Unlike the export and delete notices, any configured cap shows the notice, even when
         // nothing was selected.
         if (globalCap is null)

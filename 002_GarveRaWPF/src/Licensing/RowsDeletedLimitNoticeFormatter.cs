@@ -28,7 +28,7 @@ public static class RowsDeletedLimitNoticeFormatter
     /// <param name="purpose">Deduplication vs Delete Manager wording.</param>
     /// <returns>
     /// <c>ShowNotice</c> is true when <see cref="LicenseService.GetLimit"/> for
-    /// <see cref="LicenseLimit.RowsProcessedPerRun"/> is non-null and
+    /// <see cref="LicenseLimit.MaxRowsDeletedPerRun"/> is non-null and
     /// <paramref name="rowsSelectedTotal"/> is positive.
     /// <c>Message</c> is the full banner text for the given <paramref name="purpose"/>.
     /// </returns>
@@ -40,7 +40,7 @@ public static class RowsDeletedLimitNoticeFormatter
     {
         ArgumentNullException.ThrowIfNull(licenseService);
 
-        var globalCap = licenseService.GetLimit(LicenseLimit.RowsProcessedPerRun);
+        var globalCap = licenseService.GetLimit(LicenseLimit.MaxRowsDeletedPerRun);
         // A positive selected total is required here, so the later non-positive check in the count
         // wording cannot be reached.
         if (globalCap is null || rowsSelectedTotal <= 0)

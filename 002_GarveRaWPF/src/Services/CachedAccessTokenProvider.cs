@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using GarveRa.Services.Services.Authentication;
 using GarveRa.Services.Services.Import;
 
 namespace GarveRa.WPF.Services;

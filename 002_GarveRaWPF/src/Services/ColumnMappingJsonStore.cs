@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
-using GarveRa.Domain.Services;
 using GarveRa.WPF.Models;
 
 namespace GarveRa.WPF.Services;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.IO;
 using System.Text.Json;
-using GarveRa.Services.Services.Configuration;
 using GarveRa.WPF.Models;
 
 namespace GarveRa.WPF.Services;

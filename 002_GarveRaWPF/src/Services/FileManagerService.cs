@@ -1,5 +1,7 @@
 using System.IO;
-using GarveRa.WPF.Services.Interfaces;
+using System.Collections.ObjectModel;
+using System.Windows;
+using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
 namespace GarveRa.WPF.Services;

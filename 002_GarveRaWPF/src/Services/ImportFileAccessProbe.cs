@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Logging;
 
 namespace GarveRa.WPF.Services;
 

@@ -151,7 +151,7 @@ public sealed class LicenseStatusPollService : IDisposable, ISubscriptionEntitle
             : expectedSubjectEmailNormalized.Trim().ToLowerInvariant();
         // An expired payload is still accepted here because a seed counts as fresh attestation at
         // the moment it is handed over.
-        if (!_licenseStatusVerifier.TryVerify(envelope, subject, allowExpiredPayload: true, out var payload, out var error))
+        if (!_licenseStatusVerifier.TryVerify(envelope, subject, enforceFreshness: false, out var payload, out var error))
         {
             _logger.LogWarning("Subscription status seed rejected: {Error}", error);
             return;
@@ -290,7 +290,7 @@ public sealed class LicenseStatusPollService : IDisposable, ISubscriptionEntitle
 
         // Unlike the server path, expired payloads are rejected here, so a stale cached envelope
         // cannot restore state.
-        if (!_licenseStatusVerifier.TryVerify(snapshot.Envelope, email, allowExpiredPayload: false, out var payload, out var err))
+        if (!_licenseStatusVerifier.TryVerify(snapshot.Envelope, email, enforceFreshness: true, out var payload, out var err))
         {
             _logger.LogDebug("Cached subscription envelope invalid: {Error}", err);
             return false;
@@ -325,7 +325,7 @@ public sealed class LicenseStatusPollService : IDisposable, ISubscriptionEntitle
             // a cached active subscription.
             displayDirty |= await EnsureDiskHydrateOnceAsync(cancellationToken).ConfigureAwait(false);
 
-            var bearer = await _authBridge.AcquireGraphAccessTokenAsync(forceRefresh: false, cancellationToken).ConfigureAwait(false);
+            var bearer = await _authBridge.AcquireGraphAccessTokenAsync(allowInteractive: false, cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(bearer))
             {
                 _logger.LogDebug("License status poll skipped: no silent Graph token");
@@ -344,7 +344,7 @@ public sealed class LicenseStatusPollService : IDisposable, ISubscriptionEntitle
             if (!_licenseStatusVerifier.TryVerify(
                     envelope,
                     email,
-                    allowExpiredPayload: true,
+                    enforceFreshness: false,
                     out var payload,
                     out var error))
             {
@@ -463,11 +463,11 @@ public sealed class LicenseStatusPollService : IDisposable, ISubscriptionEntitle
     {
         if (_entitlementsFresh && _displaySnapshot is { HasActiveSubscription: true } d)
         {
-            // A plan string that does not parse falls back to TrialFree even though the
+            // A plan string that does not parse falls back to Free even though the
             // subscription is active.
             return Enum.TryParse<LicensePlan>(d.Plan, ignoreCase: true, out var parsed)
                 ? parsed
-                : LicensePlan.TrialFree;
+                : LicensePlan.Free;
         }
 
         if (ComputeEffectiveActiveLocked() && !string.IsNullOrWhiteSpace(_lastActivePlan)
@@ -476,7 +476,7 @@ public sealed class LicenseStatusPollService : IDisposable, ISubscriptionEntitle
             return last;
         }
 
-        return LicensePlan.TrialFree;
+        return LicensePlan.Free;
     }
 
     /// <summary>

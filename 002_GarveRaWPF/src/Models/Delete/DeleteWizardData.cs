@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 using Telrenor.SharePointImport.Models;
-using GarveRa.Core.Internal;
 
 namespace GarveRa.WPF.Models.Delete;
 

@@ -38,7 +38,7 @@ public interface IDuplicateResolutionService
     /// skipped with a recorded reason rather than attempting deletion.
     /// </description></item>
     /// <item><description>
-    /// <paramref name="skipItemKeys"/>: a set of (listId, siteId, itemId) triples that should
+    /// <paramref name="skipItemKeys"/>: a set of (siteId, listId, itemId) triples that should
     /// never be deleted. Members of a partially-resolved group that are only partially skipped
     /// are still deleted as long as at least one non-skip item remains (otherwise the group is
     /// skipped entirely so it cannot be "fully resolved" by deleting those protected items).
@@ -51,5 +51,5 @@ public interface IDuplicateResolutionService
         IProgress<DuplicateResolutionProgress>? progress,
         CancellationToken cancellationToken,
         int? maxDeletesInThisRun = null,
-        IReadOnlySet<(string listId, string siteId, string itemId)>? skipItemKeys = null);
+        IReadOnlySet<(string SiteId, string ListId, string ItemId)>? skipItemKeys = null);
 }
