@@ -1,4 +1,3 @@
-using GarveRa.Core.Contracts.Auth;
 using Microsoft.Graph.Models;
 using Telrenor.SharePointImport.Models;
 

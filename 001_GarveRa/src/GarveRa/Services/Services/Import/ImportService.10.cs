@@ -5,8 +5,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Telrenor.SharePointImport.Models;
 using GarveRa.Core;
-using GarveRa.Services.Services.Excel;
-using GarveRa.Services.Services.Excel.Helpers;
 using GarveRa.Services.Services.Import.Helpers;
 
 namespace GarveRa.Services.Services.Import;

@@ -12,12 +12,7 @@ using Microsoft.Graph.Models;
 using Microsoft.Graph.Models.ODataErrors;
 using Microsoft.Graph.Sites.Item.Lists.Item.Columns;
 using Microsoft.Graph.Sites.Item.Lists.Item.Items;
-using GarveRa.Core.Sharepoint;
-using GarveRa.Services.Helpers;
 using Telrenor.SharePointImport.Models;
-using GarveRa.Domain.Services.Import;
-using GarveRa.Services.Models;
-using GarveRa.Services.Services.Graph;
 using CsvHelper;
 using CsvHelper.Configuration;
 

@@ -8,11 +8,7 @@ using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using Microsoft.Graph.Sites.Item.Lists.Item.Items;
 using Microsoft.Kiota.Abstractions;
-using Telrenor.SharePointImport.Core.Parsing;
 using Telrenor.SharePointImport.Models;
-using Telrenor.SharePointImport.Models.Downloads;
-using Telrenor.SharePointImport.Models.Import;
-using Telrenor.SharePointImport.Services.Import;
 using Array = System.Array;
 
 namespace GarveRa.Services.Services.Import;

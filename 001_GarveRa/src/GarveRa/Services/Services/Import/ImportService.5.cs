@@ -1,6 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Telrenor.SharePointImport.Core;
-using Telrenor.SharePointImport.Core.Auth;
 using Telrenor.SharePointImport.Models;
 using System.Linq;
 

@@ -5,10 +5,6 @@ using Telrenor.SharePointImport.Models;
 using System.Text.Json;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using GarveRa.Services.Exceptions;
-using GarveRa.Services.ExceptionHandling;
-using GarveRa.Domain.Repositories;
-using GarveRa.Domain.Entities.Sharepointtool;
 
 namespace GarveRa.Services.Services.Import
 {

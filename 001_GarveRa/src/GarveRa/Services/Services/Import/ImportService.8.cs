@@ -12,7 +12,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using GarveRa.Domain.Interfaces;
 
 namespace GarveRa.Services.Services.Import;
 

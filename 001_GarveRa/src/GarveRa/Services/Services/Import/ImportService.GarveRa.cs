@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
 using Telrenor.SharePointImport.Models;
-using GarveRa.Domain.Import;
 
 namespace GarveRa.Services.Services.Import;
 

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Logging;
-using GarveRa.Services.Graph;
 using GarveRa.Services.Services.File;
 using Telrenor.SharePointImport.Graph;
 using Telrenor.SharePointImport.Models;

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using GarveRa.Core.Contracts.Desktop;
-using GarveRa.Services.Services.Http;
 
 namespace GarveRa.Services.Services.Licensing;
 

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using GarveRa.Core.Contracts.Desktop;
-using GarveRa.Services.Services.Http;
 
 namespace GarveRa.Services.Services.Licensing
 {

@@ -36,12 +36,12 @@ public sealed class ProtectedFileDesktopLicenseStatusCache : IDesktopLicenseStat
 
     public DesktopLicenseStatusCacheSnapshot? Load()
     {
-        if (!File.Exists(_filePath))
+        if (!System.IO.File.Exists(_filePath))
             return null;
 
         try
         {
-            var protectedBytes = File.ReadAllBytes(_filePath);
+            var protectedBytes = System.IO.File.ReadAllBytes(_filePath);
             // CurrentUser scope means only the same Windows user on this machine can decrypt the
             // file.
             var unprotectedBytes = ProtectedData.Unprotect(protectedBytes, OptionalEntropy, DataProtectionScope.CurrentUser);
@@ -68,12 +68,12 @@ public sealed class ProtectedFileDesktopLicenseStatusCache : IDesktopLicenseStat
         var protectedBytes = ProtectedData.Protect(json, OptionalEntropy, DataProtectionScope.CurrentUser);
         // Overwrites any previous file in full; encryption happens before the write, so plaintext
         // never reaches disk.
-        File.WriteAllBytes(_filePath, protectedBytes);
+        System.IO.File.WriteAllBytes(_filePath, protectedBytes);
     }
 
     public void Clear()
     {
-        if (File.Exists(_filePath))
-            File.Delete(_filePath);
+        if (System.IO.File.Exists(_filePath))
+            System.IO.File.Delete(_filePath);
     }
 }

@@ -33,12 +33,12 @@ public sealed class ProtectedFileSubscriptionVerifyCache : ISubscriptionVerifyCa
 
     public SubscriptionVerifyCacheEntry? Load()
     {
-        if (!File.Exists(_filePath))
+        if (!System.IO.File.Exists(_filePath))
             return null;
 
         try
         {
-            var bytes = File.ReadAllBytes(_filePath);
+            var bytes = System.IO.File.ReadAllBytes(_filePath);
             var unprotected = ProtectedData.Unprotect(bytes, OptionalEntropy, DataProtectionScope.CurrentUser);
             // A file that deserializes but has a different SchemaVersion is still returned;
             // callers must compare it with CurrentSchemaVersion.
@@ -61,12 +61,12 @@ public sealed class ProtectedFileSubscriptionVerifyCache : ISubscriptionVerifyCa
         // serialized as JSON null and later loads as null.
         var json = JsonSerializer.SerializeToUtf8Bytes(entry, StorageJsonOptions);
         var cipher = ProtectedData.Protect(json, OptionalEntropy, DataProtectionScope.CurrentUser);
-        File.WriteAllBytes(_filePath, cipher);
+        System.IO.File.WriteAllBytes(_filePath, cipher);
     }
 
     public void Clear()
     {
-        if (File.Exists(_filePath))
-            File.Delete(_filePath);
+        if (System.IO.File.Exists(_filePath))
+            System.IO.File.Delete(_filePath);
     }
 }
