@@ -14,7 +14,7 @@ namespace GarveRa.Services.Services.Import
         /// </summary>
         Task<List<string>> GetSiteIdsRawAsync(string accessToken);
 
-        Task<(bool Success, List<(string SiteId, List<List> VisibleNonSystemLists)> Results)> GetVisibleNonSystemListsFromSiteIdsWithSiteMappingAsync(string accessToken, IEnumerable<string> siteIds);
+        Task<(bool AllSucceeded, List<(string SiteId, List<List> Lists)> SiteResults)> GetVisibleNonSystemListsFromSiteIdsWithSiteMappingAsync(string accessToken, IEnumerable<string> siteIds);
 
         /// <summary>
         /// When assumeAccessTokenAlreadyValidated is true, the caller vouches for the token, so a
@@ -68,7 +68,7 @@ namespace GarveRa.Services.Services.Import
 
         Task<List<ItemInfo>> GetAllListItems(string accessToken, string siteId, string listId, bool assumeAccessTokenAlreadyValidated = false);
 
-        Task<List<ItemInfo>> GetAllListItemsWithProgressAsync(string accessToken, string siteId, string listId, IProgress<(int Completed, int? TotalHint)> progress, CancellationToken cancellationToken, bool assumeAccessTokenAlreadyValidated = false);
+        Task<List<ItemInfo>> GetAllListItemsWithProgressAsync(string accessToken, string siteId, string listId, IProgress<(int Completed, int? TotalHint)>? progress, CancellationToken cancellationToken, bool assumeAccessTokenAlreadyValidated = false);
 
         /// <summary>
         /// Results are keyed by sheet name, one entry per sheet.

@@ -11,7 +11,7 @@ public partial class ImportService
         string accessToken,
         string siteId,
         string listId,
-        IProgress<(int processed, int? total)>? progress,
+        IProgress<(int Completed, int? TotalHint)>? progress,
         CancellationToken cancellationToken,
         bool assumeAccessTokenAlreadyValidated = false)
     {

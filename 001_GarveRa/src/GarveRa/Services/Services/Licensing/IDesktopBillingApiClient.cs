@@ -19,7 +19,7 @@ public interface IDesktopBillingApiClient
     Task<string> CreatePricingTableSessionAsync(string graphToken, CancellationToken cancellationToken);
 
     /// <summary>Variant that returns the HTTP status alongside the URL so callers can diagnose 403 / 404 / etc. without losing the response detail.</summary>
-    Task<(string? CheckoutUrl, HttpStatusCode StatusCode)> TryCreatePricingTableSessionAsync(string graphToken, CancellationToken cancellationToken);
+    Task<(string? ClientSecret, HttpStatusCode StatusCode)> TryCreatePricingTableSessionAsync(string graphToken, CancellationToken cancellationToken);
 
     /// <summary>
     /// The bool reports whether cancellation was accepted, so a refused request does not throw.
