@@ -31,7 +31,7 @@ public partial class ImportService : IImportService
         ImportProgressInfo progressInfo,
         ImportResult importResult,
         bool isUpdate,
-        Action<string>? progressCallback,
+        Action<ImportProgressInfo>? progressCallback,
         CancellationToken cancellationToken)
     {
         try

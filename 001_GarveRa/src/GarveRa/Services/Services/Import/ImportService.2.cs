@@ -67,7 +67,7 @@ namespace GarveRa.Services.Services.Import
             var cacheKey = BuildListColumnsCacheKey(siteId, listId);
             // A cache hit is honoured only before its expiry. A clone is returned so the caller
             // cannot mutate the cached list.
-            if (_listColumnsCache.TryGetValue(cacheKey, out var cached) && cached.ExpiresUtc > DateTime.UtcNow)
+            if (_listColumnsCache.TryGetValue(cacheKey, out var cached) && cached.ExpiresAt > DateTime.UtcNow)
             {
                 return CloneColumnInfos(cached.Columns);
             }

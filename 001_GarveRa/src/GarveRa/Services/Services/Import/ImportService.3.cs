@@ -54,13 +54,15 @@ namespace GarveRa.Services.Services.Import
 
             // Deletes always leave unattempted items as null and pass true for suppressing HTTP
             // cancellation. Create exposes both options to the caller.
-            var results = await ExecuteGraphBatchWithRetryAsync(
-                tokenProvider,
+            var results = await ExecuteGraphBatchRequestsCoreAsync(
+                graphClient: null,
                 subRequests,
-                batchSize,
-                extractNewItemId: false,
-                progress,
                 cancellationToken,
+                batchSize,
+                progress,
+                tokenProvider,
+                accessToken: null,
+                extractNewItemId: false,
                 suppressGraphBatchHttpCancellation: true,
                 leaveUnattemptedAsNull: true)
                 .ConfigureAwait(false);
@@ -114,13 +116,15 @@ namespace GarveRa.Services.Services.Import
                 requests.Count,
                 batchSize);
 
-            var results = await ExecuteGraphBatchWithRetryAsync(
-                tokenProvider,
+            var results = await ExecuteGraphBatchRequestsCoreAsync(
+                graphClient: null,
                 subRequests,
-                batchSize,
-                extractNewItemId: true,
-                progress,
                 cancellationToken,
+                batchSize,
+                progress,
+                tokenProvider,
+                accessToken: null,
+                extractNewItemId: true,
                 suppressGraphBatchHttpCancellation,
                 leaveUnattemptedAsNull).ConfigureAwait(false);
 
@@ -683,7 +687,7 @@ namespace GarveRa.Services.Services.Import
                         // the loop condition.
                         response = await graphClient.RequestAdapter.SendAsync(
                             requestInfo,
-                            parsableFactory: ListItemCollectionResponse.CreateFromDiscriminatorValue);
+                            factory: ListItemCollectionResponse.CreateFromDiscriminatorValue);
 
                         if (response?.Value != null)
                         {

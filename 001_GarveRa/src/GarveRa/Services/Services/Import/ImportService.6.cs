@@ -343,7 +343,7 @@ namespace GarveRa.Services.Services.Import
                         siteId,
                         listId,
                         businessKeyColumns,
-                        skipTokenValidation: true);
+                        assumeAccessTokenAlreadyValidated: true);
                 }
                 catch (Exception ex)
                 {
@@ -388,7 +388,7 @@ namespace GarveRa.Services.Services.Import
                     listId,
                     businessKeyColumns,
                     importOptions,
-                    preloadedItems: spItems,
+                    preloadedSharePointListItems: spItems,
                     preloadedListColumns: allColumns,
                     assumeAccessTokenAlreadyValidated: true,
                     analysisProgressCallback: analysisProgressCallback);

@@ -524,7 +524,7 @@ namespace GarveRa.Services.Services.Import
                         }
                     }
 
-                    var rawFields = BuildInFileDuplicateRawFields(it.Item.Fields, maxCellChars: 120);
+                    var rawFields = BuildInFileDuplicateRawFields(it.Item.Fields, maxValueLength: 120);
                     inFileGroup.Rows.Add(new InFileDuplicateRow
                     {
                         SheetKey = it.SheetKey,

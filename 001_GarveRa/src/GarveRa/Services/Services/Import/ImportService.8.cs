@@ -50,18 +50,18 @@ public partial class ImportService : IImportService
             }
 
             var keyDisplay = g.Key;
-            if (dup == InFileDuplicatePolicy.SkipExtra)
+            if (dup == InFileDuplicatePolicy.KeepFirst)
             {
                 foreach (var row in rows.Skip(1))
                 {
-                    removedKeys.Add(FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber));
+                    removedKeys.Add(FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber));
                 }
             }
             else if (dup == InFileDuplicatePolicy.SkipAll)
             {
                 foreach (var row in rows)
                 {
-                    removedKeys.Add(FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber));
+                    removedKeys.Add(FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber));
                 }
             }
             else if (dup == InFileDuplicatePolicy.KeepByFilePriority)
@@ -71,21 +71,21 @@ public partial class ImportService : IImportService
                 foreach (var row in rows)
                 {
                     ImportSourceMergeUtilities.TryGetSourcePathFromMergedSheetKey(
-                        row.MergedSheetKey,
+                        row.SheetKey,
                         orderedSources,
                         out var srcPath);
-                    var tag = GetMergedSheetTagFileName(row.MergedSheetKey);
+                    var tag = GetMergedSheetTagFileName(row.SheetKey);
                     ranks.Add(GetFilePriorityRank(srcPath, tag, priorityFiles));
                 }
 
                 // When none of the rows' files appear in the priority list, every rank is
-                // int.MaxValue. The group then falls back to keeping the first row, as SkipExtra
+                // int.MaxValue. The group then falls back to keeping the first row, as KeepFirst
                 // does.
                 if (ranks.TrueForAll(r => r == int.MaxValue))
                 {
                     foreach (var row in rows.Skip(1))
                     {
-                        removedKeys.Add(FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber));
+                        removedKeys.Add(FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber));
                     }
 
                     continue;
@@ -99,7 +99,7 @@ public partial class ImportService : IImportService
                 {
                     if (i != pick)
                     {
-                        removedKeys.Add(FormatInFileDuplicateRowKey(rows[i].MergedSheetKey, rows[i].Item.ExcelRowNumber));
+                        removedKeys.Add(FormatInFileDuplicateRowKey(rows[i].SheetKey, rows[i].Item.ExcelRowNumber));
                     }
                 }
             }
@@ -113,7 +113,7 @@ public partial class ImportService : IImportService
                 {
                     foreach (var row in rows)
                     {
-                        removedKeys.Add(FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber));
+                        removedKeys.Add(FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber));
                     }
 
                     continue;
@@ -123,7 +123,7 @@ public partial class ImportService : IImportService
                 {
                     foreach (var row in rows)
                     {
-                        removedKeys.Add(FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber));
+                        removedKeys.Add(FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber));
                     }
 
                     continue;
@@ -133,7 +133,7 @@ public partial class ImportService : IImportService
                 var foundKeep = false;
                 foreach (var row in rows)
                 {
-                    var k = FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber);
+                    var k = FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber);
                     if (string.Equals(k, keep, StringComparison.OrdinalIgnoreCase))
                     {
                         foundKeep = true;
@@ -145,7 +145,7 @@ public partial class ImportService : IImportService
                 {
                     foreach (var row in rows)
                     {
-                        removedKeys.Add(FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber));
+                        removedKeys.Add(FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber));
                     }
 
                     continue;
@@ -153,7 +153,7 @@ public partial class ImportService : IImportService
 
                 foreach (var row in rows)
                 {
-                    var k = FormatInFileDuplicateRowKey(row.MergedSheetKey, row.Item.ExcelRowNumber);
+                    var k = FormatInFileDuplicateRowKey(row.SheetKey, row.Item.ExcelRowNumber);
                     if (!string.Equals(k, keep, StringComparison.OrdinalIgnoreCase))
                     {
                         removedKeys.Add(k);

@@ -612,16 +612,16 @@ namespace GarveRa.Services.Services.Import
             {
                 try
                 {
-                    await ProcessBatchWithGraphApiCoreAsync(
+                    await ProcessBatchAsync(
                         accessToken,
                         siteId,
                         listId,
                         batchItems,
                         writableSharePointColumns,
-                        sheetResult,
-                        importResult,
                         sheetName,
+                        sheetResult,
                         progressInfo,
+                        importResult,
                         isUpdate,
                         progressCallback,
                         cancellationToken);

@@ -141,11 +141,11 @@ public sealed class DesktopSubscriptionVerificationCoordinator : IDesktopNavigat
         var outcome = await _verifyClient.TryVerifyAsync(token.Trim(), cancellationToken).ConfigureAwait(false);
         if (!outcome.Success || outcome.Response == null)
         {
-            // Only 401 maps to AccessDenied. Every other failure, including a missing API key
-            // (reported as 400) or a bad signature, is reported as NetworkError.
+            // Only 401 maps to VerificationRejected. Every other failure, including a missing API key
+            // (reported as 400) or a bad signature, is reported as VerificationFailed.
             var kind = outcome.StatusCode == System.Net.HttpStatusCode.Unauthorized
-                ? DesktopVerificationOutcomeKind.AccessDenied
-                : DesktopVerificationOutcomeKind.NetworkError;
+                ? DesktopVerificationOutcomeKind.VerificationRejected
+                : DesktopVerificationOutcomeKind.VerificationFailed;
             var msg = string.IsNullOrWhiteSpace(outcome.Message)
                 ? "Subscription verification failed. Check your licensing API URL, desktop verification key, and connection."
                 : outcome.Message!;
@@ -340,10 +340,10 @@ public sealed class DesktopSubscriptionVerificationCoordinator : IDesktopNavigat
     private async Task<bool> IsMachineLicensedForFullAppAsync(CancellationToken cancellationToken)
     {
         var state = _licenseService.CurrentState;
-        // Only Valid and GracePeriod count. The licence e-mail must also match the signed-in
+        // Only Licensed and GracePeriod count. The licence e-mail must also match the signed-in
         // account, so a licensed machine with another user signed in falls through to subscription
         // checks.
-        if (state.Status is not (LicenseStatus.Valid or LicenseStatus.GracePeriod))
+        if (state.Status is not (LicenseStatus.Licensed or LicenseStatus.GracePeriod))
         {
             return false;
         }

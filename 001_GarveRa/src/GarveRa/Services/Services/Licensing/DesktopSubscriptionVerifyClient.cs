@@ -92,11 +92,11 @@ public sealed class DesktopSubscriptionVerifyClient : IDesktopSubscriptionVerify
             ? string.Empty
             : parsed.ResolvedMicrosoftEmail.Trim().ToLowerInvariant();
         // An HTTP 200 alone is not trusted. The signed status must verify against the resolved
-        // e-mail with a matching nonce, or the whole response is dropped.
+        // e-mail while fresh, or the whole response is dropped.
         if (!_licenseStatusVerifier.TryVerify(
                 parsed.SignedStatus,
                 normalized,
-                requireNonceMatch: true,
+                enforceFreshness: true,
                 out _,
                 out var verifyError))
         {
