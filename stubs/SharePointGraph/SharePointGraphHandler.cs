@@ -16,8 +16,11 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
 
     public SharePointStore Store { get; } = new();
 
-    /// <summary>Page size for collections when the request gives no $top (Graph's default for list items is 200).</summary>
+    /// <summary>Page size for list items when the request gives no $top (Graph's default is 200).</summary>
     public int PageSize { get; set; } = 200;
+
+    /// <summary>Page size for sites, subsites and lists.</summary>
+    public int CollectionPageSize { get; set; } = 200;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
@@ -75,7 +78,7 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
             var term = query.GetValueOrDefault("search", "*").Trim('"');
             var sites = Store.Sites.Where(s => term == "*" || s.DisplayName.Contains(term, StringComparison.OrdinalIgnoreCase)
                                                || s.Name.Contains(term, StringComparison.OrdinalIgnoreCase));
-            return (200, Page(sites.Select(SiteJson), uri, query));
+            return (200, Page(sites.Select(SiteJson), uri, query, CollectionPageSize));
         }
 
         var site = Store.Site(seg[1]);
@@ -83,8 +86,8 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
         {
             case (2, "GET"): return (200, SiteJson(site));
             case (3, "GET") when seg[2] == "sites":
-                return (200, Page(Store.Sites.Where(s => s.ParentId == site.Id).Select(SiteJson), uri, query));
-            case (3, "GET") when seg[2] == "lists": return (200, Page(site.Lists.Select(l => ListJson(site, l)), uri, query));
+                return (200, Page(Store.Sites.Where(s => s.ParentId == site.Id).Select(SiteJson), uri, query, CollectionPageSize));
+            case (3, "GET") when seg[2] == "lists": return (200, Page(site.Lists.Select(l => ListJson(site, l)), uri, query, CollectionPageSize));
         }
 
         if (seg.Length < 4 || seg[2] != "lists") throw new GraphError(400, "BadRequest", $"Resource not found for the segment '{seg[^1]}'.");
@@ -93,14 +96,14 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
         switch (rest, method)
         {
             case ([], "GET"): return (200, ListJson(site, list));
-            case (["columns"], "GET"): return (200, Page(list.Columns.Select(c => c.ToJson()), uri, query));
+            case (["columns"], "GET"): return (200, Page(list.Columns.Select(c => c.ToJson()), uri, query, int.MaxValue));
             case (["columns", var name], "GET"):
                 var column = list.Columns.FirstOrDefault(c => c.Id.Equals(name, StringComparison.OrdinalIgnoreCase) || c.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                              ?? throw new GraphError(404, "itemNotFound", $"Column '{name}' does not exist.");
                 return (200, column.ToJson());
             case (["contentTypes"], "GET"):
                 return (200, Page(new[] { new JsonObject { ["id"] = list.ContentTypeId, ["name"] = "Item", ["description"] = "Create a new list item.",
-                    ["group"] = "List Content Types", ["hidden"] = false } }, uri, query));
+                    ["group"] = "List Content Types", ["hidden"] = false } }, uri, query, int.MaxValue));
             case (["contentTypes", var ct, "columns"], "GET"):
                 if (!ct.Equals(list.ContentTypeId, StringComparison.OrdinalIgnoreCase)) throw new GraphError(404, "itemNotFound", "Content type not found.");
                 return (200, Page(list.Columns.Where(c => !c.BuiltIn || c.Name == "Title").Select(c =>
@@ -108,10 +111,10 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
                     var o = c.ToJson();
                     o["sourceContentType"] = new JsonObject { ["id"] = list.ContentTypeId, ["name"] = "Item" };
                     return o;
-                }), uri, query));
+                }), uri, query, int.MaxValue));
             case (["items"], "GET"):
                 var expand = Expands(query);
-                return (200, Page(list.Items.Values.Select(i => ItemJson(site, list, i, expand)), uri, query));
+                return (200, Page(list.Items.Values.Select(i => ItemJson(site, list, i, expand)), uri, query, PageSize));
             case (["items"], "POST"):
                 var fields = body?["fields"] as JsonObject ?? throw new GraphError(400, "invalidRequest", "Invalid request: 'fields' is required.");
                 return (201, ItemJson(site, list, Store.CreateItem(list, fields), true));
@@ -150,9 +153,9 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
     }
 
     /// <summary>One page of rows; further pages are reached by an absolute @odata.nextLink with $skiptoken.</summary>
-    private JsonObject Page(IEnumerable<JsonNode> rows, Uri uri, Dictionary<string, string> query)
+    private static JsonObject Page(IEnumerable<JsonNode> rows, Uri uri, Dictionary<string, string> query, int pageSize)
     {
-        var size = int.TryParse(query.GetValueOrDefault("top"), out var top) && top > 0 ? top : PageSize;
+        var size = int.TryParse(query.GetValueOrDefault("top"), out var top) && top > 0 ? top : pageSize;
         var skip = int.TryParse(query.GetValueOrDefault("skiptoken"), out var s) ? s : 0;
         var all = rows.ToList();
         var page = new JsonObject { ["value"] = new JsonArray(all.Skip(skip).Take(size).ToArray()) };
