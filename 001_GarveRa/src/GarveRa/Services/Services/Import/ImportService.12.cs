@@ -135,7 +135,6 @@ public partial class ImportService : IImportService
                 // no mapping and its cells later count as skipped, not failed.
                 try
                 {
-                    var processingStopwatch = Stopwatch.StartNew();
                     _logger.LogDebug("Processing lookup column: {ColumnName}", lookupColumn.Name);
 
                     // Get the lookup column details to find the source list
@@ -152,169 +151,14 @@ public partial class ImportService : IImportService
                         var lookupListId = graphColumn.Lookup.ListId;
                         var lookupColumnName = graphColumn.Lookup.ColumnName;
 
-                        _logger.LogDebug("Retrieving lookup values from list {LookupListId} for column {LookupColumnName}",
-                            lookupListId, lookupColumnName);
-
-                        // Get items from the lookup list with pagination support
-                        var lookupMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                        ListItemCollectionResponse? lookupItems = null;
-                        var duplicateCount = 0;
-                        var emptyValueCount = 0;
-
-                        lookupItems = await graphClient.Sites[siteId].Lists[lookupListId].Items
-                            .GetAsync(requestConfiguration =>
-                            {
-                                requestConfiguration.Headers.Add("Accept", "application/json;odata=nometadata");
-                                requestConfiguration.QueryParameters.Expand = new[] { "fields" };
-                                // Each request asks for at most 500 items; a source list of 1,200
-                                // items takes three requests, the first here and two through the
-                                // next-link loop.
-                                requestConfiguration.QueryParameters.Top = 500; // Fetch 500 items per page
-                            });
-
-                        if (lookupItems?.Value != null)
-                        {
-                            _logger.LogDebug(
-                                "Retrieved {ItemCount} items from lookup list for column {ColumnName} (first page)",
-                                lookupItems.Value.Count, lookupColumn.Name);
-
-                            // The first page and every later page go through the same rules:
-                            // trimmed values, blanks counted as empty, first ID kept for a
-                            // repeated value.
-                            foreach (var item in lookupItems.Value)
-                            {
-                                if (item.Fields?.AdditionalData != null)
-                                {
-                                    foreach (var field in item.Fields.AdditionalData)
-                                    {
-                                        // Field names are compared exactly here, so the configured
-                                        // source column name must match the returned field key in
-                                        // case.
-                                        if (field.Key == lookupColumnName && field.Value != null)
-                                        {
-                                            var fieldValue = field.Value.ToString()?.Trim() ?? string.Empty;
-                                            var itemId = item.Id;
-                                            if (!string.IsNullOrWhiteSpace(fieldValue) &&
-                                                !string.IsNullOrWhiteSpace(itemId))
-                                            {
-                                                // On a repeated value the earliest item read wins,
-                                                // so the ID chosen depends on the order the pages
-                                                // come back.
-                                                if (lookupMap.ContainsKey(fieldValue))
-                                                {
-                                                    duplicateCount++;
-                                                    _logger.LogWarning(
-                                                        "Duplicate lookup value '{FieldValue}' found for column {ColumnName}, keeping first occurrence",
-                                                        fieldValue, lookupColumn.Name);
-                                                }
-                                                else
-                                                {
-                                                    lookupMap[fieldValue] = itemId;
-                                                }
-                                            }
-                                            else
-                                            {
-                                                emptyValueCount++;
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        }
-
-                        // Handle pagination if there are more items
-                        while (lookupItems?.OdataNextLink != null)
-                        {
-                            try
-                            {
-                                var requestInfo = new RequestInformation
-                                {
-                                    HttpMethod = Method.GET,
-                                    UrlTemplate = lookupItems.OdataNextLink
-                                };
-
-                                var nextPageResponse = await graphClient.RequestAdapter
-                                    .SendAsync<ListItemCollectionResponse>(
-                                        requestInfo, ListItemCollectionResponse.CreateFromDiscriminatorValue);
-                                lookupItems = nextPageResponse;
-
-                                if (nextPageResponse?.Value != null)
-                                {
-                                    _logger.LogDebug(
-                                        "Retrieved {ItemCount} items from lookup list for column {ColumnName} (next page)",
-                                        nextPageResponse.Value.Count, lookupColumn.Name);
-
-                                    foreach (var item in nextPageResponse.Value)
-                                    {
-                                        if (item.Fields?.AdditionalData != null)
-                                        {
-                                            foreach (var field in item.Fields.AdditionalData)
-                                            {
-                                                if (field.Key == lookupColumnName && field.Value != null)
-                                                {
-                                                    var fieldValue = field.Value.ToString()?.Trim() ?? string.Empty;
-                                                    var itemId = item.Id;
-                                                    if (!string.IsNullOrWhiteSpace(fieldValue) &&
-                                                        !string.IsNullOrWhiteSpace(itemId))
-                                                    {
-                                                        if (lookupMap.ContainsKey(fieldValue))
-                                                        {
-                                                            duplicateCount++;
-                                                            _logger.LogWarning(
-                                                                "Duplicate lookup value '{FieldValue}' found for column {ColumnName}, keeping first occurrence",
-                                                                fieldValue, lookupColumn.Name);
-                                                        }
-                                                        else
-                                                        {
-                                                            lookupMap[fieldValue] = itemId;
-                                                        }
-                                                    }
-                                                    else
-                                                    {
-                                                        emptyValueCount++;
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                _logger.LogError(ex,
-                                    "Error retrieving next page of lookup items from site {SiteId}, list {LookupListId} for column {ColumnName}",
-                                    siteId, lookupListId, lookupColumn.Name);
-                                // A failed page ends paging for this column but keeps what was
-                                // already read, so the map may hold only part of the source list.
-                                break;
-                            }
-                        }
-
+                        var lookupMap = await ReadLookupSourceValueMapAsync(
+                            graphClient, siteId, lookupListId, lookupColumnName, lookupColumn);
                         // A column whose map stays empty is not added to lookupMappings, so its
                         // cells are later skipped rather than reported as failed.
                         if (lookupMap.Count > 0)
                         {
-                            _logger.LogDebug(
-                                "Retrieved total {ItemCount} items from lookup list for column {ColumnName}",
-                                lookupMap.Count, lookupColumn.Name);
-
-                            processingStopwatch.Stop();
-
                             // Add to the lookupMappings dictionary with complete mapping
                             lookupMappings[lookupColumn.Name] = lookupMap;
-
-                            _logger.LogInformation(
-                                "Created mapping for lookup column {ColumnName} with {MappingCount} entries in {ProcessingTime}ms (duplicates: {DuplicateCount}, empty values: {EmptyValueCount})",
-                                lookupColumn.Name,
-                                lookupMap.Count,
-                                processingStopwatch.ElapsedMilliseconds,
-                                duplicateCount,
-                                emptyValueCount);
-                        }
-                        else
-                        {
-                            _logger.LogWarning("No items retrieved from lookup list for column {ColumnName}",
-                                lookupColumn.Name);
                         }
                     }
                     else
@@ -370,11 +214,7 @@ public partial class ImportService : IImportService
                     {
                         // A sheet header matches a lookup column by internal name, display name,
                         // or either one with "LookupId" appended, all ignoring case.
-                        var lookupColumn = lookupColumns.FirstOrDefault(lc =>
-                            lc.Name.Equals(field.Key, StringComparison.OrdinalIgnoreCase) ||
-                            lc.DisplayName.Equals(field.Key, StringComparison.OrdinalIgnoreCase) ||
-                            (lc.Name + "LookupId").Equals(field.Key, StringComparison.OrdinalIgnoreCase) ||
-                            (lc.DisplayName + "LookupId").Equals(field.Key, StringComparison.OrdinalIgnoreCase));
+                        var lookupColumn = lookupColumns.FirstOrDefault(lc => IsLookupColumnHeader(lc, field.Key));
 
                         // The mapping is found by the column's internal name, which is the key it
                         // was stored under, whatever header form the sheet used.
@@ -498,5 +338,187 @@ public partial class ImportService : IImportService
             // A bare throw keeps the original stack trace for the caller.
             throw;
         }
+    }
+
+    /// <summary>
+    /// True when a sheet header names the lookup column by internal name, display name, or
+    /// either one with "LookupId" appended, all ignoring case.
+    /// </summary>
+    private static bool IsLookupColumnHeader(ColumnInfo lc, string key) =>
+        lc.Name.Equals(key, StringComparison.OrdinalIgnoreCase) ||
+        lc.DisplayName.Equals(key, StringComparison.OrdinalIgnoreCase) ||
+        (lc.Name + "LookupId").Equals(key, StringComparison.OrdinalIgnoreCase) ||
+        (lc.DisplayName + "LookupId").Equals(key, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Pages through the lookup source list (500 items a page) and maps each trimmed value of
+    /// its source column to the first item ID that carries it. The map is empty when nothing
+    /// was read; a failed later page keeps what earlier pages gave.
+    /// </summary>
+    private async Task<Dictionary<string, string>> ReadLookupSourceValueMapAsync(
+        GraphServiceClient graphClient, string siteId, string lookupListId, string lookupColumnName, ColumnInfo lookupColumn)
+    {
+        var processingStopwatch = Stopwatch.StartNew();
+        _logger.LogDebug("Retrieving lookup values from list {LookupListId} for column {LookupColumnName}",
+            lookupListId, lookupColumnName);
+
+        // Get items from the lookup list with pagination support
+        var lookupMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        ListItemCollectionResponse? lookupItems = null;
+        var duplicateCount = 0;
+        var emptyValueCount = 0;
+
+        lookupItems = await graphClient.Sites[siteId].Lists[lookupListId].Items
+            .GetAsync(requestConfiguration =>
+            {
+                requestConfiguration.Headers.Add("Accept", "application/json;odata=nometadata");
+                requestConfiguration.QueryParameters.Expand = new[] { "fields" };
+                // Each request asks for at most 500 items; a source list of 1,200
+                // items takes three requests, the first here and two through the
+                // next-link loop.
+                requestConfiguration.QueryParameters.Top = 500; // Fetch 500 items per page
+            });
+
+        if (lookupItems?.Value != null)
+        {
+            _logger.LogDebug(
+                "Retrieved {ItemCount} items from lookup list for column {ColumnName} (first page)",
+                lookupItems.Value.Count, lookupColumn.Name);
+
+            // The first page and every later page go through the same rules:
+            // trimmed values, blanks counted as empty, first ID kept for a
+            // repeated value.
+            foreach (var item in lookupItems.Value)
+            {
+                if (item.Fields?.AdditionalData != null)
+                {
+                    foreach (var field in item.Fields.AdditionalData)
+                    {
+                        // Field names are compared exactly here, so the configured
+                        // source column name must match the returned field key in
+                        // case.
+                        if (field.Key == lookupColumnName && field.Value != null)
+                        {
+                            var fieldValue = field.Value.ToString()?.Trim() ?? string.Empty;
+                            var itemId = item.Id;
+                            if (!string.IsNullOrWhiteSpace(fieldValue) &&
+                                !string.IsNullOrWhiteSpace(itemId))
+                            {
+                                // On a repeated value the earliest item read wins,
+                                // so the ID chosen depends on the order the pages
+                                // come back.
+                                if (lookupMap.ContainsKey(fieldValue))
+                                {
+                                    duplicateCount++;
+                                    _logger.LogWarning(
+                                        "Duplicate lookup value '{FieldValue}' found for column {ColumnName}, keeping first occurrence",
+                                        fieldValue, lookupColumn.Name);
+                                }
+                                else
+                                {
+                                    lookupMap[fieldValue] = itemId;
+                                }
+                            }
+                            else
+                            {
+                                emptyValueCount++;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        // Handle pagination if there are more items
+        while (lookupItems?.OdataNextLink != null)
+        {
+            try
+            {
+                var requestInfo = new RequestInformation
+                {
+                    HttpMethod = Method.GET,
+                    UrlTemplate = lookupItems.OdataNextLink
+                };
+
+                var nextPageResponse = await graphClient.RequestAdapter
+                    .SendAsync<ListItemCollectionResponse>(
+                        requestInfo, ListItemCollectionResponse.CreateFromDiscriminatorValue);
+                lookupItems = nextPageResponse;
+
+                if (nextPageResponse?.Value != null)
+                {
+                    _logger.LogDebug(
+                        "Retrieved {ItemCount} items from lookup list for column {ColumnName} (next page)",
+                        nextPageResponse.Value.Count, lookupColumn.Name);
+
+                    foreach (var item in nextPageResponse.Value)
+                    {
+                        if (item.Fields?.AdditionalData != null)
+                        {
+                            foreach (var field in item.Fields.AdditionalData)
+                            {
+                                if (field.Key == lookupColumnName && field.Value != null)
+                                {
+                                    var fieldValue = field.Value.ToString()?.Trim() ?? string.Empty;
+                                    var itemId = item.Id;
+                                    if (!string.IsNullOrWhiteSpace(fieldValue) &&
+                                        !string.IsNullOrWhiteSpace(itemId))
+                                    {
+                                        if (lookupMap.ContainsKey(fieldValue))
+                                        {
+                                            duplicateCount++;
+                                            _logger.LogWarning(
+                                                "Duplicate lookup value '{FieldValue}' found for column {ColumnName}, keeping first occurrence",
+                                                fieldValue, lookupColumn.Name);
+                                        }
+                                        else
+                                        {
+                                            lookupMap[fieldValue] = itemId;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        emptyValueCount++;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex,
+                    "Error retrieving next page of lookup items from site {SiteId}, list {LookupListId} for column {ColumnName}",
+                    siteId, lookupListId, lookupColumn.Name);
+                // A failed page ends paging for this column but keeps what was
+                // already read, so the map may hold only part of the source list.
+                break;
+            }
+        }
+
+        // An empty map is only warned about here; callers leave that column's cells as text.
+        if (lookupMap.Count > 0)
+        {
+            _logger.LogDebug(
+                "Retrieved total {ItemCount} items from lookup list for column {ColumnName}",
+                lookupMap.Count, lookupColumn.Name);
+
+            processingStopwatch.Stop();
+
+            _logger.LogInformation(
+                "Created mapping for lookup column {ColumnName} with {MappingCount} entries in {ProcessingTime}ms (duplicates: {DuplicateCount}, empty values: {EmptyValueCount})",
+                lookupColumn.Name,
+                lookupMap.Count,
+                processingStopwatch.ElapsedMilliseconds,
+                duplicateCount,
+                emptyValueCount);
+        }
+        else
+        {
+            _logger.LogWarning("No items retrieved from lookup list for column {ColumnName}",
+                lookupColumn.Name);
+        }
+        return lookupMap;
     }
 }

@@ -344,10 +344,10 @@ public partial class ImportService : IImportService
             preloadedListColumns != null ? preloadedListColumns.ToList() : null;
 
         // Work is done on a deep copy so the caller's workbook keeps its original text values.
-        // BuildLookupConversionMapAsync still receives the original excelData to read those
-        // values.
+        // BuildLookupConversionMapAsync reads the texts still to resolve from currentExcelData,
+        // which is the caller's excelData until a hop has converted the copy.
         var result = CloneExcelWorkbookData(excelData);
-        var httpClient = new HttpClient();
+        var httpClient = _httpClientFactory.CreateClient(MicrosoftGraphClientName);
         httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
         var (listColumns, lookupInfos, referencedTargets, fieldRequiredLookupHosts) = await ResolveLookupMetadataForWorkbookAsync(
@@ -405,8 +405,6 @@ public partial class ImportService : IImportService
                     httpClient,
                     lookupInfo,
                     currentExcelData,
-                    result,
-                    excelData,
                     "Excel Import",
                     lookupProgress: lookupProgress).ConfigureAwait(false);
                 // True when no hop has a map yet, when hop i has no earlier map, or when its
@@ -460,6 +458,161 @@ public partial class ImportService : IImportService
         }
 
         return currentExcelData;
+    }
+
+    /// <summary>Host column types told apart by the lookup conversion.</summary>
+    private enum ProvisionColumnType { Other, Lookup, FieldRequiredLookup }
+
+    /// <summary>Template of a lookup's source list: a generic list or any other list template.</summary>
+    private enum LookupListKind { GenericList, Other }
+
+    /// <summary>Reads a column's type text (Graph's <c>type</c> as ColumnInfo.Type holds it) as a host type.</summary>
+    private static class ColumnTypeUnified
+    {
+        public static ProvisionColumnType HostTypeFromLegacyFormat(string? type) =>
+            Enum.TryParse<ProvisionColumnType>(type, ignoreCase: true, out var t) ? t : ProvisionColumnType.Other;
+    }
+
+    /// <summary>
+    /// One hop: a lookup column of the import list and the source list and column its texts name.
+    /// Position is 1-based among Total hops; SourceValueIds holds the source list's value-to-id
+    /// map once it has been read, so later passes do not read the list again.
+    /// </summary>
+    private sealed record LookupHop(
+        ColumnInfo HostColumn, string SiteId, string LookupListId, string LookupColumnName,
+        LookupListKind LookupListKind, int Position, int Total)
+    {
+        public Dictionary<string, string>? SourceValueIds { get; set; }
+    }
+
+    /// <summary>
+    /// Loads the list's columns (preloaded ones are cloned) and reads each non-system lookup
+    /// column that a sheet header names from Graph (<c>columns/{name}</c>: lookup.listId,
+    /// lookup.columnName) plus its source list's template. A column whose definition cannot be
+    /// read is logged and left out. Graph describes direct lookups only, so no workbook column is
+    /// referenced by hop index and no host reads as FieldRequiredLookup unless its type text says so.
+    /// </summary>
+    private async Task<(List<ColumnInfo> ListColumns, List<LookupHop> LookupInfos,
+        Dictionary<string, (ColumnInfo Cell, Dictionary<int, LookupHop> Index)> ReferencedTargets,
+        List<LookupHop> FieldRequiredLookupHosts)> ResolveLookupMetadataForWorkbookAsync(
+        HttpClient httpClient,
+        Dictionary<string, ListColumnsAndItemsResult> excelData,
+        string siteId,
+        string listId,
+        List<ColumnInfo>? preloadedListColumns)
+    {
+        // The bearer token set on httpClient is the caller's access token.
+        var listColumns = preloadedListColumns is { Count: > 0 }
+            ? CloneColumnInfos(preloadedListColumns)
+            : await GetListColumnsAsync(httpClient.DefaultRequestHeaders.Authorization?.Parameter ?? string.Empty, siteId, listId, true).ConfigureAwait(false);
+        var headers = excelData.Values.SelectMany(s => s.Items).SelectMany(i => i.Fields.Keys).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var hostColumns = listColumns
+            .Where(c => c.DataType == "microsoft.graph.lookupColumn" && !c.IsSystemColumn && headers.Any(h => IsLookupColumnHeader(c, h)))
+            .ToList();
+
+        var graphClient = new GraphServiceClient(httpClient);
+        var hops = new List<LookupHop>();
+        foreach (var column in hostColumns)
+        {
+            try
+            {
+                var lookup = (await graphClient.Sites[siteId].Lists[listId].Columns[column.Name].GetAsync().ConfigureAwait(false))?.Lookup;
+                if (lookup?.ListId == null || lookup.ColumnName == null)
+                {
+                    _logger.LogWarning("Lookup column {ColumnName} has missing lookup configuration (ListId or ColumnName is null)", column.Name);
+                    continue;
+                }
+
+                var sourceList = await graphClient.Sites[siteId].Lists[lookup.ListId].GetAsync().ConfigureAwait(false);
+                var kind = sourceList != null && IsGenericList(sourceList) ? LookupListKind.GenericList : LookupListKind.Other;
+                hops.Add(new LookupHop(column, siteId, lookup.ListId, lookup.ColumnName, kind, hops.Count + 1, hostColumns.Count));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error processing lookup column {ColumnName}: {ErrorMessage}", column.Name, ex.Message);
+            }
+        }
+
+        var fieldRequiredLookupHosts = hops
+            .Where(h => ColumnTypeUnified.HostTypeFromLegacyFormat(h.HostColumn.Type) == ProvisionColumnType.FieldRequiredLookup)
+            .ToList();
+        return (listColumns, hops, new Dictionary<string, (ColumnInfo, Dictionary<int, LookupHop>)>(), fieldRequiredLookupHosts);
+    }
+
+    /// <summary>
+    /// Maps the texts of the hop's host column that do not already read as item ids to source
+    /// item ids, through the source list map of <see cref="ReadLookupSourceValueMapAsync"/>. Empty
+    /// when no such text is left or none is found, without reading the source list in the first case.
+    /// </summary>
+    private async Task<Dictionary<string, string>> BuildLookupConversionMapAsync(
+        HttpClient httpClient,
+        LookupHop hop,
+        Dictionary<string, ListColumnsAndItemsResult> data,
+        string source,
+        Action<LookupResolutionProgress>? lookupProgress = null)
+    {
+        var pending = data.Values.SelectMany(s => s.Items).SelectMany(i => i.Fields)
+            .Where(f => IsLookupColumnHeader(hop.HostColumn, f.Key) && !string.IsNullOrWhiteSpace(f.Value?.ToString())
+                        && !TryResolveLookupFieldValueToId(f.Value, System.Collections.Immutable.ImmutableDictionary<string, string>.Empty, out _))
+            .Select(f => f.Value.ToString()!.Trim())
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (pending.Count == 0)
+            return new Dictionary<string, string>();
+
+        _logger.LogDebug("{Source}: {Count} distinct lookup texts to resolve for {ColumnName}", source, pending.Count, hop.HostColumn.Name);
+        lookupProgress?.Invoke(new LookupResolutionProgress(hop.Position, hop.Total, hop.HostColumn.Name));
+        hop.SourceValueIds ??= await ReadLookupSourceValueMapAsync(
+            new GraphServiceClient(httpClient), hop.SiteId, hop.LookupListId, hop.LookupColumnName, hop.HostColumn).ConfigureAwait(false);
+        return hop.SourceValueIds.Where(kv => pending.Contains(kv.Key))
+            .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Writes the hop's map into the workbook's host-column cells and returns that workbook.</summary>
+    private static Dictionary<string, ListColumnsAndItemsResult> ConvertLookupValuesToIds(
+        Dictionary<string, ListColumnsAndItemsResult> data, LookupHop hop, IReadOnlyDictionary<string, string> map)
+    {
+        RewriteLookupCells(data, hop.HostColumn, map);
+        return data;
+    }
+
+    /// <summary>Rewrites each referenced column's cells with the maps of the hops that reference it.</summary>
+    private static Dictionary<string, ListColumnsAndItemsResult> ConvertReferencedColumnNamesToIds(
+        Dictionary<string, ListColumnsAndItemsResult> data,
+        Dictionary<string, (ColumnInfo Cell, Dictionary<int, LookupHop> Index)> referencedTargets,
+        Dictionary<int, Dictionary<string, string>> conversionMap)
+    {
+        foreach (var (cell, index) in referencedTargets.Values)
+            foreach (var hopIndex in index.Keys.Where(conversionMap.ContainsKey))
+                RewriteLookupCells(data, cell, conversionMap[hopIndex]);
+        return data;
+    }
+
+    /// <summary>Rewrites FieldRequiredLookup host cells with their hop maps; true when any cell changed.</summary>
+    private static bool ConvertFieldRequiredLookupValuesToIds(
+        Dictionary<string, ListColumnsAndItemsResult> data,
+        Dictionary<string, (ColumnInfo Cell, Dictionary<int, LookupHop> Index)> referencedTargets,
+        List<LookupHop> fieldRequiredLookupHosts,
+        Dictionary<int, Dictionary<string, string>> conversionMap) =>
+        fieldRequiredLookupHosts
+            .Where(h => conversionMap.ContainsKey(h.Position - 1))
+            .Sum(h => RewriteLookupCells(data, h.HostColumn, conversionMap[h.Position - 1])) > 0;
+
+    /// <summary>
+    /// Sets every cell under a header naming the column to the id its value resolves to (see
+    /// TryResolveLookupFieldValueToId); unresolved cells keep their text. Returns the cells changed.
+    /// </summary>
+    private static int RewriteLookupCells(
+        Dictionary<string, ListColumnsAndItemsResult> data, ColumnInfo column, IReadOnlyDictionary<string, string> map)
+    {
+        var changed = 0;
+        foreach (var item in data.Values.SelectMany(s => s.Items))
+            foreach (var key in item.Fields.Keys.Where(k => IsLookupColumnHeader(column, k)).ToList())
+                if (TryResolveLookupFieldValueToId(item.Fields[key], map, out var id) && !Equals(item.Fields[key], id))
+                {
+                    item.Fields[key] = id;
+                    changed++;
+                }
+        return changed;
     }
 
     /// <summary>
