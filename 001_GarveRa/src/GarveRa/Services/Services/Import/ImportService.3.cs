@@ -6,7 +6,6 @@ using Microsoft.Kiota.Abstractions;
 using GarveRa.Services.Services.Import.Helpers;
 using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions.Authentication;
-using Telrenor.SharePointImport.ExcelServices;
 using System.Data;
 using CsvHelper;
 using CsvHelper.Configuration;
@@ -19,13 +18,6 @@ using Microsoft.Graph;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
-using GarveRa.Core.Infrastructure.Http;
-using GarveRa.Core.Infrastructure.Options;
-using GarveRa.Domain.Abstractions;
-using GarveRa.Domain.Domains.SharePoint;
-using GarveRa.Domain.Domains.Shared;
-using GarveRa.Services.Services.Auth;
-using Telrenor.SharePointImport.Types;
 using Telrenor.SharePointImport.Models;
 using Microsoft.Extensions.Logging;
 
@@ -62,13 +54,15 @@ namespace GarveRa.Services.Services.Import
 
             // Deletes always leave unattempted items as null and pass true for suppressing HTTP
             // cancellation. Create exposes both options to the caller.
-            var results = await ExecuteGraphBatchWithRetryAsync(
-                tokenProvider,
+            var results = await ExecuteGraphBatchRequestsCoreAsync(
+                graphClient: null,
                 subRequests,
-                batchSize,
-                extractNewItemId: false,
-                progress,
                 cancellationToken,
+                batchSize,
+                progress,
+                tokenProvider,
+                accessToken: null,
+                extractNewItemId: false,
                 suppressGraphBatchHttpCancellation: true,
                 leaveUnattemptedAsNull: true)
                 .ConfigureAwait(false);
@@ -122,13 +116,15 @@ namespace GarveRa.Services.Services.Import
                 requests.Count,
                 batchSize);
 
-            var results = await ExecuteGraphBatchWithRetryAsync(
-                tokenProvider,
+            var results = await ExecuteGraphBatchRequestsCoreAsync(
+                graphClient: null,
                 subRequests,
-                batchSize,
-                extractNewItemId: true,
-                progress,
                 cancellationToken,
+                batchSize,
+                progress,
+                tokenProvider,
+                accessToken: null,
+                extractNewItemId: true,
                 suppressGraphBatchHttpCancellation,
                 leaveUnattemptedAsNull).ConfigureAwait(false);
 
@@ -691,7 +687,7 @@ namespace GarveRa.Services.Services.Import
                         // the loop condition.
                         response = await graphClient.RequestAdapter.SendAsync(
                             requestInfo,
-                            parsableFactory: ListItemCollectionResponse.CreateFromDiscriminatorValue);
+                            factory: ListItemCollectionResponse.CreateFromDiscriminatorValue);
 
                         if (response?.Value != null)
                         {

@@ -5,10 +5,6 @@ using Telrenor.SharePointImport.Models;
 using System.Text.Json;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using GarveRa.Services.Exceptions;
-using GarveRa.Services.ExceptionHandling;
-using GarveRa.Domain.Repositories;
-using GarveRa.Domain.Entities.Sharepointtool;
 
 namespace GarveRa.Services.Services.Import
 {
@@ -347,7 +343,7 @@ namespace GarveRa.Services.Services.Import
                         siteId,
                         listId,
                         businessKeyColumns,
-                        skipTokenValidation: true);
+                        assumeAccessTokenAlreadyValidated: true);
                 }
                 catch (Exception ex)
                 {
@@ -392,7 +388,7 @@ namespace GarveRa.Services.Services.Import
                     listId,
                     businessKeyColumns,
                     importOptions,
-                    preloadedItems: spItems,
+                    preloadedSharePointListItems: spItems,
                     preloadedListColumns: allColumns,
                     assumeAccessTokenAlreadyValidated: true,
                     analysisProgressCallback: analysisProgressCallback);
