@@ -207,7 +207,7 @@ public sealed class SharePointListsService : ISharePointListsService
         }
 
         var lists = results
-            .SelectMany(r => r.VisibleNonSystemLists.Select(l => ToListInfo(l, r.SiteId)))
+            .SelectMany(r => r.Lists.Select(l => ToListInfo(l, r.SiteId)))
             .ToList();
         _logger.LogDebug("Loaded {Count} SharePoint list(s) from {SiteCount} site(s)", lists.Count, siteIds.Count);
         return (lists, success);

@@ -104,9 +104,7 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
                     sel.SiteId,
                     sel.ListId,
                     innerProgress,
-                    cancellationToken,
-                    // Bypass per-site/list full-item cache for live duplicate scans.
-                    bypassListItemCache: true).ConfigureAwait(false);
+                    cancellationToken).ConfigureAwait(false);
 
                 fetchedTotal += rows.Count;
 

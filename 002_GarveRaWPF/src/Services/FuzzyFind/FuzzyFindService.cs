@@ -573,8 +573,7 @@ public sealed class FuzzyFindService : IFuzzyFindService
             list.SiteId,
             list.Id,
             itemsProgress,
-            ct,
-            retrieveListRowContent: true).ConfigureAwait(false);
+            ct).ConfigureAwait(false);
 
         var bucketed = new List<FuzzyFindItem>(rawItems.Count);
 
@@ -664,7 +663,7 @@ public sealed class FuzzyFindService : IFuzzyFindService
 
         try
         {
-            var columns = await _importService.GetListColumnsAsync(accessToken, list.SiteId, list.Id, includeHiddenSystemColumns: true).ConfigureAwait(false);
+            var columns = await _importService.GetListColumnsAsync(accessToken, list.SiteId, list.Id).ConfigureAwait(false);
             var matchable = new HashSet<string>(StringComparer.Ordinal);
             var friendlyNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             
