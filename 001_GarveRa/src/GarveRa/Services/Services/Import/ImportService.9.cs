@@ -90,6 +90,12 @@ namespace GarveRa.Services.Services.Import
 
         private static bool IsListHidden(GraphList list)
         {
+            // Graph reports a hidden list in its "list" facet.
+            if (list.ListProp?.Hidden == true)
+            {
+                return true;
+            }
+
             if (list.AdditionalData != null && list.AdditionalData.ContainsKey("hidden"))
             {
                 // The value must be a boxed bool true; any other type or a missing key counts as
