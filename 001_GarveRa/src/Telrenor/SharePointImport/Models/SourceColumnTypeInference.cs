@@ -74,6 +74,13 @@ public static class SourceColumnTypeInference
             return InferredFileColumnType.DateTime;
         }
 
+        // A native number cell is taken as Number here, because ClosedXML would also convert it
+        // to Boolean and DateTime in the tests below.
+        if (cell.DataType == XLDataType.Number)
+        {
+            return InferredFileColumnType.Number;
+        }
+
         // The later TryGetValue calls rely on ClosedXML conversion rules, so a text cell such as
         // "123" can still come out as Number before the formatted-string fallback is used.
         if (cell.TryGetValue<bool>(out _))
