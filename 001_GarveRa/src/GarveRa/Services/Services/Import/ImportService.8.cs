@@ -486,9 +486,9 @@ public partial class ImportService : IImportService
 
     /// <summary>
     /// Loads the list's columns (preloaded ones are cloned) and reads each non-system lookup
-    /// column that a sheet header names from Graph (<c>columns/{name}</c>: lookup.listId,
-    /// lookup.columnName) plus its source list's template. A column whose definition cannot be
-    /// read is logged and left out. Graph describes direct lookups only, so no workbook column is
+    /// column that a sheet header names from Graph (LoadLookupColumnTargetsAsync: lookup.listId,
+    /// lookup.columnName) plus its source list's template. A column whose target cannot be read
+    /// is logged and left out. Graph describes direct lookups only, so no workbook column is
     /// referenced by hop index and no host reads as FieldRequiredLookup unless its type text says so.
     /// </summary>
     private async Task<(List<ColumnInfo> ListColumns, List<LookupHop> LookupInfos,
@@ -510,21 +510,21 @@ public partial class ImportService : IImportService
             .ToList();
 
         var graphClient = new GraphServiceClient(httpClient);
+        await LoadLookupColumnTargetsAsync(graphClient, siteId, listId, hostColumns).ConfigureAwait(false);
         var hops = new List<LookupHop>();
         foreach (var column in hostColumns)
         {
+            if (column.LookupListId == null || column.LookupColumnId == null)
+            {
+                _logger.LogWarning("Lookup column {ColumnName} has missing lookup configuration (ListId or ColumnName is null)", column.Name);
+                continue;
+            }
+
             try
             {
-                var lookup = (await graphClient.Sites[siteId].Lists[listId].Columns[column.Name].GetAsync().ConfigureAwait(false))?.Lookup;
-                if (lookup?.ListId == null || lookup.ColumnName == null)
-                {
-                    _logger.LogWarning("Lookup column {ColumnName} has missing lookup configuration (ListId or ColumnName is null)", column.Name);
-                    continue;
-                }
-
-                var sourceList = await graphClient.Sites[siteId].Lists[lookup.ListId].GetAsync().ConfigureAwait(false);
+                var sourceList = await graphClient.Sites[siteId].Lists[column.LookupListId].GetAsync().ConfigureAwait(false);
                 var kind = sourceList != null && IsGenericList(sourceList) ? LookupListKind.GenericList : LookupListKind.Other;
-                hops.Add(new LookupHop(column, siteId, lookup.ListId, lookup.ColumnName, kind, hops.Count + 1, hostColumns.Count));
+                hops.Add(new LookupHop(column, siteId, column.LookupListId, column.LookupColumnId, kind, hops.Count + 1, hostColumns.Count));
             }
             catch (Exception ex)
             {

@@ -7,8 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
+using Microsoft.Extensions.Logging;
 using Microsoft.Graph.Sites.Item.Lists.Item.Columns;
-using GarveRa.Services.Helpers;
 using Telrenor.SharePointImport.Models;
 
 namespace GarveRa.Services.Services.Import
@@ -33,25 +33,18 @@ namespace GarveRa.Services.Services.Import
             // A preloaded column list is copied with ToList so the ColumnInfo entries can be
             // edited without changing the caller's list shape; without it, columns come from
             // Graph.
-            var listColumns = preloadedListColumns?.ToList() ?? await _queryService.GetListColumnsAsync(siteId, listId, accessToken);
+            var listColumns = preloadedListColumns?.ToList() ?? await GetListColumnsAsync(accessToken, siteId, listId);
             perfColumns.Stop();
-            // Boolean storage overrides are only fetched when columns were preloaded; the
-            // Graph-loaded path is assumed to carry them already.
-            if (preloadedListColumns?.Count > 0)
-            {
-                await TryLoadBooleanStorageOverridesFromGraphAsync(siteId, listId, accessToken, listColumns).ConfigureAwait(false);
-            }
 
-            var graphClient = _graphClientFactory.CreateClientWithAccessToken(accessToken);
+            var graphClient = _authenticationService.CreateGraphClient(accessToken);
+            // Neither path carries lookup targets (GetListColumnsAsync maps no lookup facet), so
+            // each lookup column's definition is read from Graph first.
+            await LoadLookupColumnTargetsAsync(graphClient, siteId, listId, listColumns).ConfigureAwait(false);
             // Keyed by column InternalName, case-insensitive, mapping a cell value to the target
             // item id as strings.
             var lookupTargetCache = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
             var lookupResolutionTimer = Stopwatch.StartNew();
             var lookupResolutionParallelTimer = new Stopwatch();
-
-            // The probe degree is planned once from the row count, before any column is resolved,
-            // so every lookup column shares the same parallelism.
-            ApplyPlannedDegree(PlanLookupProbeDegreeForItems(excelData.Count));
 
             foreach (var columnInfo in listColumns)
             {
@@ -93,19 +86,10 @@ namespace GarveRa.Services.Services.Import
                     else
                     {
                         Console.WriteLine($"Лукап {columnInfo.InternalName} -> auto-resolve SharePoint target list...");
-                        var resolvedTargetSiteId = await _queryService.ResolveLookupTargetSiteIdAsync(siteId, listId, columnInfo.InternalName, accessToken);
-                        // An empty result falls back to the import site, so the lookup is searched
+                        // Graph's lookup definition names no other site, so the lookup is searched
                         // on the same site as the list being imported.
-                        if (string.IsNullOrEmpty(resolvedTargetSiteId))
-                        {
-                            Console.WriteLine($"  Не удалось автоматически определить HostSiteList. Будет использован текущий siteId: {siteId}");
-                            resolvedTargetSiteId = siteId;
-                        }
-                        else
-                        {
-                            Console.WriteLine($"  HostSiteList resolved -> targetSiteId: {resolvedTargetSiteId}");
-                        }
-                        
+                        var resolvedTargetSiteId = siteId;
+
                         // A failure while naming the target list is logged and swallowed; the
                         // id-based resolution below still runs with whatever name is set.
                         try
@@ -113,7 +97,7 @@ namespace GarveRa.Services.Services.Import
                             // Используем дешевый PathListName из Excel, если есть, иначе резолвим через Graph API
                             var targetListName = !string.IsNullOrEmpty(columnInfo.LookupListName)
                                 ? columnInfo.LookupListName
-                                : await _findListService.DefaultFindListByIdAsync(resolvedTargetSiteId, columnInfo.LookupListId, graphClient);
+                                : (await graphClient.Sites[resolvedTargetSiteId].Lists[columnInfo.LookupListId].GetAsync())?.DisplayName;
                             if (!string.IsNullOrEmpty(targetListName))
                             {
                                 columnInfo.LookupListName = targetListName;
@@ -125,75 +109,17 @@ namespace GarveRa.Services.Services.Import
                             Console.WriteLine($"  Ошибка резолва имени целевого списка: {ex.Message}");
                         }
 
-                        // AUTO-RESOLVE IDs: If we didn't get a name from Excel (e.g. CSV without pathListName), 
-                        // we can still find matching items by comparing their IDs with the Lookup column IDs.
-                        if (columnInfo.IsLookupMulti && string.IsNullOrEmpty(columnInfo.LookupListName))
-                        {
-                            // Used as a case-insensitive set of distinct ids; duplicates across
-                            // rows collapse, so "5" in ten rows is probed once.
-                            var probeIds = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-                            foreach (var dataItem in excelData.Values)
-                            {
-                                // The cell is matched by trimmed InternalName first and falls back
-                                // to the display name, so headers with stray spaces still resolve.
-                                var dataFieldKey = dataItem.Fields.Keys.FirstOrDefault(k => string.Equals(k.Trim(), columnInfo.InternalName, StringComparison.OrdinalIgnoreCase))
-                                                ?? dataItem.Fields.Keys.FirstOrDefault(k => string.Equals(k.Trim(), columnInfo.DisplayName ?? string.Empty, StringComparison.OrdinalIgnoreCase));
-
-                                if (dataFieldKey == null || !dataItem.Fields.TryGetValue(dataFieldKey, out var val) || val == null) continue;
-
-                                var idsInCell = LookupImportValueParser.ParseLookupIdsFromCell(val);
-
-                                // The null-forgiving operator assumes the parser never returns
-                                // null for a non-null cell.
-                                foreach (var sid in idsInCell!)
-                                {
-                                    probeIds.TryAdd(sid, true);
-                                }
-                            }
-
-                            if (probeIds.Count > 0)
-                            {
-                                Console.WriteLine($"  →Автоматический поиск списка-источника по IDs: [{string.Join(", ", probeIds.Keys)}]...");
-                                var autoProbes = await _queryService.ResolveLookupTargetListByIdMappingAsync(
-                                    resolvedTargetSiteId,
-                                    probeIds.Keys.ToList(),
-                                    graphClient,
-                                    CancellationToken.None
-                                );
-
-                                // When several lists match the probed ids, only the first returned
-                                // candidate is taken as the target.
-                                if (autoProbes.Count > 0)
-                                {
-                                    Console.WriteLine($"  ✅ Автоматически определён целевой список-источник: '{autoProbes.First().DisplayName}'");
-                                    columnInfo.LookupListName = autoProbes.First().DisplayName;
-                                }
-                            }
-                        }
-
                         // This timer accumulates across columns, so its total is the sum of all
                         // target resolutions, not wall time of one.
                         lookupResolutionParallelTimer.Start();
                         try
                         {
-                            // Warms the probe cache for the target list before resolving this
-                            // column's values against it.
-                            await _probeTargetCache.GetOrResolveAsync(graphClient, resolvedTargetSiteId, columnInfo.LookupListId, _ => ValueTask.CompletedTask);
-
-                            // Резолвинг ТОЛЬКО для ТЕКУЩЕЙ колонки — добавляем страницы в probeCache
-                            await _queryService.ResolveLookupTargetItemIdsFromProbeCacheAsync(
-                                excelData.Values,
-                                columnInfo.InternalName,
-                                columnInfo.DisplayName ?? string.Empty,
-                                resolvedTargetSiteId,
-                                columnInfo.LookupListId,
-                                columnInfo.LookupListName,
-                                graphClient,
-                                CancellationToken.None
-                            );
+                            // Reads the target list's value-to-id map for this column only.
+                            var probeMap = await ReadLookupSourceValueMapAsync(
+                                graphClient, resolvedTargetSiteId, columnInfo.LookupListId, columnInfo.LookupColumnId ?? "Title", columnInfo);
 
                             // Заполнение lookupTargetCache новыми данными
-                            if (_probeTargetCache.TryGetCachedListLookupMap(resolvedTargetSiteId, columnInfo.LookupListId, out var probeMap) && probeMap.Count > 0)
+                            if (probeMap.Count > 0)
                             {
                                 lookupTargetCache[columnInfo.InternalName] = probeMap;
                                 Console.WriteLine($"  Лукап {columnInfo.InternalName} в кэш probe-страниц: {probeMap.Count} записей");
@@ -238,20 +164,6 @@ namespace GarveRa.Services.Services.Import
             {
                 foreach (var k in sp.Fields.Keys) { excelFieldKeys.Add(k); }
             }
-            // --- Probe: поиск списка-источника по IDs в lookup-колонках ---
-            // Выполняется ТОЛЬКО если lookupTargetCache пуст (не было из loadedCaches)
-            if (lookupTargetCache.Count == 0 && _probeTargetCache.SiteHasAnyCachedListLookupMap(siteId))
-            {
-                Console.WriteLine("  Пропуск auto-resolve на родительском сайте import (уже есть кэш списков лукапов с probe)");
-            }
-
-            // --- Probe: поиск списка-источника по IDs в lookup-колонках ---
-            // Выполняется ТОЛЬКО если lookupTargetCache пуст (не было из loadedCaches)
-            if (lookupTargetCache.Count == 0 && !_probeTargetCache.SiteHasAnyCachedListLookupMap(siteId))
-            {
-                Console.WriteLine($"=== [AUTO-RESOLVE] Поиск списка-источника по IDs для {listColumns.Count(c => c.IsLookup)} lookup-колонок ===");
-            }
-
             // Counts lookup columns that have a target list id and a non-empty column id or
             // internal name.
             var lookupColumnsWithGraphHosts = listColumns
@@ -282,13 +194,40 @@ namespace GarveRa.Services.Services.Import
                 {
                     $"LoadListColumnsAndItemsAsync: columns={perfColumns.ElapsedMilliseconds} ms, auto-resolve-targets={autoResolveTime.TotalMilliseconds:N0} ms, TOTAL={perfTotal.ElapsedMilliseconds} ms"
                 };
-                SharePointLookupDiagnostics.AppendPerfTimingLines(lines);
                 foreach (var line in lines) { Console.WriteLine(line); }
                 Console.Out.Flush();
             }
             catch { }
 
             return excelData;
+        }
+
+        /// <summary>
+        /// Marks each lookup column (DataType microsoft.graph.lookupColumn) as such, fills an empty
+        /// InternalName with its name and, from Graph's <c>columns/{name}</c> lookup facet, the target
+        /// list id (LookupListId), the target column shown (LookupColumnId) and IsLookupMulti. Columns
+        /// that already have a target list id are left as they are; a definition that cannot be read
+        /// is logged and leaves the target list id empty.
+        /// </summary>
+        private async Task LoadLookupColumnTargetsAsync(GraphServiceClient graphClient, string siteId, string listId, IEnumerable<ColumnInfo> columns)
+        {
+            foreach (var column in columns.Where(c => c.DataType == "microsoft.graph.lookupColumn"))
+            {
+                column.IsLookup = true;
+                if (string.IsNullOrEmpty(column.InternalName)) column.InternalName = column.Name;
+                if (!string.IsNullOrEmpty(column.LookupListId)) continue;
+                try
+                {
+                    var lookup = (await graphClient.Sites[siteId].Lists[listId].Columns[column.Name].GetAsync().ConfigureAwait(false))?.Lookup;
+                    column.LookupListId = lookup?.ListId;
+                    column.LookupColumnId = lookup?.ColumnName;
+                    column.IsLookupMulti = lookup?.AllowMultipleValues == true;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Error processing lookup column {ColumnName}: {ErrorMessage}", column.Name, ex.Message);
+                }
+            }
         }
     }
 }
