@@ -524,7 +524,7 @@ public partial class ImportService : IImportService
             {
                 var sourceList = await graphClient.Sites[siteId].Lists[column.LookupListId].GetAsync().ConfigureAwait(false);
                 var kind = sourceList != null && IsGenericList(sourceList) ? LookupListKind.GenericList : LookupListKind.Other;
-                hops.Add(new LookupHop(column, siteId, column.LookupListId, column.LookupColumnId, kind, hops.Count + 1, hostColumns.Count));
+                hops.Add(new LookupHop(column, siteId, column.LookupListId, column.LookupColumnId, kind, hops.Count + 1, 0));
             }
             catch (Exception ex)
             {
@@ -532,6 +532,8 @@ public partial class ImportService : IImportService
             }
         }
 
+        var total = hops.Count;
+        hops = hops.ConvertAll(h => h with { Total = total });
         var fieldRequiredLookupHosts = hops
             .Where(h => ColumnTypeUnified.HostTypeFromLegacyFormat(h.HostColumn.Type) == ProvisionColumnType.FieldRequiredLookup)
             .ToList();
@@ -559,9 +561,14 @@ public partial class ImportService : IImportService
             return new Dictionary<string, string>();
 
         _logger.LogDebug("{Source}: {Count} distinct lookup texts to resolve for {ColumnName}", source, pending.Count, hop.HostColumn.Name);
-        lookupProgress?.Invoke(new LookupResolutionProgress(hop.Position, hop.Total, hop.HostColumn.Name));
-        hop.SourceValueIds ??= await ReadLookupSourceValueMapAsync(
-            new GraphServiceClient(httpClient), hop.SiteId, hop.LookupListId, hop.LookupColumnName, hop.HostColumn).ConfigureAwait(false);
+        // Progress fires once per hop, as its source list is read.
+        if (hop.SourceValueIds == null)
+        {
+            lookupProgress?.Invoke(new LookupResolutionProgress(hop.Position, hop.Total, hop.HostColumn.Name));
+            hop.SourceValueIds = await ReadLookupSourceValueMapAsync(
+                new GraphServiceClient(httpClient), hop.SiteId, hop.LookupListId, hop.LookupColumnName, hop.HostColumn).ConfigureAwait(false);
+        }
+
         return hop.SourceValueIds.Where(kv => pending.Contains(kv.Key))
             .ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
     }

@@ -116,7 +116,7 @@ namespace GarveRa.Services.Services.Import
                         {
                             // Reads the target list's value-to-id map for this column only.
                             var probeMap = await ReadLookupSourceValueMapAsync(
-                                graphClient, resolvedTargetSiteId, columnInfo.LookupListId, columnInfo.LookupColumnId ?? "Title", columnInfo);
+                                graphClient, resolvedTargetSiteId, columnInfo.LookupListId, columnInfo.LookupColumnId ?? string.Empty, columnInfo);
 
                             // Заполнение lookupTargetCache новыми данными
                             if (probeMap.Count > 0)
@@ -206,8 +206,8 @@ namespace GarveRa.Services.Services.Import
         /// Marks each lookup column (DataType microsoft.graph.lookupColumn) as such, fills an empty
         /// InternalName with its name and, from Graph's <c>columns/{name}</c> lookup facet, the target
         /// list id (LookupListId), the target column shown (LookupColumnId) and IsLookupMulti. Columns
-        /// that already have a target list id are left as they are; a definition that cannot be read
-        /// is logged and leaves the target list id empty.
+        /// that already have both are not read again; a definition that cannot be read is logged and
+        /// leaves them as they were.
         /// </summary>
         private async Task LoadLookupColumnTargetsAsync(GraphServiceClient graphClient, string siteId, string listId, IEnumerable<ColumnInfo> columns)
         {
@@ -215,7 +215,7 @@ namespace GarveRa.Services.Services.Import
             {
                 column.IsLookup = true;
                 if (string.IsNullOrEmpty(column.InternalName)) column.InternalName = column.Name;
-                if (!string.IsNullOrEmpty(column.LookupListId)) continue;
+                if (!string.IsNullOrEmpty(column.LookupListId) && !string.IsNullOrEmpty(column.LookupColumnId)) continue;
                 try
                 {
                     var lookup = (await graphClient.Sites[siteId].Lists[listId].Columns[column.Name].GetAsync().ConfigureAwait(false))?.Lookup;
