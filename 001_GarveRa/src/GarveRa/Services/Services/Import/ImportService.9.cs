@@ -90,13 +90,8 @@ namespace GarveRa.Services.Services.Import
 
         private static bool IsListHidden(GraphList list)
         {
-            if (list.AdditionalData != null && list.AdditionalData.ContainsKey("hidden"))
-            {
-                // The value must be a boxed bool true; any other type or a missing key counts as
-                // visible.
-                return list.AdditionalData["hidden"] as bool? == true;
-            }
-            return false;
+            // Graph sends the flag inside the list facet ("list": {"hidden": true}), read as ListProp.
+            return list.ListProp?.Hidden == true;
         }
 
         /// <summary>

@@ -129,10 +129,12 @@ public partial class ImportService
         if (fieldValue == null)
             return null;
 
-        // These types pass through unchanged. Other numerics, such as long or decimal, fall to the
-        // final ToString.
+        // These types pass through unchanged; decimal, Kiota's type for JSON numbers, becomes double.
+        // Other numerics, such as long, fall to the final ToString.
         if (fieldValue is string || fieldValue is int || fieldValue is double || fieldValue is bool || fieldValue is DateTime)
             return fieldValue;
+        if (fieldValue is decimal number)
+            return (double)number;
 
         var fieldType = fieldValue.GetType();
         // Wrapper objects with a Value property are unwrapped recursively. If Value is null, the
