@@ -12,11 +12,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Telrenor.SharePointImport.Exceptions;
 using Telrenor.SharePointImport.Models;
-using Telrenor.SharePointImport.Services.Import;
-using Telrenor.SharePointImport.Utilities;
-using GarveRa.WPF.Helpers;
 using GarveRa.WPF.Licensing;
 using GarveRa.Licensing.Contracts;
 using GarveRa.Services.Services.Import;
@@ -24,12 +20,10 @@ using GarveRa.Services.Services.Licensing;
 using GarveRa.WPF.Models;
 using GarveRa.WPF.Services;
 using GarveRa.WPF.Services.Templates;
-using GarveRa.Services.Services.Image;
 using GarveRa.WPF.ViewModels.Templates;
 using GarveRa.WPF.Models.Templates;
 using IImportService = GarveRa.Services.Services.Import.IImportService;
 using TelrenorImportDomain = Telrenor.SharePointImport;
-using DomainService = Telrenor.SharePointImport.Services.Import;
 #pragma warning disable CS0436
 
 namespace GarveRa.WPF.ViewModels;
@@ -77,6 +71,10 @@ public partial class ImportExecutionViewModel : ObservableObject
     [ObservableProperty]
     private string _preImportValidationSummary = string.Empty;
 
+    /// <summary>
+    /// Bulk collection so a large set of validation rows can be loaded without a change
+    /// notification per row.
+    /// </summary>
     [ObservableProperty]
     private BulkObservableCollection<PreImportValidationRecordRow> _preImportValidationRecords = new();
 
@@ -115,7 +113,7 @@ public partial class ImportExecutionViewModel : ObservableObject
         IImportService importService,
         ILicenseService licenseService,
         ISubscriptionEntitlementSource subscriptionEntitlementSource,
-        IAuthenticationService authenticationService,
+        GarveRa.WPF.Services.IAuthenticationService authenticationService,
         IAccessTokenProvider accessTokenProvider,
         WizardData wizardData,
         IWizardTemplateService wizardTemplateService,
@@ -138,7 +136,7 @@ public partial class ImportExecutionViewModel : ObservableObject
             saveTemplatePanelLogger,
             WizardTemplateKind.Import,
             name => BuildAndSaveImportTemplateAsync(name),
-            () => _licenseService.IsFeatureEnabled(AppFeature.AllowTemplateSaveLoad));
+            () => _licenseService.IsFeatureEnabled(AppFeature.UserTemplates));
         // The handler is attached to a source that may live longer than this view model and is not
         // detached in the code shown.
         _subscriptionEntitlementSource.Changed += OnSubscriptionEntitlementsChangedForSaveTemplateOffer;
@@ -166,7 +164,7 @@ public partial class ImportExecutionViewModel : ObservableObject
         // dispatcher. The offer is only switched off here, never on.
         Application.Current?.Dispatcher.InvokeAsync(() =>
         {
-            if (!_licenseService.IsFeatureEnabled(AppFeature.AllowTemplateSaveLoad))
+            if (!_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
                 SaveTemplatePanel.CanOffer = false;
             SaveTemplatePanel.RaiseOfferUiAfterLicenseMayHaveChanged();
         });
@@ -193,6 +191,23 @@ public partial class ImportExecutionViewModel : ObservableObject
     {
         var t = WizardTemplateSnapshots.BuildImportTemplate(_wizardData, name, Guid.NewGuid(), DateTime.UtcNow, DateTime.UtcNow);
         await _wizardTemplateService.SaveAsync(t);
+    }
+
+    /// <summary>
+    /// Saves under the given name; a template whose name matches ignoring case is overwritten
+    /// rather than duplicated.
+    /// </summary>
+    public async Task ExecuteSaveTemplateAsync(string name)
+    {
+        var existing = (await _wizardTemplateService.LoadImportTemplatesAsync().ConfigureAwait(false))
+            .FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+        // Reusing the existing Id and CreatedDate keeps the template's identity and creation
+        // time across re-saves; only the modified time moves to now.
+        var id = existing?.Id ?? Guid.NewGuid();
+        var now = DateTime.UtcNow;
+        var createdDate = existing?.CreatedDate ?? now;
+        var snapshot = WizardTemplateSnapshots.BuildImportTemplate(_wizardData, name, id, now, createdDate);
+        await _wizardTemplateService.SaveAsync(snapshot).ConfigureAwait(false);
     }
 
     /// <summary>Recomputes cap notice visibility and copy (e.g. after subscription entitlements refresh).</summary>
@@ -326,7 +341,7 @@ public partial class ImportExecutionViewModel : ObservableObject
         BusinessImportOptions importOptions)
     {
         var afterRowRange = _importService.CloneAndApplyImportRowRange(excelData, importOptions);
-        var maxRows = _licenseService.GetLimit(LicenseLimit.MaxRowsPerImport);
+        var maxRows = _licenseService.GetLimit(LicenseLimit.MaxImportRows);
         // Without a tier limit, the total-rows step still runs with a null cap and no counting or
         // logging is done.
         if (maxRows is null)
@@ -397,7 +412,7 @@ public partial class ImportExecutionViewModel : ObservableObject
 
         // The tier row cap is part of the signature, so a subscription change forces prepared data
         // to be rebuilt against the new limit.
-        var licenseMaxImportRows = _licenseService.GetLimit(LicenseLimit.MaxRowsPerImport)?.ToString() ?? string.Empty;
+        var licenseMaxImportRows = _licenseService.GetLimit(LicenseLimit.MaxImportRows)?.ToString() ?? string.Empty;
 
         var dup = new StringBuilder();
         // Manual duplicate decisions are ordered by key so that the same set of decisions always
@@ -481,9 +496,6 @@ public partial class ImportExecutionViewModel : ObservableObject
             _cachedSharePointListItems != null &&
             _cachedSharePointListColumns != null)
         {
-            // The selection limit is still enforced on a cache hit, so a tier that dropped since
-            // the download cannot keep using a larger cached list.
-            _importService.ThrowIfBusinessImportSelectionLimitExceeded(_cachedSharePointListItems.Count);
             return (_cachedSharePointListItems, _cachedSharePointListColumns);
         }
 
@@ -493,8 +505,8 @@ public partial class ImportExecutionViewModel : ObservableObject
         var siteId = list!.SiteId;
         var listId = list.Id;
         var keys = _wizardData.BusinessImportOptions?.BusinessKeyColumns;
-        var items = await _importService.GetListItemsForBusinessKeyMatchingAsync(accessToken, siteId, listId, cancellationToken, downloadProgress, assumeAccessTokenAlreadyValidated, keys);
-        var columns = await _importService.GetListColumnsForBusinessKeyMatchingAsync(accessToken, siteId, listId, cancellationToken, keys);
+        var items = await _importService.GetListItemsByColumnsAsync(accessToken, siteId, listId, keys, assumeAccessTokenAlreadyValidated, downloadProgress, cancellationToken);
+        var columns = await _importService.GetListColumnsAsync(accessToken, siteId, listId, assumeAccessTokenAlreadyValidated);
 
         // The signature is stored only after both downloads succeed, so a failed or cancelled
         // fetch leaves nothing half cached.
@@ -502,5 +514,55 @@ public partial class ImportExecutionViewModel : ObservableObject
         _cachedSharePointListItems = items;
         _cachedSharePointListColumns = columns;
         return (items, columns);
+    }
+
+    /// <summary>
+    /// Loads the list's columns and the items' key columns once and reuses them while the cache
+    /// signature stays the same.
+    /// </summary>
+    private async Task<(List<ItemInfo> Items, List<ColumnInfo> Columns)> EnsureStep7DataLoadedAsync(
+        string accessToken,
+        bool assumeAccessTokenAlreadyValidated,
+        IProgress<SharePointItemsDownloadProgress>? downloadProgress,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var dataSignature = BuildSharePointListDataCacheSignature();
+        // All three cached fields must match; a signature change (for example another list or
+        // key columns) forces a full reload.
+        if (_cachedSharePointListItems != null &&
+            _cachedSharePointListColumns != null &&
+            string.Equals(_cachedSharePointDataSignature, dataSignature, StringComparison.Ordinal))
+        {
+            return (_cachedSharePointListItems, _cachedSharePointListColumns);
+        }
+
+        var selectedList = _wizardData.SelectedSharePointList
+            ?? throw new InvalidOperationException("Selected SharePoint list is not set in wizard data.");
+        // With no key columns configured, items are still fetched with an empty column set.
+        var businessKeyColumns = _wizardData.BusinessImportOptions?.BusinessKeyColumns?.ToList() ?? new List<string>();
+
+        var requiredColumns = await _importService.GetListColumnsAsync(
+                accessToken,
+                selectedList.SiteId,
+                selectedList.Id,
+                assumeAccessTokenAlreadyValidated);
+
+        var listItems = await _importService.GetListItemsByColumnsAsync(
+                accessToken,
+                selectedList.SiteId,
+                selectedList.Id,
+                businessKeyColumns,
+                assumeAccessTokenAlreadyValidated,
+                downloadProgress,
+                cancellationToken);
+
+        // The cache is written only after both calls succeed, so a failed or cancelled
+        // download leaves the previous cache untouched.
+        _cachedSharePointListItems = listItems;
+        _cachedSharePointListColumns = requiredColumns;
+        _cachedSharePointDataSignature = dataSignature;
+
+        return (listItems, requiredColumns);
     }
 }

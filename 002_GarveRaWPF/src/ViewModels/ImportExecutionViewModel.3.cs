@@ -519,9 +519,18 @@ public partial class ImportExecutionViewModel : ObservableObject
     [RelayCommand]
     private async Task ResumeImportAsync()
     {
-        // The flag is set before StartImportAsync so the import run sees it as a resume.
+        // The flag is set before StartImportAsync so the import run sees it as a resume. It is
+        // reset in finally so that a failing start cannot leave later fresh starts treated as
+        // resumes.
         _isResuming = true;
-        await StartImportAsync();
+        try
+        {
+            await StartImportAsync();
+        }
+        finally
+        {
+            _isResuming = false;
+        }
     }
 
     /// <summary>
@@ -530,6 +539,22 @@ public partial class ImportExecutionViewModel : ObservableObject
     [RelayCommand]
     private async Task ReloadImportFilesAsync()
     {
+        // All resume state and totals are cleared before the reload, so the rebuilt
+        // analysis is never mixed with the snapshot from a stopped run.
+        _isResuming = false;
+        _resumeSucceededItemKeys.Clear();
+        _resumeFailedItemKeys.Clear();
+        _plannedRunItemCount = 0;
+        FailedItems.Clear();
+        _failedImportDedupeKeys.Clear();
+        TotalSuccessfulItems = 0;
+        TotalFailedItems = 0;
+        TotalInserts = 0;
+        TotalUpdates = 0;
+        TotalSkips = 0;
+        TotalInFileDuplicateSkips = 0;
+        OverallProgress = 0;
+
         if (await CheckImportFilesReadableAsync().ConfigureAwait(false))
         {
             await RunStep7ReadinessAsync().ConfigureAwait(false);

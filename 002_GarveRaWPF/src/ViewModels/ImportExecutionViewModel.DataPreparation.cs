@@ -8,7 +8,6 @@ using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Telrenor.SharePointImport.Models;
-using Telrenor.SharePointImport.Services;
 using GarveRa.WPF.Models;
 
 namespace GarveRa.WPF.ViewModels
@@ -16,10 +15,93 @@ namespace GarveRa.WPF.ViewModels
     public partial class ImportExecutionViewModel
     {
         /// <summary>
-        /// Serializes Step 7 readiness (validation / analyze business keys) so overlapping triggers
-        /// cannot run two readiness pipelines concurrently.
+        /// Step 7 readiness run (file check, validation, business key analysis) started when the
+        /// step loads, on Reload files and on Run analysis; a cancelled run is logged and left as is.
         /// </summary>
-        private readonly SemaphoreSlim _step7ReadinessSemaphore = new(1, 1);
+        private async Task RunStep7ReadinessAsync(CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                await PerformStep7ReadinessPipelineAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                _logger.LogInformation("Step 7 readiness run was cancelled");
+            }
+        }
+
+        /// <summary>
+        /// Shows what the import will do with the analysed rows under the step 5 policies (the same
+        /// split ProcessBusinessKeyAnalysisAsync applies) and allows the start.
+        /// </summary>
+        private void ApplyBusinessKeyAnalysisResult(BusinessKeyAnalysisResult analysis)
+        {
+            var options = _wizardData.BusinessImportOptions ?? new BusinessImportOptions();
+            var matching = analysis.TotalMatchingItems;
+            var missingKey = analysis.TotalMissingKeyItems;
+            PreviewTotalInserts = analysis.TotalNewItems
+                + (options.DuplicatePolicy == DuplicateRecordPolicy.CreateNew ? matching : 0)
+                + (options.MissingKeyHandling == MissingKeyPolicy.InsertAnyway ? missingKey : 0);
+            PreviewTotalUpdates = options.DuplicatePolicy == DuplicateRecordPolicy.UpdateExisting ? matching : 0;
+            PreviewTotalInFileDuplicateSkips = analysis.TotalInFileDuplicateItems;
+            PreviewTotalSkips = analysis.TotalInFileDuplicateItems
+                + (options.DuplicatePolicy == DuplicateRecordPolicy.Skip ? matching : 0)
+                + (options.MissingKeyHandling == MissingKeyPolicy.SkipRow ? missingKey : 0);
+            BusinessKeyAnalysisSummary =
+                $"{PreviewTotalInserts:N0} row(s) to add, {PreviewTotalUpdates:N0} to update, {PreviewTotalSkips:N0} to skip " +
+                $"({analysis.TotalInFileDuplicateItems:N0} duplicate key(s) within the files, {missingKey:N0} row(s) without a business key).";
+            HasBusinessKeyAnalysis = true;
+            PreImtelreNorlysisStatus = string.Empty;
+            ShowPreImtelreNorlysis = true;
+            CanStartImport = true;
+        }
+
+        /// <summary>Shows why the analysis could not run; the start stays off until a retry succeeds.</summary>
+        private void ShowPreImtelreNorlysisWarning(string message)
+        {
+            PreImtelreNorlysisStatus = message;
+            HasBusinessKeyAnalysis = false;
+            BusinessKeyAnalysisSummary = string.Empty;
+            ShowPreImtelreNorlysis = true;
+            CanStartImport = false;
+        }
+
+        /// <summary>
+        /// Puts the validation report on the page: grid rows, preview totals from the simulated
+        /// rows, summary, and whether the report blocks the start.
+        /// </summary>
+        private void ApplyStep7ValidationUiFromPipeline(
+            ImportValidationReport report,
+            (List<PreImportValidationRecordRow> Rows, int Inserts, int Updates, int Skips) built)
+        {
+            if (report.BusinessKeyAnalysis != null)
+                ApplyBusinessKeyAnalysisResult(report.BusinessKeyAnalysis);
+            else
+            {
+                HasBusinessKeyAnalysis = false;
+                BusinessKeyAnalysisSummary = string.Empty;
+                ShowPreImtelreNorlysis = false;
+            }
+
+            _allPreImportValidationRecords = built.Rows;
+            RebuildPreImportValidationFilteredRows();
+            OnPropertyChanged(nameof(HasAnyPreImportValidationRecords));
+            PreviewTotalInserts = built.Inserts;
+            PreviewTotalUpdates = built.Updates;
+            PreviewTotalSkips = built.Skips;
+            PreviewTotalInFileDuplicateSkips = report.InFileDuplicateRecordCount;
+
+            var summary = $"{report.TotalRecordsAnalyzed:N0} row(s) checked: {report.ValidRecordCount:N0} valid, " +
+                          $"{report.WarningRecordCount:N0} with warnings, {report.ErrorRecordCount:N0} with errors.";
+            if (report.BlocksImport && !string.IsNullOrWhiteSpace(report.BlockReason))
+                summary += " " + report.BlockReason;
+            if (report.GlobalMessages.Count > 0)
+                summary += Environment.NewLine + string.Join(Environment.NewLine, report.GlobalMessages);
+            PreImportValidationSummary = summary;
+            PreImportValidationBlocksStart = report.BlocksImport;
+            ShowPreImportValidationSection = true;
+            CanStartImport = !report.BlocksImport;
+        }
 
         private async Task PerformStep7ReadinessPipelineAsync(CancellationToken cancellationToken)
         {
@@ -88,7 +170,7 @@ namespace GarveRa.WPF.ViewModels
                             });
                             // The first tuple element is discarded; only the analysis result
                             // drives the UI in this mode.
-                            var (_, analysisWhenDisabled) = await PerformPreImtelreNorlysisAsync(cancellationToken, ReportBusinessKeyAnalysisProgress).ConfigureAwait(false);
+                            var (_, analysisWhenDisabled) = await ComputeStep7AnalysisForReportAsync(ReportBusinessKeyAnalysisProgress, cancellationToken).ConfigureAwait(false);
                             Application.Current.Dispatcher.Invoke(() => ApplyBusinessKeyAnalysisResult(analysisWhenDisabled));
                         }
                         catch (Exception ex)
@@ -213,8 +295,7 @@ namespace GarveRa.WPF.ViewModels
                                 spItemsAllForSuggestions,
                                 spItems,
                                 spColumns,
-                                skipPreResolveSharePointItems: true,
-                                onBusinessKeyAnalysisProgress: (done, total) =>
+                                analysisProgressCallback: (done, total) =>
                                     ReportBusinessKeyAnalysisProgress(done, total)).ConfigureAwait(false);
 
                             if (report.BusinessKeyAnalysis != null)
@@ -233,10 +314,7 @@ namespace GarveRa.WPF.ViewModels
 
                             // Building the grid rows runs on the thread pool to keep the UI thread
                             // free; only the finished result is applied through the dispatcher.
-                            var buildResult = await Task.Run(() => BuildPreImportRecordRows(
-                                    report,
-                                    spItemsAllForSuggestions,
-                                    columnValidation.ValidatedColumns),
+                            var buildResult = await Task.Run(() => BuildPreImportValidationRows(report),
                                 cancellationToken).ConfigureAwait(false);
 
                             Application.Current.Dispatcher.Invoke(() =>
@@ -290,5 +368,227 @@ namespace GarveRa.WPF.ViewModels
                 _step7ReadinessSemaphore.Release();
             }
         }
+
+        private async Task<(string AccessToken, BusinessKeyAnalysisResult Analysis)> ComputeStep7AnalysisForReportAsync(
+            Action<int, int>? analysisProgressCallback,
+            CancellationToken cancellationToken)
+        {
+            // Column validation runs before the comparison; analysing a file missing required
+            // columns would give meaningless matches.
+            var prepared = await PrepareStep7ImportDataAsync(cancellationToken);
+            if (!prepared.requiredColumnsStructuralValidation.IsValid)
+                throw new InvalidOperationException("Required columns are not present in the import file.");
+
+            var businessOptions = _wizardData.BusinessImportOptions ?? new BusinessImportOptions();
+            // Taken from the wizard data rather than businessOptions, so a missing options object
+            // yields an empty key list.
+            var businessKeyColumns = _wizardData.BusinessImportOptions?.BusinessKeyColumns?.ToList() ?? new List<string>();
+
+            ReportPreImportProgress("Comparing your rows with the SharePoint list...");
+
+            var analysis = await _importService.AnalyzeBusinessKeysAsync(
+                    prepared.excelLookupResolved,
+                    prepared.accessToken,
+                    _wizardData.SelectedSharePointList!.SiteId,
+                    _wizardData.SelectedSharePointList.Id,
+                    businessKeyColumns,
+                    businessOptions,
+                    prepared.sharePointItems,
+                    prepared.listColumns,
+                    analysisProgressCallback: analysisProgressCallback);
+
+            // Stored with the processing signature so later steps can reuse this analysis until
+            // the inputs change.
+            _cachedBusinessKeyAnalysis = analysis;
+            _cachedBusinessKeyAnalysisSignature = BuildStep7ProcessingSignature();
+
+            return (prepared.accessToken, analysis);
+        }
+
+        #region Pre-import validation (background, cancellable, auto-refresh)
+
+        partial void OnIsPreImportValidationRunningChanged(bool value)
+        {
+            OnPropertyChanged(nameof(IsAnyPreImportRunning));
+            OnPropertyChanged(nameof(ShowPreparingImportArea));
+            OnPropertyChanged(nameof(PageTitle));
+        }
+
+        partial void OnShowPreImportValidationSectionChanged(bool value)
+        {
+            OnPropertyChanged(nameof(PageTitle));
+        }
+
+        partial void OnPreImportValidationBlocksStartChanged(bool value)
+        {
+            OnPropertyChanged(nameof(PageTitle));
+        }
+
+        /// <summary>
+        /// Each change to the filter text rebuilds the filtered rows straight away.
+        /// </summary>
+        partial void OnPreImportValidationFilterTextChanged(string value)
+        {
+            RebuildPreImportValidationFilteredRows();
+        }
+
+        partial void OnShowPreImtelreNorlysisChanged(bool value)
+        {
+            OnPropertyChanged(nameof(PageTitle));
+        }
+
+        partial void OnIsPreImtelreNorlysisRunningChanged(bool value)
+        {
+            OnPropertyChanged(nameof(IsAnyPreImportRunning));
+            OnPropertyChanged(nameof(ShowPreparingImportArea));
+            OnPropertyChanged(nameof(PageTitle));
+        }
+
+        partial void OnShowImportFileAccessWarningChanged(bool value)
+        {
+            OnPropertyChanged(nameof(ShowPreparingImportArea));
+            OnPropertyChanged(nameof(PageTitle));
+        }
+
+        /// <summary>
+        /// Marks import files busy (e.g. open in Excel) until the user closes them and clicks <see cref="ReloadImportFilesCommand"/>.
+        /// </summary>
+        private void EnterBlockedBecauseSourceFileOpen()
+        {
+            // Start stays disabled and both running flags are cleared, so no spinner is left
+            // showing while the files are locked.
+            PreImportValidationSummary =
+                "One or more import files are in use. Close them, then click Reload files.";
+            ShowPreImportValidationSection = false;
+            ShowPreImtelreNorlysis = false;
+            IsPreImportValidationRunning = false;
+            IsPreImtelreNorlysisRunning = false;
+            CanStartImport = false;
+        }
+
+        private void ResetPreImportValidationPanel()
+        {
+            _allPreImportValidationRecords.Clear();
+            PreImportValidationRecords.Clear();
+            OnPropertyChanged(nameof(HasAnyPreImportValidationRecords));
+            PreImportValidationSummary = string.Empty;
+            PreImportValidationBlocksStart = false;
+            ShowPreImportValidationSection = false;
+            ShowPreImtelreNorlysis = false;
+            IsPreImportValidationRunning = false;
+            PreviewTotalInserts = 0;
+            PreviewTotalUpdates = 0;
+            PreviewTotalSkips = 0;
+            PreviewTotalInFileDuplicateSkips = 0;
+            // The only reset here that turns Start back on; the other helpers in this region leave
+            // it off until analysis finishes.
+            CanStartImport = true;
+        }
+
+        private void ResetPreImtelreNorlysisPanel()
+        {
+            ShowPreImtelreNorlysis = false;
+        }
+
+        private void PreImtelreNorlysisClearForValidationQueued()
+        {
+            ShowPreImtelreNorlysis = false;
+        }
+
+        private void PreImtelreNorlysisBeginWork()
+        {
+            IsPreImtelreNorlysisRunning = true;
+            CanStartImport = false;
+        }
+
+        /// <summary>
+        /// Files or selection changed: clear analysis UI so no stale totals remain (required for safe import).
+        /// </summary>
+        private void PreImtelreNorlysisClearStaleResults()
+        {
+            PreImtelreNorlysisStatus = string.Empty;
+            ShowPreImtelreNorlysis = false;
+            CanStartImport = false;
+        }
+
+        private void PreImtelreNorlysisEndWork()
+        {
+            IsPreImtelreNorlysisRunning = false;
+        }
+
+        private void PreImportValidationResetQueuedState()
+        {
+            PreImportValidationSummary =
+                "Complete list, file, mapping, and options before validation.";
+            CanStartImport = false;
+            ShowPreImportValidationSection = false;
+            ShowPreImtelreNorlysis = false;
+        }
+
+        private void PreImportValidationAddBlockedDuplicateColumns()
+        {
+            // Without a business key column there is nothing to match rows on, so start is blocked
+            // and the section is shown with this message.
+            PreImportValidationSummary = "Add at least one business key column in Import Options.";
+            PreImportValidationBlocksStart = true;
+            ShowPreImportValidationSection = true;
+            ShowPreImtelreNorlysis = false;
+            CanStartImport = false;
+        }
+
+        private void PreImportValidationBeginWork()
+        {
+            IsPreImportValidationRunning = true;
+            // Pre-analysis runs in the same badge; keep the area visible until it completes.
+            IsPreImtelreNorlysisRunning = true;
+            CanStartImport = false;
+            _allPreImportValidationRecords.Clear();
+            PreImportValidationRecords.Clear();
+            OnPropertyChanged(nameof(HasAnyPreImportValidationRecords));
+            PreImportValidationSummary = "Running in-memory validation (no SharePoint writes)...";
+        }
+
+        /// <summary>
+        /// Preview totals and key analysis are cleared along with the records, so the page shows no
+        /// counts from before the block.
+        /// </summary>
+        private void PreImportValidationBlockedByRequiredSharePointColumns()
+        {
+            PreImportValidationSummary = "Required SharePoint columns are missing from the import file.";
+            PreImportValidationBlocksStart = true;
+            ShowPreImportValidationSection = true;
+            PreviewTotalInserts = 0;
+            PreviewTotalUpdates = 0;
+            PreviewTotalSkips = 0;
+            PreviewTotalInFileDuplicateSkips = 0;
+            HasBusinessKeyAnalysis = false;
+            BusinessKeyAnalysisSummary = string.Empty;
+            CanStartImport = false;
+
+            _allPreImportValidationRecords.Clear();
+            PreImportValidationRecords.Clear();
+            OnPropertyChanged(nameof(HasAnyPreImportValidationRecords));
+        }
+
+        private void PreImportValidationBlockedClearOnlyRecords()
+        {
+            PreImportValidationSummary = string.Empty;
+            PreImportValidationBlocksStart = true;
+            CanStartImport = false;
+            ShowPreImportValidationSection = false;
+            ShowPreImtelreNorlysis = false;
+            HasBusinessKeyAnalysis = false;
+            BusinessKeyAnalysisSummary = string.Empty;
+        }
+
+        private void PreImportValidationEndWork()
+        {
+            // Both flags drop together, matching PreImportValidationBeginWork, which raises both.
+            IsPreImportValidationRunning = false;
+            IsPreImtelreNorlysisRunning = false;
+            OnPropertyChanged(nameof(HasPreImportGridRows));
+        }
+
+        #endregion
     }
 }

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 using Telrenor.SharePointImport.Models;
-using Telrenor.SharePointImport.Services;
 using GarveRa.Services.Services.Import;
 using GarveRa.Services.Services.Licensing;
 using GarveRa.WPF.Models;
@@ -27,7 +26,7 @@ namespace GarveRa.WPF.ViewModels
         private readonly IImportService _importService;
         private readonly GarveRa.Services.Services.Licensing.ILicenseService _licenseService;
         private readonly ISubscriptionEntitlementSource _subscriptionEntitlementSource;
-        private readonly IAuthenticationService _authenticationService;
+        private readonly GarveRa.WPF.Services.IAuthenticationService _authenticationService;
         private readonly IAccessTokenProvider _accessTokenProvider;
         private readonly WizardData _wizardData;
         private readonly IWizardTemplateService _wizardTemplateService;
@@ -76,6 +75,9 @@ namespace GarveRa.WPF.ViewModels
         // Pre-import validation state
         [ObservableProperty] private bool _isPreImportValidationRunning;
         [ObservableProperty] private bool _showPreImportValidationSection;
+        /// <summary>
+        /// When true, starting the import is held back until the pre-import checks are resolved.
+        /// </summary>
         [ObservableProperty] private bool _preImportValidationBlocksStart;
         [ObservableProperty] private bool _showImportRowLimitNotice;
         [ObservableProperty] private int _previewTotalInserts;
@@ -86,6 +88,10 @@ namespace GarveRa.WPF.ViewModels
         /// <summary>Rows per pre-import validation grid page.</summary>
         public const int PreImportGridPageSize = 200;
 
+        /// <summary>
+        /// The generated property name follows this field's spelling exactly; bindings must use it
+        /// as it stands.
+        /// </summary>
         [ObservableProperty] private bool _showPreImtelreNorlysis;
         [ObservableProperty] private bool _isPreImtelreNorlysisRunning;
         [ObservableProperty] private double _preImportOverallProgress;
@@ -246,7 +252,7 @@ namespace GarveRa.WPF.ViewModels
         private async Task OfferSaveTemplateIfNoMatchAsync()
         {
             // Without the templates feature, nothing is offered and no template lookup is done.
-            if (!_licenseService.IsFeatureEnabled(Licensing.Contracts.AppFeature.TemplatesImport))
+            if (!_licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.UserTemplates))
                 return;
 
             try
@@ -270,7 +276,7 @@ namespace GarveRa.WPF.ViewModels
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     // The license is checked again here before setting CanOffer.
-                    if (_licenseService.IsFeatureEnabled(Licensing.Contracts.AppFeature.TemplatesImport))
+                    if (_licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.UserTemplates))
                         SaveTemplatePanel.CanOffer = true;
                 });
             }
@@ -327,13 +333,13 @@ namespace GarveRa.WPF.ViewModels
             {
                 // Only insert, update and the three skip actions are counted. Any other action
                 // still gets a grid row but is left out of all three totals.
-                if (record.SimulatedAction == ImportSimulationAction.WouldInsert)
+                if (record.SimulatedAction == ImportSimulationAction.Create)
                     insertCount++;
-                else if (record.SimulatedAction == ImportSimulationAction.WouldUpdate)
+                else if (record.SimulatedAction == ImportSimulationAction.Update)
                     updateCount++;
-                else if (record.SimulatedAction == ImportSimulationAction.WouldSkip ||
-                         record.SimulatedAction == ImportSimulationAction.WouldSkipValidationError ||
-                         record.SimulatedAction == ImportSimulationAction.WouldSkipDuplicateInFile)
+                else if (record.SimulatedAction == ImportSimulationAction.SkipDuplicatePolicy ||
+                         record.SimulatedAction == ImportSimulationAction.SkipMissingBusinessKey ||
+                         record.SimulatedAction == ImportSimulationAction.SkipInFileDuplicate)
                     skipCount++;
 
                 rows.Add(new PreImportValidationRecordRow
@@ -454,5 +460,151 @@ namespace GarveRa.WPF.ViewModels
             cumulative = Math.Min(_preImportPrepPercentComplete + PreImtelreNorlysisWeightPercent, cumulative);
             SetPreImportOverallProgress(cumulative);
         }
+
+        /// <summary>
+        /// Refreshes the display properties that depend on the executing state.
+        /// </summary>
+        partial void OnIsExecutingChanged(bool value)
+        {
+            // Each name raised here must match a computed property that reads IsExecuting; if a
+            // new display property starts depending on it, add it here or the view keeps showing
+            // the stale value.
+            OnPropertyChanged(nameof(ShowReadyScreen));
+            OnPropertyChanged(nameof(ShowDashboard));
+            OnPropertyChanged(nameof(DashboardHeaderLabel));
+            OnPropertyChanged(nameof(FriendlyHeaderTitle));
+            OnPropertyChanged(nameof(BannerKind));
+            OnPropertyChanged(nameof(BannerTitle));
+            OnPropertyChanged(nameof(BannerSubtitle));
+        }
+
+        /// <summary>
+        /// Refreshes the display properties that depend on the completed state and offers to save a template
+        /// after a successful run.
+        /// </summary>
+        partial void OnIsCompletedChanged(bool value)
+        {
+            // Unlike the executing handler, this also refreshes ShowBanner and the action panels,
+            // since which actions appear depends on how the run ended.
+            OnPropertyChanged(nameof(ShowReadyScreen));
+            OnPropertyChanged(nameof(ShowDashboard));
+            OnPropertyChanged(nameof(ShowBanner));
+            OnPropertyChanged(nameof(FriendlyHeaderTitle));
+            OnPropertyChanged(nameof(BannerKind));
+            OnPropertyChanged(nameof(ShowEmptyFailedSection));
+            OnPropertyChanged(nameof(ShowSuccessActions));
+            OnPropertyChanged(nameof(ShowFailureActions));
+            OnPropertyChanged(nameof(ShowStoppedActions));
+            // IsBannerSuccess is read after the notifications above, so it reflects the just-set
+            // completed state; a stopped or failed run offers no template.
+            if (value && IsBannerSuccess)
+            {
+                // Fire-and-forget: the returned task is not awaited, so this handler returns at
+                // once and any exception from the offer is not observed here. It runs only on the
+                // transition to completed, not when completion is cleared.
+                OfferSaveTemplateIfNoMatchAsync();
+            }
+        }
+
+        /// <summary>
+        /// Refreshes the banner subtitle when the status message changes.
+        /// </summary>
+        partial void OnStatusMessageChanged(string value)
+        {
+            OnPropertyChanged(nameof(BannerSubtitle));
+        }
+
+        /// <summary>
+        /// Refreshes the processed totals when the successful item count changes.
+        /// </summary>
+        partial void OnTotalSuccessfulItemsChanged(int value)
+        {
+            // TotalProcessed is derived from the success and failure counts, e.g. 40 successful
+            // and 3 failed give 43, so both count handlers must raise the same three names.
+            OnPropertyChanged(nameof(TotalProcessed));
+            OnPropertyChanged(nameof(ProcessedDisplay));
+            OnPropertyChanged(nameof(BannerSubtitle));
+        }
+
+        /// <summary>
+        /// Refreshes the processed totals when the failed item count changes.
+        /// </summary>
+        partial void OnTotalFailedItemsChanged(int value)
+        {
+            OnPropertyChanged(nameof(TotalProcessed));
+            OnPropertyChanged(nameof(ProcessedDisplay));
+            OnPropertyChanged(nameof(BannerSubtitle));
+        }
+
+        /// <summary>
+        /// Refreshes the operation breakdown visibility when the insert count changes.
+        /// </summary>
+        partial void OnTotalInsertsChanged(int value)
+        {
+            // The breakdown visibility depends on inserts and updates together, so the insert and
+            // update handlers raise the same name.
+            OnPropertyChanged(nameof(ShowOperationBreakdown));
+        }
+
+        /// <summary>
+        /// Refreshes the operation breakdown visibility when the update count changes.
+        /// </summary>
+        partial void OnTotalUpdatesChanged(int value)
+        {
+            OnPropertyChanged(nameof(ShowOperationBreakdown));
+        }
+
+        #region Progress notifications
+
+        partial void OnTotalSkipsChanged(int value)
+        {
+            OnPropertyChanged(nameof(ShowOperationBreakdown));
+        }
+
+        partial void OnTotalInFileDuplicateSkipsChanged(int value)
+        {
+            OnPropertyChanged(nameof(ShowOperationBreakdown));
+        }
+
+        partial void OnTotalItemsChanged(int value)
+        {
+            OnPropertyChanged(nameof(ProcessedDisplay));
+        }
+
+        /// <summary>
+        /// Every banner and action property is derived from Outcome, so each one is raised here to
+        /// keep the bindings in step.
+        /// </summary>
+        partial void OnOutcomeChanged(ImportOutcome value)
+        {
+            OnPropertyChanged(nameof(IsBannerSuccess));
+            OnPropertyChanged(nameof(IsBannerError));
+            OnPropertyChanged(nameof(IsBannerWarning));
+            OnPropertyChanged(nameof(ImportFailed));
+            OnPropertyChanged(nameof(DashboardHeaderLabel));
+            OnPropertyChanged(nameof(FriendlyHeaderTitle));
+            OnPropertyChanged(nameof(BannerKind));
+            OnPropertyChanged(nameof(IsBannerIssues));
+            OnPropertyChanged(nameof(BannerTitle));
+            OnPropertyChanged(nameof(BannerSubtitle));
+            OnPropertyChanged(nameof(ShowSuccessActions));
+            OnPropertyChanged(nameof(ShowFailureActions));
+            OnPropertyChanged(nameof(ShowStoppedActions));
+        }
+
+        partial void OnCanCancelImportChanged(bool value)
+        {
+            OnPropertyChanged(nameof(ShowStopButton));
+        }
+
+        /// <summary>
+        /// The banner subtitle includes the elapsed time, so it is raised on every tick.
+        /// </summary>
+        partial void OnElapsedTimeChanged(string value)
+        {
+            OnPropertyChanged(nameof(BannerSubtitle));
+        }
+
+        #endregion
     }
 }

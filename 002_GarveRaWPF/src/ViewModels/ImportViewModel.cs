@@ -797,6 +797,9 @@ namespace GarveRa.WPF.ViewModels
 								// Restart from the execution view goes through ResetWizardCommand,
 								// so the discard confirmation still applies there.
 								executionVm.RestartWizardCommand = ResetWizardCommand;
+								// The readiness run fills the pre-import validation and analysis
+								// that the Start button waits for.
+								_ = executionVm.RunPreImportValidationWhenReadyAsync();
 							}
 							if (CurrentStepViewModel == null)
 							{
