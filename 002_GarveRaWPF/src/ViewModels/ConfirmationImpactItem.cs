@@ -1,5 +1,3 @@
-using GarveRa.Services.Management;
-
 namespace GarveRa.WPF.ViewModels;
 
 /// <summary>

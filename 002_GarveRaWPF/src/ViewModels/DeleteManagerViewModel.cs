@@ -10,7 +10,6 @@ using GarveRa.WPF.ViewModels.Delete;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using Screen = GarveRa.WPF.Models.Screen;
 
 namespace GarveRa.WPF.ViewModels;
 

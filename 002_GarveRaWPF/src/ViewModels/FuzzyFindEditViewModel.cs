@@ -14,7 +14,7 @@ public partial class FuzzyFindEditViewModel : ObservableObject
 
     private readonly ILogger<FuzzyFindEditViewModel> _logger;
     private readonly IImportService _importService;
-    private readonly IAuthenticationService _authenticationService;
+    private readonly GarveRa.WPF.Services.IAuthenticationService _authenticationService;
     /// <summary>
     /// Maps each column's field key to its metadata; OpenAsync builds one editor field per usable
     /// entry.
@@ -53,7 +53,7 @@ public partial class FuzzyFindEditViewModel : ObservableObject
     public FuzzyFindEditViewModel(
         ILogger<FuzzyFindEditViewModel> logger,
         IImportService importService,
-        IAuthenticationService authenticationService,
+        GarveRa.WPF.Services.IAuthenticationService authenticationService,
         ISharePointColumnService columnService,
         IFuzzyFindService fuzzyFindService)
     {

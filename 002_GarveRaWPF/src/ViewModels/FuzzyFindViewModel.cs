@@ -24,7 +24,7 @@ public partial class FuzzyFindViewModel : ObservableObject, IDisposable, IDiscar
     private readonly ILogger<FuzzyFindViewModel> _logger;
     private readonly IFuzzyFindService _fuzzyFindService;
     private readonly ISharePointListsService _listsService;
-    private readonly IAuthenticationService _authenticationService;
+    private readonly GarveRa.WPF.Services.IAuthenticationService _authenticationService;
     private readonly IAccessTokenProvider _accessTokenProvider;
     private readonly ILicenseService _licenseService;
     private readonly ISubscriptionEntitlementSource _subscriptionEntitlementSource;
@@ -79,7 +79,7 @@ public partial class FuzzyFindViewModel : ObservableObject, IDisposable, IDiscar
         ILogger<FuzzyFindViewModel> logger,
         IFuzzyFindService fuzzyFindService,
         ISharePointListsService listsService,
-        IAuthenticationService authenticationService,
+        GarveRa.WPF.Services.IAuthenticationService authenticationService,
         IAccessTokenProvider accessTokenProvider,
         ILicenseService licenseService,
         ISubscriptionEntitlementSource subscriptionEntitlementSource,

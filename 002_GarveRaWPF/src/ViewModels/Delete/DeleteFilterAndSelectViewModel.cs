@@ -29,7 +29,7 @@ public partial class DeleteFilterAndSelectViewModel : ObservableObject
 
     private readonly ILogger<DeleteFilterAndSelectViewModel> _logger;
     private readonly DeleteWizardData _deleteWizardData;
-    private readonly IAuthenticationService _authenticationService;
+    private readonly GarveRa.WPF.Services.IAuthenticationService _authenticationService;
     private readonly IImportService _importService;
     private readonly ISharePointColumnService _sharePointColumnService;
     private readonly ICollectionView _filteredRowsView;
@@ -42,7 +42,7 @@ public partial class DeleteFilterAndSelectViewModel : ObservableObject
     public DeleteFilterAndSelectViewModel(
         ILogger<DeleteFilterAndSelectViewModel> logger,
         DeleteWizardData deleteWizardData,
-        IAuthenticationService authenticationService,
+        GarveRa.WPF.Services.IAuthenticationService authenticationService,
         IImportService importService,
         ISharePointColumnService sharePointColumnService)
     {
