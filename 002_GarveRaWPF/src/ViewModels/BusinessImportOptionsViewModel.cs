@@ -28,7 +28,7 @@ namespace GarveRa.WPF.ViewModels
         private int _fallbackImportRowRangeEndOrdinal;
 
         // Display properties for summary
-        public bool ShowFilePriorityPanel => InFileDuplicateHandling == InFileDuplicatePolicy.SelectFilePriority;
+        public bool ShowFilePriorityPanel => InFileDuplicateHandling == InFileDuplicatePolicy.KeepByFilePriority;
 
         public string ImportTargetSummary =>
             !string.IsNullOrWhiteSpace(TargetListName)
@@ -327,7 +327,7 @@ namespace GarveRa.WPF.ViewModels
             OnPropertyChanged(nameof(ShowFilePriorityPanel));
             // Choosing this policy rebuilds the list from its own current order, which keeps the
             // user's order while adding newly selected files and dropping removed ones.
-            if (value == InFileDuplicatePolicy.SelectFilePriority)
+            if (value == InFileDuplicatePolicy.KeepByFilePriority)
             {
                 var options = new BusinessImportOptions
                 {
@@ -705,9 +705,9 @@ namespace GarveRa.WPF.ViewModels
                 options.ImportRowRangeEndOrdinal = _fallbackImportRowRangeEndOrdinal;
             }
 
-            // The priority order is saved only for SelectFilePriority. Other policies save an
+            // The priority order is saved only for KeepByFilePriority. Other policies save an
             // empty list.
-            if (InFileDuplicateHandling == InFileDuplicatePolicy.SelectFilePriority)
+            if (InFileDuplicateHandling == InFileDuplicatePolicy.KeepByFilePriority)
             {
                 options.InFileDuplicatePriorityFilePaths = FilePriorityList
                     .Select(f => WizardData.NormalizeImportFilePath(f.FilePath))
@@ -719,9 +719,9 @@ namespace GarveRa.WPF.ViewModels
                 options.InFileDuplicatePriorityFilePaths = new List<string>();
             }
 
-            // Manual in-file duplicate decisions are kept only while ManualChoice is selected. Any
+            // Manual in-file duplicate decisions are kept only while Manual is selected. Any
             // other policy saves an empty, case-insensitive dictionary.
-            if (InFileDuplicateHandling == InFileDuplicatePolicy.ManualChoice &&
+            if (InFileDuplicateHandling == InFileDuplicatePolicy.Manual &&
                 _wizardData.BusinessImportOptions?.InFileDuplicateManualDecisions is { Count: > 0 } manual)
             {
                 options.InFileDuplicateManualDecisions = new Dictionary<string, InFileDuplicateGroupDecision>(
@@ -749,13 +749,13 @@ namespace GarveRa.WPF.ViewModels
                     .ToList();
             }
 
-            DuplicatePolicy = DuplicateRecordPolicy.SkipDuplicate;
-            MissingKeyHandling = MissingKeyPolicy.ReportMissingKeyAndSkip;
-            InFileDuplicateHandling = InFileDuplicatePolicy.Error;
+            DuplicatePolicy = DuplicateRecordPolicy.Skip;
+            MissingKeyHandling = MissingKeyPolicy.SkipRow;
+            InFileDuplicateHandling = InFileDuplicatePolicy.SkipAll;
             ReplaceExistingValues = false;
             OnlyReplaceIfNotEmpty = true;
             TrimWhitespace = true;
-            TextCasing = TextCasingPolicy.KeepOriginal;
+            TextCasing = TextCasingPolicy.Unchanged;
             ValidateAgainstSharePointSchema = true;
             PreviewMode = false;
             EnablePreImportValidation = true;
@@ -856,23 +856,23 @@ namespace GarveRa.WPF.ViewModels
         private void InitializeEnumCollections()
         {
             DuplicatePolicies.Clear();
-            DuplicatePolicies.Add(DuplicateRecordPolicy.SkipDuplicate);
-            DuplicatePolicies.Add(DuplicateRecordPolicy.AddNewRecord);
-            DuplicatePolicies.Add(DuplicateRecordPolicy.UpdateExistingRecord);
+            DuplicatePolicies.Add(DuplicateRecordPolicy.Skip);
+            DuplicatePolicies.Add(DuplicateRecordPolicy.CreateNew);
+            DuplicatePolicies.Add(DuplicateRecordPolicy.UpdateExisting);
 
             MissingKeyPolicies.Clear();
-            MissingKeyPolicies.Add(MissingKeyPolicy.ReportMissingKeyAndSkip);
-            MissingKeyPolicies.Add(MissingKeyPolicy.AddRecordsWithoutKey);
-            MissingKeyPolicies.Add(MissingKeyPolicy.PromptToFix);
+            MissingKeyPolicies.Add(MissingKeyPolicy.SkipRow);
+            MissingKeyPolicies.Add(MissingKeyPolicy.InsertAnyway);
+            MissingKeyPolicies.Add(MissingKeyPolicy.FailImport);
 
             InFileDuplicatePolicies.Clear();
-            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.Error);
-            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.UseFirst);
-            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.SelectFilePriority);
-            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.ManualChoice);
+            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.SkipAll);
+            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.KeepFirst);
+            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.KeepByFilePriority);
+            InFileDuplicatePolicies.Add(InFileDuplicatePolicy.Manual);
 
             TextCasingPolicies.Clear();
-            TextCasingPolicies.Add(TextCasingPolicy.KeepOriginal);
+            TextCasingPolicies.Add(TextCasingPolicy.Unchanged);
             TextCasingPolicies.Add(TextCasingPolicy.UpperCase);
             TextCasingPolicies.Add(TextCasingPolicy.LowerCase);
             TextCasingPolicies.Add(TextCasingPolicy.TitleCase);

@@ -238,7 +238,7 @@ public partial class DeleteManagerViewModel : ObservableObject, IDiscardableProg
                 "Starting a new deletion will discard the current wizard progress. Continue?",
                 "Discard",
                 "Keep changes",
-                dialogWidth: 320);
+                maxWidth: 320);
             if (!confirmed)
             {
                 return;

@@ -102,7 +102,7 @@ public partial class DuplicateManagerViewModel : ObservableObject, IDisposable, 
     }
 
     private void RefreshAreUserTemplatesEnabled()
-        => AreUserTemplatesEnabled = _licenseService.IsFeatureEnabled(AppFeature.CreateTemplates);
+        => AreUserTemplatesEnabled = _licenseService.IsFeatureEnabled(AppFeature.UserTemplates);
 
     private void OnSubscriptionEntitlementsChanged(object? sender, EventArgs e)
     {
@@ -146,7 +146,7 @@ public partial class DuplicateManagerViewModel : ObservableObject, IDisposable, 
     [RelayCommand]
     private async Task OpenTemplatesDrawerAsync()
     {
-        if (!_licenseService.IsFeatureEnabled(AppFeature.CreateTemplates))
+        if (!_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
             return;
         await TemplatesDrawer.OpenAsync(null);
     }
@@ -157,7 +157,7 @@ public partial class DuplicateManagerViewModel : ObservableObject, IDisposable, 
     /// </summary>
     private async Task ApplyDeduplicationTemplateAsync(DeduplicationTemplate template)
     {
-        if (!_licenseService.IsFeatureEnabled(AppFeature.CreateTemplates))
+        if (!_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
             return;
         if (template == null)
             return;

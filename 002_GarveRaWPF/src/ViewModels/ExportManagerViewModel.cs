@@ -129,7 +129,7 @@ public partial class ExportManagerViewModel : ObservableObject, IDiscardableProg
     }
 
     private void RefreshAreUserTemplatesEnabled() =>
-        AreUserTemplatesEnabled = _licenseService.IsFeatureEnabled(AppFeature.UserExportTemplates);
+        AreUserTemplatesEnabled = _licenseService.IsFeatureEnabled(AppFeature.UserTemplates);
 
     /// <summary>
     /// Entitlement changes can arrive on any thread. Bound properties are updated on the UI thread,
@@ -151,7 +151,7 @@ public partial class ExportManagerViewModel : ObservableObject, IDiscardableProg
     {
         // The entitlement is rechecked here because a command bound before a subscription change
         // could still fire.
-        if (!_licenseService.IsFeatureEnabled(AppFeature.UserExportTemplates))
+        if (!_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
         {
             return;
         }
@@ -165,7 +165,7 @@ public partial class ExportManagerViewModel : ObservableObject, IDiscardableProg
     /// </summary>
     private async Task ApplyExportTemplateAsync(ExportTemplate? template)
     {
-        if (template is null || !_licenseService.IsFeatureEnabled(AppFeature.UserExportTemplates))
+        if (template is null || !_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
         {
             return;
         }
@@ -392,10 +392,10 @@ public partial class ExportManagerViewModel : ObservableObject, IDiscardableProg
         // example after an export on the last step has completed.
         if (!WizardExecutionProgressHelper.ShouldSkipResetConfirmation(CurrentStep, TotalSteps, _executionVm?.IsCompleted, _executionVm?.IsBannerSuccess)
             && !await ConfirmationDialogFactory.ConfirmDiscardAsync(
-                title: "Start a new export?",
+                header: "Start a new export?",
                 message: "Starting a new export will discard the current wizard progress. Continue?",
-                primaryText: "Discard",
-                secondaryText: "Keep changes"))
+                okText: "Discard",
+                cancelText: "Keep changes"))
         {
             return;
         }

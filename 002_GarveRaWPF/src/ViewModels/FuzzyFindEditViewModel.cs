@@ -147,8 +147,7 @@ public partial class FuzzyFindEditViewModel : ObservableObject
 
                 // Lookup and MultiLookup columns are skipped, so they never get an editor field
                 // and are never patched.
-                if (meta.ColumnType is Telrenor.SharePointImport.Models.SharePointColumnType.Lookup
-                    or Telrenor.SharePointImport.Models.SharePointColumnType.MultiLookup)
+                if (meta.ColumnType is Telrenor.SharePointImport.Models.SharePointColumnType.Lookup)
                 {
                     continue;
                 }
@@ -228,10 +227,10 @@ public partial class FuzzyFindEditViewModel : ObservableObject
         // leaves the editor open and returns false.
         bool confirmed = await ConfirmationDialogFactory
             .ConfirmDiscardAsync(
-                title: "Discard changes?",
+                header: "Discard changes?",
                 message: "You have unsaved changes. Discard them?",
-                yesText: "Discard",
-                noText: "Keep changes")
+                okText: "Discard",
+                cancelText: "Keep changes")
             .ConfigureAwait(true);
 
         if (!confirmed)

@@ -10,6 +10,7 @@ using GarveRa.WPF.Models;
 using Telrenor.SharePointImport.Models;
 using GarveRa.Services.Services.Import;
 using GarveRa.WPF.Services;
+using GarveRa.WPF.ViewModels.Wizard;
 using GarveRa.WPF;
 
 namespace GarveRa.WPF.ViewModels;
@@ -458,7 +459,7 @@ public partial class ImportConfirmationViewModel : ObservableObject
                 // freshly detected group; otherwise the group keeps its default choice.
                 if (savedDecisions != null && savedDecisions.TryGetValue(g.BusinessKey, out var d))
                 {
-                    if (d.Resolution == InFileDuplicateManualResolution.SkipEntireGroup)
+                    if (d.Resolution == InFileDuplicateManualResolution.SkipGroup)
                         groupVm.SkipEntireGroup = true;
                     else if (!string.IsNullOrEmpty(d.KeepRowKey)
                              && groupVm.Rows.Any(r => string.Equals(r.RowKey, d.KeepRowKey, StringComparison.OrdinalIgnoreCase)))
@@ -539,7 +540,7 @@ public partial class ImportConfirmationViewModel : ObservableObject
             if (g.SkipEntireGroup || string.IsNullOrEmpty(g.SelectedRowKey))
                 dict[g.BusinessKey] = new InFileDuplicateGroupDecision
                 {
-                    Resolution = InFileDuplicateManualResolution.SkipEntireGroup
+                    Resolution = InFileDuplicateManualResolution.SkipGroup
                 };
             else
                 dict[g.BusinessKey] = new InFileDuplicateGroupDecision
@@ -857,7 +858,7 @@ public partial class ImportConfirmationViewModel : ObservableObject
         {
             InFileDuplicatePolicy.KeepFirst => "Keep First",
             InFileDuplicatePolicy.SkipAll => "Skip All",
-            InFileDuplicatePolicy.UseFilePriority => "Keep by File Priority",
+            InFileDuplicatePolicy.KeepByFilePriority => "Keep by File Priority",
             InFileDuplicatePolicy.Manual => "Manual Selection",
             _ => options.InFileDuplicateHandling.ToString()
         };
@@ -878,10 +879,10 @@ public partial class ImportConfirmationViewModel : ObservableObject
     {
         return policy switch
         {
-            TextCasingPolicy.None => "Unchanged",
-            TextCasingPolicy.Uppercase => "Upper Case",
-            TextCasingPolicy.Lowercase => "Lower Case",
-            TextCasingPolicy.Titlecase => "Title Case",
+            TextCasingPolicy.Unchanged => "Unchanged",
+            TextCasingPolicy.UpperCase => "Upper Case",
+            TextCasingPolicy.LowerCase => "Lower Case",
+            TextCasingPolicy.TitleCase => "Title Case",
             _ => policy.ToString()
         };
     }
@@ -1070,7 +1071,7 @@ public partial class ImportConfirmationViewModel : ObservableObject
         {
             InFileDuplicatePolicy.KeepFirst => "Duplicate rows in the file will keep the first occurrence.",
             InFileDuplicatePolicy.SkipAll => "All duplicate rows in the file will be skipped.",
-            InFileDuplicatePolicy.UseFilePriority => "Duplicate rows in the file will be resolved using the configured file priority.",
+            InFileDuplicatePolicy.KeepByFilePriority => "Duplicate rows in the file will be resolved using the configured file priority.",
             InFileDuplicatePolicy.Manual => "Duplicate rows in the file will be resolved manually (see groups below).",
             _ => $"In-file duplicates: {options.InFileDuplicateHandling}"
         });
@@ -1089,10 +1090,10 @@ public partial class ImportConfirmationViewModel : ObservableObject
 
         ConfirmationBehaviorLines.Add(options.TextCasing switch
         {
-            TextCasingPolicy.None => "Text casing will stay unchanged.",
-            TextCasingPolicy.Uppercase => "Text values will be converted to UPPER CASE.",
-            TextCasingPolicy.Lowercase => "Text values will be converted to lower case.",
-            TextCasingPolicy.Titlecase => "Text values will be converted to Title Case.",
+            TextCasingPolicy.Unchanged => "Text casing will stay unchanged.",
+            TextCasingPolicy.UpperCase => "Text values will be converted to UPPER CASE.",
+            TextCasingPolicy.LowerCase => "Text values will be converted to lower case.",
+            TextCasingPolicy.TitleCase => "Text values will be converted to Title Case.",
             _ => $"Text casing: {options.TextCasing}"
         });
 

@@ -136,8 +136,7 @@ public partial class ImportExecutionViewModel : ObservableObject
                 accessToken,
                 _wizardData.SelectedSharePointList.SiteId,
                 _wizardData.SelectedSharePointList.Id,
-                requireAllRows: true,
-                listColumns);
+                preloadedListColumns: listColumns);
             _cachedRequiredColumnsValidation = requiredColumnsStructuralValidation;
             _cachedRequiredColumnsSignature = step7ProcessingFingerprint;
             AddPreImportPrepSegmentComplete(15);
@@ -167,9 +166,8 @@ public partial class ImportExecutionViewModel : ObservableObject
                 accessToken,
                 _wizardData.SelectedSharePointList.SiteId,
                 _wizardData.SelectedSharePointList.Id,
-                requireLookupRowsFromAvailableOptions: true,
-                listColumns: listColumns,
-                progress: lp =>
+                preloadedListColumns: listColumns,
+                lookupProgress: lp =>
                 {
                     var columnName = string.IsNullOrEmpty(lp.ColumnName) ? "column" : $"“{lp.ColumnName}”";
                     ReportPreImportProgress(lp.TotalColumns <= 1

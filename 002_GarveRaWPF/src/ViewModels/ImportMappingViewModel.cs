@@ -736,7 +736,7 @@ namespace GarveRa.WPF.ViewModels
                 if (!string.IsNullOrEmpty(linkedHeaderGuess))
                     claimedHeaders.Add(linkedHeaderGuess);
 
-                // The persisted type is used first, then the inferred type. NotSupported applies
+                // The persisted type is used first, then the inferred type. Unknown applies
                 // only when no header is linked.
                 SharePointColumnType fileColumnSpTypeGuess =
                     !string.IsNullOrEmpty(linkedHeaderGuess) &&
@@ -745,7 +745,7 @@ namespace GarveRa.WPF.ViewModels
                         ? savedFileTypeGuess
                         : !string.IsNullOrEmpty(linkedHeaderGuess)
                             ? GetInferredSharePointTypeForHeader(linkedHeaderGuess, fileItem)
-                            : SharePointColumnType.NotSupported;
+                            : SharePointColumnType.Unknown;
 
                 var reqRow = new ImportColumnMappingRow
                 {
@@ -945,13 +945,13 @@ namespace GarveRa.WPF.ViewModels
             string header = row.SelectedFileColumn?.Trim() ?? string.Empty;
             if (string.IsNullOrEmpty(header))
             {
-                row.SelectedFileColumnSharePointType = SharePointColumnType.NotSupported;
+                row.SelectedFileColumnSharePointType = SharePointColumnType.Unknown;
                 return;
             }
 
             var inferred = fileItem.InferredTypesByHeader.TryGetValue(header, out var t)
                 ? t
-                : InferredFileColumnType.NotSupported;
+                : InferredFileColumnType.Unknown;
             row.SelectedFileColumnSharePointType = FileColumnInferenceMapper.InferToSharePointColumnType(inferred);
         }
 
@@ -961,7 +961,7 @@ namespace GarveRa.WPF.ViewModels
         {
             var inferred = fileItem.InferredTypesByHeader.TryGetValue(header, out var t)
                 ? t
-                : InferredFileColumnType.NotSupported;
+                : InferredFileColumnType.Unknown;
             return FileColumnInferenceMapper.InferToSharePointColumnType(inferred);
         }
 
@@ -1012,10 +1012,10 @@ namespace GarveRa.WPF.ViewModels
         {
             return columnType switch
             {
-                SharePointColumnType.UserOrGroup => "Person or group",
-                SharePointColumnType.URL => "Hyperlink or picture",
+                SharePointColumnType.User => "Person or group",
+                SharePointColumnType.Url => "Hyperlink or picture",
                 SharePointColumnType.DateTime => "Date and time",
-                SharePointColumnType.ModerationStatus => "Content approval status",
+                SharePointColumnType.ContentApprovalStatus => "Content approval status",
                 SharePointColumnType.Unknown => "Unknown (future value)",
                 _ => columnType.ToString()
             };
@@ -1026,8 +1026,7 @@ namespace GarveRa.WPF.ViewModels
         {
             return columnType switch
             {
-                SharePointColumnType.NotSupported => "This column type may not be supported for import.",
-                SharePointColumnType.ModerationStatus => "This column type may not be supported for import.",
+                SharePointColumnType.ContentApprovalStatus => "This column type may not be supported for import.",
                 SharePointColumnType.Unknown => "This column type may not be supported for import.",
                 SharePointColumnType.Calculated => "Calculated columns are typically read-only; import may not apply.",
                 _ => string.Empty
@@ -1275,8 +1274,8 @@ namespace GarveRa.WPF.ViewModels
                     continue;
 
                 string spKey = row.SelectedSharePointField?.Trim() ?? string.Empty;
-                // NotSupported marks an unmapped target, or a target with no metadata.
-                SharePointColumnType targetType = SharePointColumnType.NotSupported;
+                // Unknown marks an unmapped target, or a target with no metadata.
+                SharePointColumnType targetType = SharePointColumnType.Unknown;
                 if (!string.IsNullOrEmpty(spKey) &&
                     _sharePointMetadataByFieldKey.TryGetValue(spKey, out var meta))
                 {

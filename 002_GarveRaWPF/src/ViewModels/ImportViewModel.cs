@@ -110,7 +110,7 @@ namespace GarveRa.WPF.ViewModels
 
 		private void RefreshAreUserTemplatesEnabled()
 		{
-			AreUserTemplatesEnabled = _licenseService.IsFeatureEnabled(AppFeature.UserImportTemplates);
+			AreUserTemplatesEnabled = _licenseService.IsFeatureEnabled(AppFeature.UserTemplates);
 		}
 
 		private void OnSubscriptionEntitlementsChanged(object? sender, EventArgs e)
@@ -161,7 +161,7 @@ namespace GarveRa.WPF.ViewModels
 		{
 			// The license is checked again on every open, so a command bound before entitlements
 			// changed still cannot open the drawer.
-			if (!_licenseService.IsFeatureEnabled(AppFeature.UserImportTemplates))
+			if (!_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
 			{
 				return;
 			}
@@ -173,7 +173,7 @@ namespace GarveRa.WPF.ViewModels
 		{
 			// The feature is checked again here because the drawer holds this callback and can
 			// invoke it after entitlements change.
-			if (!_licenseService.IsFeatureEnabled(AppFeature.UserImportTemplates))
+			if (!_licenseService.IsFeatureEnabled(AppFeature.UserTemplates))
 			{
 				return;
 			}

@@ -339,11 +339,11 @@ public partial class MainViewModel : ObservableObject
     private static Task<bool> ConfirmDiscardAsync()
     {
         return ConfirmationDialogFactory.ConfirmDiscardAsync(
-            title: "Discard progress?",
+            header: "Discard progress?",
             message: "Leaving this view will discard the current wizard progress. Continue?",
-            confirmText: "Discard",
+            okText: "Discard",
             cancelText: "Keep changes",
-            width: 320);
+            maxWidth: 320);
     }
 
     /// <summary>

@@ -533,13 +533,13 @@ namespace GarveRa.WPF.ViewModels
                     maxImport?.ToString("N0") ?? "Unlimited",
                     !maxImport.HasValue));
 
-                var maxDelete = _licenseService.GetLimit(LicenseLimit.MaxDedupeDeleteRows);
+                var maxDelete = _licenseService.GetLimit(LicenseLimit.MaxRowsDeletedPerRun);
                 Entitlements.Add(new EntitlementRow(
                     "Max rows deleted per run (dedupe & delete)",
                     maxDelete?.ToString("N0") ?? "Unlimited",
                     !maxDelete.HasValue));
 
-                var maxRestore = _licenseService.GetLimit(LicenseLimit.MaxSnapshotRestoreItems);
+                var maxRestore = _licenseService.GetLimit(LicenseLimit.MaxRestoreItemsPerRun);
                 Entitlements.Add(new EntitlementRow(
                     "Max snapshot items restored per run",
                     maxRestore?.ToString("N0") ?? "Unlimited",
@@ -600,7 +600,7 @@ namespace GarveRa.WPF.ViewModels
             feature switch
             {
                 AppFeature.UserTemplates => "User templates",
-                AppFeature.CrossListCompare => "Compare duplicates across lists",
+                AppFeature.CrossListDuplicateComparison => "Compare duplicates across lists",
                 _ => feature.ToString()
             };
     }

@@ -119,7 +119,7 @@ namespace GarveRa.WPF.ViewModels.Duplicates
 
         private void RefreshComparisonModeEntitlement()
         {
-            var allowAcrossLists = _licenseService.IsFeatureEnabled(AppFeature.CrossListDeduplication);
+            var allowAcrossLists = _licenseService.IsFeatureEnabled(AppFeature.CrossListDuplicateComparison);
             foreach (var option in ComparisonModeOptions)
             {
                 option.IsSelectable = !option.IsPaidFeature || allowAcrossLists;
@@ -353,7 +353,8 @@ namespace GarveRa.WPF.ViewModels.Duplicates
                 var groups = await _duplicateDetectionService.ScanAsync(
                     listSelections,
                     _duplicateWizardData.ScanOptions,
-                    progress).ConfigureAwait(false);
+                    progress,
+                    CancellationToken.None).ConfigureAwait(false);
 
                 // ConfigureAwait(false) means the code after ScanAsync may resume off the UI
                 // thread, so all state changes to wizard data, groups and bound properties are

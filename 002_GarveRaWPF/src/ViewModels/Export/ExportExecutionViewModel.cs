@@ -168,7 +168,7 @@ public partial class ExportExecutionViewModel : ObservableObject
             saveTemplatePanelLogger,
             WizardTemplateKind.Export,
             BuildAndSaveExportTemplateAsync,
-            () => _licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.InstantImportSourceConfigPreview));
+            () => _licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.UserTemplates));
         _subscriptionEntitlementSource.Changed += OnSubscriptionEntitlementsChanged;
     }
 
@@ -182,7 +182,7 @@ public partial class ExportExecutionViewModel : ObservableObject
         // skipped.
         System.Windows.Application.Current?.Dispatcher.InvokeAsync(() =>
         {
-            if (!_licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.InstantImportSourceConfigPreview))
+            if (!_licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.UserTemplates))
             {
                 // Only withdraws the offer here; an offer is granted again only after a successful
                 // export.
@@ -231,7 +231,7 @@ public partial class ExportExecutionViewModel : ObservableObject
     /// </summary>
     private async Task OfferSaveTemplateAsync()
     {
-        if (!_licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.InstantImportSourceConfigPreview))
+        if (!_licenseService.IsFeatureEnabled(GarveRa.Licensing.Contracts.AppFeature.UserTemplates))
         {
             _logger.LogInformation("Save-as-template not offered: user templates are not part of the current plan");
             return;
@@ -509,7 +509,7 @@ public partial class ExportExecutionViewModel : ObservableObject
     {
         switch (p.Phase)
         {
-            case ExportPhase.ReadingColumns:
+            case ExportPhase.LoadingColumns:
                 CurrentOperation = "Reading list columns…";
                 break;
             case ExportPhase.DownloadingItems:

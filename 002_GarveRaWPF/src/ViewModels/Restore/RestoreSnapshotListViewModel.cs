@@ -350,7 +350,7 @@ namespace GarveRa.WPF.ViewModels.Restore
                 StatusMessage = "Loading snapshots…";
 
                 IReadOnlyList<DuplicateRollbackSnapshotEntry> entries =
-                    await _rollbackCache.ListWithPathsAsync().ConfigureAwait(false);
+                    await _rollbackCache.ListWithPathsAsync(CancellationToken.None).ConfigureAwait(false);
 
                 // The cache call continues off the UI thread because of ConfigureAwait(false), so
                 // all collection and property changes are marshalled back to the dispatcher.

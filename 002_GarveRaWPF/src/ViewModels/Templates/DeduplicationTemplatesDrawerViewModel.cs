@@ -79,7 +79,7 @@ public sealed class DeduplicationTemplatesDrawerViewModel : TemplatesDrawerViewM
             ListsText(t),
             $"{t.SelectedLists.Count} list(s) · key: {KeyText(t)} · {choices}",
             $"Saved {FormatSaved(t.LastModifiedDate)}",
-            StaleWarning: !AllListsAvailable(t));
+            NeedsAttention: !AllListsAvailable(t));
     }
 
     protected override TemplateDetail BuildDetail(WizardTemplateMetadata template)

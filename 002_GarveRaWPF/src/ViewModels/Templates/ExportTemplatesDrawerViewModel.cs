@@ -74,7 +74,7 @@ public sealed class ExportTemplatesDrawerViewModel : TemplatesDrawerViewModelBas
         var subtitle = $"{t.SelectedColumns.Count} column(s) · {FormatLabel(t.Format)} · {filter}";
         return new TemplateCard(
             t.Id, t.Name, t.TargetList.ListDisplayName, subtitle, $"Saved {FormatSaved(t.LastModifiedDate)}",
-            Warning: !ListIsAvailable(t));
+            NeedsAttention: !ListIsAvailable(t));
     }
 
     protected override TemplateDetail BuildDetail(WizardTemplateMetadata template)

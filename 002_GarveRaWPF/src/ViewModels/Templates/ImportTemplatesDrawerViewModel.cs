@@ -87,7 +87,7 @@ public sealed class ImportTemplatesDrawerViewModel : TemplatesDrawerViewModelBas
             t.TargetList.ListDisplayName,
             detail,
             "Saved " + FormatSaved(t.LastModifiedDate),
-            showWarning: !ListIsAvailable(t) || MissingFileCount(t) > 0);
+            NeedsAttention: !ListIsAvailable(t) || MissingFileCount(t) > 0);
     }
 
     protected override TemplateDetail BuildDetail(WizardTemplateMetadata template)
