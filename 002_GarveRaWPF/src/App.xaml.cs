@@ -324,7 +324,7 @@ public partial class App : Application
         {
             try
             {
-                var token = await authBridge.AcquireGraphAccessTokenAsync(forceRefresh: false, CancellationToken.None)
+                var token = await authBridge.AcquireGraphAccessTokenAsync(allowInteractive: false, CancellationToken.None)
                     .ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(token))
                 {

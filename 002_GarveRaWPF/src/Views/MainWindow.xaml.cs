@@ -34,11 +34,11 @@ namespace GarveRa.WPF.Views
 
             // Load the header logo, falling back to the PNG asset.
             SvgImageHelper.LoadSvgImage(
-                relativePath: "Assets/logo.svg",
-                targetImage: LogoImage,
-                fallbackPackUri: "pack://application:,,,/Assets/Square310x310Logo.png",
-                decodeWidth: 32,
-                decodeHeight: 32,
+                path: "Assets/logo.svg",
+                imageControl: LogoImage,
+                fallbackPngPath: "pack://application:,,,/Assets/Square310x310Logo.png",
+                bitmapWidth: 32,
+                bitmapHeight: 32,
                 logger: _logger);
 
             // Subscribe to events
@@ -102,9 +102,9 @@ namespace GarveRa.WPF.Views
                         var shouldClose = await ConfirmationDialogFactory.ConfirmDiscardAsync(
                             "Close application?",
                             "Closing will discard the current wizard progress. Close anyway?",
-                            confirmButtonText: "Close",
-                            cancelButtonText: "Stay",
-                            width: 320);
+                            okText: "Close",
+                            cancelText: "Stay",
+                            maxWidth: 320);
 
                         if (!shouldClose)
                             return;
