@@ -155,6 +155,8 @@ public partial class App : Application
         services.AddScoped<IImportService, ImportService>();
         services.AddScoped<IExportService, ExportService>();
         services.AddLicensing(_configuration!);
+        // The licensing server's API is not in the repo: its stand-in refuses every call, so the program stays on the Free plan.
+        services.AddHttpClient("TelrenorDesktopVerify").ConfigurePrimaryHttpMessageHandler(() => new LicensingServer.RefusingLicensingServerHandler());
         services.AddSingleton<IImportFileAccessProbe, ImportFileAccessProbe>();
         services.AddSingleton<IDesktopMicrosoftAuthBridge, DesktopMicrosoftAuthBridge>();
 
