@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
 using Telrenor.SharePointImport.Models;
-using GarveRa.Domain.Import;
 
 namespace GarveRa.Services.Services.Import;
 
@@ -12,7 +11,7 @@ public partial class ImportService
         string accessToken,
         string siteId,
         string listId,
-        IProgress<(int processed, int? total)>? progress,
+        IProgress<(int Completed, int? TotalHint)>? progress,
         CancellationToken cancellationToken,
         bool assumeAccessTokenAlreadyValidated = false)
     {

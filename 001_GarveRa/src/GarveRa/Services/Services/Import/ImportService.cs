@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Logging;
-using GarveRa.Services.Graph;
 using GarveRa.Services.Services.File;
 using Telrenor.SharePointImport.Graph;
 using Telrenor.SharePointImport.Models;
@@ -613,16 +612,16 @@ namespace GarveRa.Services.Services.Import
             {
                 try
                 {
-                    await ProcessBatchWithGraphApiCoreAsync(
+                    await ProcessBatchAsync(
                         accessToken,
                         siteId,
                         listId,
                         batchItems,
                         writableSharePointColumns,
-                        sheetResult,
-                        importResult,
                         sheetName,
+                        sheetResult,
                         progressInfo,
+                        importResult,
                         isUpdate,
                         progressCallback,
                         cancellationToken);
