@@ -10,7 +10,6 @@ using GarveRa.WPF.ViewModels.Delete;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using Screen = GarveRa.WPF.Models.Screen;
 
 namespace GarveRa.WPF.ViewModels;
 
@@ -239,7 +238,7 @@ public partial class DeleteManagerViewModel : ObservableObject, IDiscardableProg
                 "Starting a new deletion will discard the current wizard progress. Continue?",
                 "Discard",
                 "Keep changes",
-                dialogWidth: 320);
+                maxWidth: 320);
             if (!confirmed)
             {
                 return;
