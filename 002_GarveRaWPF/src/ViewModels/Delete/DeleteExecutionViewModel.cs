@@ -72,9 +72,6 @@ public partial class DeleteExecutionViewModel : ObservableObject
     private bool _isBannerSuccess;
 
     [ObservableProperty]
-    private bool _isBannerError;
-
-    [ObservableProperty]
     private string _bannerTitle = string.Empty;
 
     [ObservableProperty]
@@ -182,7 +179,6 @@ public partial class DeleteExecutionViewModel : ObservableObject
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
         IsBannerSuccess = false;
-        IsBannerError = false;
         BannerTitle = "Deleting from " + ListName;
         BannerSubtitle = "Saving a rollback snapshot, then deleting.";
         OverallProgress = 0;
@@ -322,7 +318,6 @@ public partial class DeleteExecutionViewModel : ObservableObject
     private void ShowError(string title, string subtitle)
     {
         IsBannerSuccess = false;
-        IsBannerError = true;
         BannerTitle = title;
         BannerSubtitle = subtitle;
     }

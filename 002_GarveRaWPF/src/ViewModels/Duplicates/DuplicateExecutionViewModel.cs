@@ -69,9 +69,6 @@ public partial class DuplicateExecutionViewModel : ObservableObject
     private bool _isBannerSuccess;
 
     [ObservableProperty]
-    private bool _isBannerError;
-
-    [ObservableProperty]
     private string _bannerTitle = string.Empty;
 
     [ObservableProperty]
@@ -187,7 +184,6 @@ public partial class DuplicateExecutionViewModel : ObservableObject
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
         IsBannerSuccess = false;
-        IsBannerError = false;
         BannerTitle = "Removing duplicates";
         BannerSubtitle = "Saving a rollback snapshot, then deleting.";
         OverallProgress = 0;
@@ -315,7 +311,6 @@ public partial class DuplicateExecutionViewModel : ObservableObject
     private void ShowError(string title, string subtitle)
     {
         IsBannerSuccess = false;
-        IsBannerError = true;
         BannerTitle = title;
         BannerSubtitle = subtitle;
     }

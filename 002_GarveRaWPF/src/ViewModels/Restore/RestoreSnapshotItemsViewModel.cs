@@ -90,9 +90,6 @@ public partial class RestoreSnapshotItemsViewModel : ObservableObject
     private bool _isBannerSuccess;
 
     [ObservableProperty]
-    private bool _isBannerError;
-
-    [ObservableProperty]
     private string _bannerTitle = string.Empty;
 
     [ObservableProperty]
@@ -141,7 +138,6 @@ public partial class RestoreSnapshotItemsViewModel : ObservableObject
 
         IsCompleted = false;
         IsBannerSuccess = false;
-        IsBannerError = false;
         BannerTitle = string.Empty;
         BannerSubtitle = string.Empty;
         StatusMessage = Items.Count == 0
@@ -237,7 +233,6 @@ public partial class RestoreSnapshotItemsViewModel : ObservableObject
 
         _cts = new CancellationTokenSource();
         IsBannerSuccess = false;
-        IsBannerError = false;
         BannerTitle = "Restoring items";
         BannerSubtitle = "Recreating the items in their lists.";
         OverallProgress = 0;
@@ -303,7 +298,6 @@ public partial class RestoreSnapshotItemsViewModel : ObservableObject
             BannerTitle = cancelled ? "Restore cancelled" : FailedItems.Count == 0 ? "Restore complete" : "Restore finished with errors";
             BannerSubtitle = $"{restored.Count:N0} item(s) restored, {FailedItems.Count:N0} failed.";
             IsBannerSuccess = !cancelled && FailedItems.Count == 0;
-            IsBannerError = !IsBannerSuccess;
             IsCompleted = !cancelled;
             StatusMessage = Items.Count == 0
                 ? "All items were restored; the snapshot was removed."
@@ -381,7 +375,6 @@ public partial class RestoreSnapshotItemsViewModel : ObservableObject
 
     private void ShowError(string title, string subtitle)
     {
-        IsBannerError = true;
         IsBannerSuccess = false;
         BannerTitle = title;
         BannerSubtitle = subtitle;
