@@ -18,16 +18,6 @@ public class GridViewColumn : DataGridColumn
     /// <summary>Template of a cell's content; its data context is the row's item.</summary>
     public DataTemplate? CellTemplate { get; set; }
 
-    /// <summary>Template of a cell's content while it is edited; <see cref="CellTemplate"/> when null.</summary>
-    public DataTemplate? CellEditTemplate { get; set; }
-
-    /// <summary>Width of the column.</summary>
-    public new GridViewLength Width
-    {
-        get => base.Width;
-        set => base.Width = value;
-    }
-
     protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem) =>
         new GridViewCell(this, CreateCellElement());
 
@@ -38,7 +28,7 @@ public class GridViewColumn : DataGridColumn
     private protected virtual UIElement? CreateCellElement() => FromTemplate(CellTemplate);
 
     /// <summary>Builds the content of a cell that is edited.</summary>
-    private protected virtual UIElement? CreateCellEditElement() => FromTemplate(CellEditTemplate ?? CellTemplate);
+    private protected virtual UIElement? CreateCellEditElement() => FromTemplate(CellTemplate);
 
     /// <summary>A presenter showing the row's item through <paramref name="template"/>, or null without one.</summary>
     private protected static ContentPresenter? FromTemplate(DataTemplate? template)

@@ -6,8 +6,8 @@ using System.Windows.Data;
 namespace Telerik.Windows.Controls;
 
 /// <summary>
-/// A column bound to one member of the row's item: shown as text, edited in a text box, unless
-/// <see cref="GridViewColumn.CellTemplate"/> or <see cref="GridViewColumn.CellEditTemplate"/> is set.
+/// A column bound to one member of the row's item: shown as text unless <see cref="GridViewColumn.CellTemplate"/>
+/// is set, edited in a text box.
 /// </summary>
 public class GridViewDataColumn : GridViewColumn
 {
@@ -41,7 +41,7 @@ public class GridViewDataColumn : GridViewColumn
 
     private protected override UIElement? CreateCellEditElement()
     {
-        if (CellEditTemplate is not null || DataMemberBinding is null)
+        if (DataMemberBinding is null)
         {
             return base.CreateCellEditElement();
         }

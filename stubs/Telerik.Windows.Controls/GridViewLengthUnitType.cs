@@ -4,13 +4,10 @@ using System.Windows.Controls;
 namespace Telerik.Windows.Controls;
 
 /// <summary>
-/// How a column width is measured; the values match <see cref="DataGridLengthUnitType"/>.
+/// How a column width is measured; the value matches <see cref="DataGridLengthUnitType"/>.
 /// </summary>
 public enum GridViewLengthUnitType
 {
-    Auto = DataGridLengthUnitType.Auto,
-    Pixel = DataGridLengthUnitType.Pixel,
-    SizeToCells = DataGridLengthUnitType.SizeToCells,
-    SizeToHeader = DataGridLengthUnitType.SizeToHeader,
+    /// <summary>A share of the free space.</summary>
     Star = DataGridLengthUnitType.Star,
 }
