@@ -25,6 +25,9 @@ public sealed class SharePointListsService : ISharePointListsService
     /// <summary>Normalized key of the user the lists belong to; snapshots are saved only under a known key.</summary>
     private string _userKey = string.Empty;
 
+    /// <summary>Bumped by ClearData, so a load that was already running when the data was cleared is dropped.</summary>
+    private int _generation;
+
     public SharePointListsService(
         IImportService importService,
         ISharePointListsCache cache,
@@ -76,8 +79,9 @@ public sealed class SharePointListsService : ISharePointListsService
             return current;
         }
 
+        var generation = Volatile.Read(ref _generation);
         var (lists, _) = await LoadFromGraphAsync(accessToken).ConfigureAwait(false);
-        Replace(lists);
+        Replace(lists, generation, null);
         return lists;
     }
 
@@ -89,6 +93,7 @@ public sealed class SharePointListsService : ISharePointListsService
             _selectedList = null;
             _lastRefreshTime = null;
             _userKey = string.Empty;
+            _generation++;
         }
 
         try
@@ -161,6 +166,7 @@ public sealed class SharePointListsService : ISharePointListsService
         }
 
         var normalized = NormalizeUserKey(userKey);
+        var generation = Volatile.Read(ref _generation);
         _ = Task.Run(async () =>
         {
             try
@@ -172,15 +178,7 @@ public sealed class SharePointListsService : ISharePointListsService
                     return;
                 }
 
-                if (normalized.Length > 0)
-                {
-                    lock (_sync)
-                    {
-                        _userKey = normalized;
-                    }
-                }
-
-                Replace(lists);
+                Replace(lists, generation, normalized.Length > 0 ? normalized : null);
             }
             catch (Exception ex)
             {
@@ -213,13 +211,23 @@ public sealed class SharePointListsService : ISharePointListsService
         return (lists, success);
     }
 
-    /// <summary>Replaces the in-memory lists, stamps the refresh time, saves the snapshot and raises ListsChanged.</summary>
-    private void Replace(List<SharePointListInfo> lists)
+    /// <summary>
+    /// Replaces the in-memory lists (and the user key when given), stamps the refresh time, saves the snapshot
+    /// and raises ListsChanged; does nothing when the data was cleared since <paramref name="generation"/>.
+    /// </summary>
+    private void Replace(List<SharePointListInfo> lists, int generation, string? userKeyToSet)
     {
         var now = DateTime.UtcNow;
         string userKey;
         lock (_sync)
         {
+            if (generation != _generation)
+            {
+                _logger.LogDebug("SharePoint lists load finished after the data was cleared; dropped.");
+                return;
+            }
+
+            _userKey = userKeyToSet ?? _userKey;
             _lists = lists;
             _lastRefreshTime = now;
             userKey = _userKey;
