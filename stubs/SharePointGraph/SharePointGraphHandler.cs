@@ -84,7 +84,6 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
         var site = Store.Site(seg[1]);
         switch (seg.Length, method)
         {
-            case (2, "GET"): return (200, SiteJson(site));
             case (3, "GET") when seg[2] == "sites":
                 return (200, Page(Store.Sites.Where(s => s.ParentId == site.Id).Select(SiteJson), uri, query, CollectionPageSize));
             case (3, "GET") when seg[2] == "lists": return (200, Page(site.Lists.Select(l => ListJson(site, l)), uri, query, CollectionPageSize));
@@ -122,7 +121,6 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
             case (["items", var id], "DELETE"):
                 list.Items.Remove(SharePointStore.Item(list, id).Id);
                 return (204, null);
-            case (["items", var id, "fields"], "GET"): return (200, SharePointStore.FieldsJson(SharePointStore.Item(list, id)));
             case (["items", var id, "fields"], "PATCH"):
                 var item = SharePointStore.Item(list, id);
                 Store.UpdateFields(list, item, body as JsonObject ?? throw new GraphError(400, "invalidRequest", "Invalid request body."));
@@ -206,7 +204,6 @@ public sealed class SharePointGraphHandler : HttpMessageHandler
             ["createdDateTime"] = SharePointStore.Iso(i.Created), ["lastModifiedDateTime"] = SharePointStore.Iso(i.Modified),
             ["webUrl"] = $"{site.WebUrl}/Lists/{list.DisplayName.Replace(" ", "")}/DispForm.aspx?ID={i.Id}",
             ["contentType"] = new JsonObject { ["id"] = list.ContentTypeId, ["name"] = "Item" },
-            ["createdBy"] = new JsonObject { ["user"] = new JsonObject { ["displayName"] = "Stand-in User" } },
         };
         if (expandFields) o["fields"] = fields;
         return o;

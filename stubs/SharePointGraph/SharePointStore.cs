@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 namespace SharePointGraph;
 
 /// <summary>Column kinds the stand-in knows, each answered with its Graph facet.</summary>
-public enum ColumnKind { Text, Note, Number, Boolean, DateTime, Choice, Lookup, Person, Counter, Computed }
+public enum ColumnKind { Text, Number, Boolean, DateTime, Choice, Lookup, Person, Counter, Computed }
 
 /// <summary>A Graph-shaped failure: HTTP status, Graph error code and message.</summary>
 public sealed class GraphError(int status, string code, string message) : Exception(message)
@@ -65,7 +65,6 @@ public sealed class ColumnEntry
         switch (Kind)
         {
             case ColumnKind.Text: o["text"] = new JsonObject { ["allowMultipleLines"] = false, ["maxLength"] = 255 }; break;
-            case ColumnKind.Note: o["text"] = new JsonObject { ["allowMultipleLines"] = true }; break;
             case ColumnKind.Number: o["number"] = new JsonObject { ["decimalPlaces"] = "automatic", ["displayAs"] = "number" }; break;
             case ColumnKind.Boolean: o["boolean"] = new JsonObject(); break;
             case ColumnKind.DateTime: o["dateTime"] = new JsonObject { ["displayAs"] = "default", ["format"] = "dateTime" }; break;

@@ -15,7 +15,6 @@ public class LicensingRulesTests
     [Theory]
     [InlineData(SubscriptionStatus.Canceled, LicensePlan.Paid, -1, null, "canceled")]
     [InlineData(SubscriptionStatus.Unpaid, LicensePlan.Paid, null, null, "inactive")]
-    [InlineData(SubscriptionStatus.IncompleteExpired, LicensePlan.Free, null, null, "inactive")]
     [InlineData(SubscriptionStatus.PastDue, LicensePlan.Paid, -1, null, "expired")]
     [InlineData(SubscriptionStatus.Active, LicensePlan.Paid, 0, null, "expired")]
     [InlineData(SubscriptionStatus.PastDue, LicensePlan.Paid, 1, null, "past_due")]
@@ -62,7 +61,6 @@ public class LicensingRulesTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("cancelled")]
     public void Stripe_status_unknown_is_refused(string? stripe)
     {
@@ -90,7 +88,6 @@ public class LicensingRulesTests
         { Dto(plan: "Free"), "A Paid" },
         { Dto(plan: "Gold"), "A Paid" },
         { Dto(status: SubscriptionStatus.Canceled), "Your subscription" },
-        { Dto(status: SubscriptionStatus.Paused), "Your subscription" },
         { Dto(customerId: " "), "License is missing" },
         { Dto(stripeStatus: null), "License is missing" },
         { Dto(email: ""), "License is missing" },

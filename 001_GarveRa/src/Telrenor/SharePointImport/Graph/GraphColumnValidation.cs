@@ -29,9 +29,6 @@ public sealed class GraphColumnValidation
 /// </summary>
 public sealed class GraphColumnValidationDescription
 {
-    [JsonPropertyName("languageTag")]
-    public string? LanguageTag { get; set; }
-
     [JsonPropertyName("displayName")]
     public string? Description { get; set; }
 }
