@@ -160,7 +160,6 @@ public sealed class SharePointJobsTests : IDisposable
         };
         var keys = new List<string> { "OrderNo" };
         var excel = await _g.Import.ImportExcelFileAsync(path);
-        foreach (var sheet in excel.Values) sheet.ImportSourcePath = path;
         var columns = await _g.Import.GetListColumnsAsync(Token, _g.Site.Id, _g.Orders.Id);
 
         var validation = await _g.Import.ValidateRequiredColumnsAsync(excel, Token, _g.Site.Id, _g.Orders.Id);
