@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GarveRa.WPF.Models.FuzzyFind;
@@ -7,13 +8,21 @@ namespace GarveRa.WPF.Views;
 
 /// <summary>
 /// Fuzzy find (FuzzyFindViewModel): search across the cached lists; a double-clicked result opens
-/// the item in the edit panel.
+/// the item in the edit panel. Showing the view starts the view model (cache and download).
 /// </summary>
 public partial class FuzzyFindView : UserControl
 {
     public FuzzyFindView()
     {
         InitializeComponent();
+    }
+
+    private void FuzzyFindView_OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is FuzzyFindViewModel viewModel)
+        {
+            _ = viewModel.InitializeAsync();
+        }
     }
 
     private void ResultsGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
