@@ -78,6 +78,8 @@ public sealed class FuzzyFindService : IFuzzyFindService
         _importService = importService;
         _listsService = listsService;
         _cache = cache;
+        // Sign-out clears the lists service; the items of the signed-out user go with it.
+        _listsService.ListsCleared += (_, _) => ClearData();
     }
 
     public event EventHandler<FuzzyFindDownloadProgress>? ProgressChanged;
