@@ -28,6 +28,7 @@ namespace GarveRa.WPF.ViewModels
         private readonly LicenseStatusPollService _licenseStatusPollService;
         private readonly IDesktopBillingApiClient _desktopBillingApiClient;
         private readonly IDesktopMicrosoftAuthBridge _desktopMicrosoftAuthBridge;
+        private readonly ILogFileService _logFileService;
 
         [ObservableProperty]
         private LicenseState _licenseState = LicenseState.Free;
@@ -149,7 +150,8 @@ namespace GarveRa.WPF.ViewModels
             IAuthenticationService authenticationService,
             LicenseStatusPollService licenseStatusPollService,
             IDesktopBillingApiClient desktopBillingApiClient,
-            IDesktopMicrosoftAuthBridge desktopMicrosoftAuthBridge)
+            IDesktopMicrosoftAuthBridge desktopMicrosoftAuthBridge,
+            ILogFileService logFileService)
         {
             _logger = logger;
             var versionInfo = AppVersionProvider.Resolve();
@@ -164,6 +166,7 @@ namespace GarveRa.WPF.ViewModels
             _licenseStatusPollService = licenseStatusPollService;
             _desktopBillingApiClient = desktopBillingApiClient;
             _desktopMicrosoftAuthBridge = desktopMicrosoftAuthBridge;
+            _logFileService = logFileService;
             _licenseStatusPollService.StatusChanged += OnLicensePollStatusChanged;
 
             // Taken once here; later changes arrive through the poll service rather than by
@@ -448,6 +451,60 @@ namespace GarveRa.WPF.ViewModels
             finally
             {
                 IsBusy = false;
+            }
+        }
+
+        [RelayCommand]
+        private async Task CancelSubscriptionAsync()
+        {
+            if (!await ConfirmationDialogFactory.ConfirmDiscardAsync(
+                    "Cancel subscription?", "Your subscription will be cancelled. Continue?", "Cancel subscription", "Keep subscription"))
+            {
+                return;
+            }
+
+            try
+            {
+                IsBusy = true;
+                ErrorMessage = string.Empty;
+                var token = await AcquireGraphTokenForBillingAsync(allowInteractive: true).ConfigureAwait(false);
+                if (string.IsNullOrWhiteSpace(token))
+                {
+                    ErrorMessage = "Could not obtain a Microsoft sign-in token.";
+                    return;
+                }
+
+                if (!await _desktopBillingApiClient.CancelSubscriptionAsync(token, CancellationToken.None).ConfigureAwait(false))
+                {
+                    ErrorMessage = "The subscription could not be cancelled.";
+                    return;
+                }
+
+                // The poll service raises StatusChanged, which refreshes the licence rows.
+                await _licenseStatusPollService.RefreshNowAsync(CancellationToken.None).ConfigureAwait(false);
+                StatusMessage = "Subscription cancelled.";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Cancel subscription failed.");
+                ErrorMessage = ex.Message;
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        [RelayCommand]
+        private void CopyLogFile()
+        {
+            try
+            {
+                StatusMessage = $"Log file copied to {_logFileService.CopyLogToDownloadsFolder()}";
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
             }
         }
 
