@@ -504,8 +504,9 @@ public partial class ImportExecutionViewModel : ObservableObject
         // empty snapshot.
         var siteId = list!.SiteId;
         var listId = list.Id;
-        var keys = _wizardData.BusinessImportOptions?.BusinessKeyColumns;
-        var items = await _importService.GetListItemsByColumnsAsync(accessToken, siteId, listId, keys, assumeAccessTokenAlreadyValidated, downloadProgress, cancellationToken);
+        // Every field is loaded, not only the key columns, so that matched items carry the values
+        // the import would replace and existing values can be kept.
+        var items = await _importService.GetListItemsByColumnsAsync(accessToken, siteId, listId, null, assumeAccessTokenAlreadyValidated, downloadProgress, cancellationToken);
         var columns = await _importService.GetListColumnsAsync(accessToken, siteId, listId, assumeAccessTokenAlreadyValidated);
 
         // The signature is stored only after both downloads succeed, so a failed or cancelled

@@ -34,29 +34,28 @@ public class ImportWorkbookTests
             new[] { "000_book.xlsx — Customers", "000_book.xlsx — Orders", "001_extra.csv — extra" },
             merged.Keys.Order(StringComparer.Ordinal));
         var orders = merged["000_book.xlsx — Orders"];
-        Assert.Equal(new[] { "Title", "Total", "Due", "Paid" }, orders.Columns.Select(c => c.Name));
+        Assert.Equal(new[] { "Title", "Total" }, orders.Columns.Select(c => c.Name));
         Assert.Equal("A-1", orders.Items[0].Fields["Title"]);
         Assert.Equal(12.5, orders.Items[0].Fields["Total"]);
         var extra = merged["001_extra.csv — extra"].Items.Single().Fields;
         Assert.Equal("B-9", extra["Title"]);
-        Assert.Equal(3d, extra["Amount"]);
+        Assert.Equal(new[] { "Title" }, extra.Keys);
         Assert.Equal(2, progress.Count);
         Assert.Equal(csv, progress[1].FilePath);
     }
 
     [Fact]
-    public void ApplyExcelColumnMappings_RenamesMappedHeadersAndFieldsOnly()
+    public void ApplyExcelColumnMappings_RenamesMappedHeadersAndDropsTheOthers()
     {
         using var host = new ServiceHost();
         var data = new Dictionary<string, ListColumnsAndItemsResult> { ["S"] = Sheet("Code", 1) };
-        data["S"].Columns.Add(new ColumnInfo { Name = "Keep", DisplayName = "Keep" });
-        data["S"].Items[0].Fields["Keep"] = 1;
+        data["S"].Columns.Add(new ColumnInfo { Name = "Left", DisplayName = "Left" });
+        data["S"].Items[0].Fields["Left"] = 1;
 
-        host.Get<IImportService>().ApplyExcelColumnMappings(data, new Dictionary<string, string> { ["Code"] = "Title", ["Keep"] = " " });
+        host.Get<IImportService>().ApplyExcelColumnMappings(data, new Dictionary<string, string> { ["Code"] = "Title", ["Left"] = " " });
 
-        Assert.Equal(new[] { "Title", "Keep" }, data["S"].Columns.Select(c => c.Name));
-        Assert.Equal("Title", data["S"].Columns[0].DisplayName);
-        Assert.Equal(new[] { "Title", "Keep" }, data["S"].Items[0].Fields.Keys);
+        Assert.Equal("Title", data["S"].Columns.Single().DisplayName);
+        Assert.Equal(new[] { "Title" }, data["S"].Items[0].Fields.Keys);
     }
 
     [Theory]

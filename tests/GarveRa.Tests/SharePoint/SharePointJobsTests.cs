@@ -155,7 +155,7 @@ public sealed class SharePointJobsTests : IDisposable
 
         var options = new BusinessImportOptions
         {
-            BusinessKeyColumns = ["OrderNo"], DuplicatePolicy = DuplicateRecordPolicy.UpdateExisting,
+            BusinessKeyColumns = ["OrderNo"], DuplicatePolicy = DuplicateRecordPolicy.UpdateExisting, ReplaceExistingValues = true,
             MissingKeyHandling = MissingKeyPolicy.SkipRow, InFileDuplicateHandling = InFileDuplicatePolicy.KeepFirst,
         };
         var keys = new List<string> { "OrderNo" };
@@ -183,6 +183,63 @@ public sealed class SharePointJobsTests : IDisposable
         var failedLine = File.ReadAllLines(failedCsv).Skip(1).Single();
         Assert.Contains("C3", failedLine);
         Assert.Contains("Title", failedLine);
+    }
+
+    [Fact]
+    public async Task Business_key_import_writes_mapped_columns_and_defaults_and_keeps_existing_values()
+    {
+        var existing = _g.AddOrder("Old", "A-100", 10, 1);
+        var path = Path.Combine(_g.TempDir, "mapped.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("Orders");
+            object[][] cells = [["No", "Name", "Amount"], ["A-100", "New", 12.5], ["B-200", "Second", 20]];
+            for (var r = 0; r < cells.Length; r++)
+                for (var c = 0; c < cells[r].Length; c++)
+                    ws.Cell(r + 1, c + 1).Value = XLCellValue.FromObject(cells[r][c]);
+            wb.SaveAs(path);
+        }
+        var options = new BusinessImportOptions
+        {
+            BusinessKeyColumns = ["OrderNo"], DuplicatePolicy = DuplicateRecordPolicy.UpdateExisting,
+            DefaultValues = new() { ["Paid"] = true }, // ReplaceExistingValues stays off, as on the options page
+        };
+        // "Amount" is left at "(Do not import)", so the wizard's mapping for the file does not name it.
+        var mappings = new Dictionary<string, IReadOnlyDictionary<string, string>>
+        {
+            [path] = new Dictionary<string, string> { ["No"] = "OrderNo", ["Name"] = "Title" },
+        };
+
+        var excel = await _g.Import.ImportMergeMappedSourceFilesAsync([path], mappings);
+        var resolved = await _g.Import.UpdateLookupStringValuesToLookupIdsAsync(excel, Token, _g.Site.Id, _g.Orders.Id);
+        var analysis = await _g.Import.AnalyzeBusinessKeysAsync(resolved, Token, _g.Site.Id, _g.Orders.Id, ["OrderNo"], options);
+        var result = await _g.Import.ProcessBusinessKeyAnalysisAsync(analysis, _g.Tokens, importOptions: options);
+
+        Assert.Empty(result.Errors);
+        Assert.Equal(("Old", "10"), (_g.Field(existing, "Title"), _g.Field(existing, "Amount")));
+        var inserted = _g.Orders.Items.Values.Single(i => i.Id != existing).Fields;
+        Assert.Equal(("Second", "true"), (inserted["Title"]?.ToString(), inserted["Paid"]?.ToString()));
+        Assert.False(inserted.ContainsKey("Amount"));
+    }
+
+    [Fact]
+    public async Task Imports_dates_whatever_the_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("da-DK");
+        try
+        {
+            var row = new ItemInfo { ExcelRowNumber = 2, Fields = new() { ["Title"] = "Dated", ["Due"] = new DateTime(2026, 2, 1) } };
+            var result = await _g.Import.ImportExcelDataToSharePointListBatchAsync(
+                new() { ["Sheet1"] = [row] }, _g.Tokens, _g.Site.Id, _g.Orders.Id);
+
+            Assert.Equal(0, result.TotalFailedItems);
+            Assert.Equal("2026-02-01T00:00:00Z", _g.Field(1, "Due"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]

@@ -88,7 +88,8 @@ namespace GarveRa.Services.Services.Import
                 Action<ImportFileReadProgress>? fileProgress = null);
 
         /// <summary>
-        /// Mutates excelData in place, renaming headers found in the map to their list field keys.
+        /// Mutates excelData in place, renaming headers found in the map to their list field keys;
+        /// headers that the map leaves out are dropped with their values.
         /// </summary>
         void ApplyExcelColumnMappings(Dictionary<string, ListColumnsAndItemsResult> excelData, IReadOnlyDictionary<string, string> excelHeaderToSharePointFieldKey);
 

@@ -119,10 +119,12 @@ namespace GarveRa.Services.Services.Import
                 }
                 else
                 {
-                    _logger.LogDebug("Retrieving SharePoint list items with business key columns");
+                    // Every field is fetched, not only the key columns: a matched item must carry
+                    // the values the import would replace, so that existing values can be kept.
+                    _logger.LogDebug("Retrieving SharePoint list items with all their fields");
                     var sharepointStopwatch = System.Diagnostics.Stopwatch.StartNew();
                     sharepointListItems = await GetListItemsByColumnsAsync(
-                        accessToken, siteId, listId, businessKeyColumns, true);
+                        accessToken, siteId, listId, null, true);
                     sharepointStopwatch.Stop();
 
                     _logger.LogInformation("Retrieved {SharePointItemCount} existing items from SharePoint list in {RetrievalTime}ms",
@@ -281,6 +283,8 @@ namespace GarveRa.Services.Services.Import
                         {
                             // Process Excel item fields for business key analysis
                             var processedItem = ProcessItemFields(excelItem, sharepointListColumns, businessOpts);
+                            // Defaults fill empty fields here, as the pre-import validation applies them.
+                            processedItem.Fields = DataProcessingUtility.ApplyDefaultValues(processedItem.Fields, businessOpts.DefaultValues, true)!;
 
                             // Map selected column names to actual column names for this sheet
                             var mappedColumns = new List<string>();

@@ -104,7 +104,8 @@ public partial class ImportService : IImportService
             {
                 // Missing-key rows are handled before new and matching rows. Because of this
                 // order, FailImport stops the run before any insert or update has been sent.
-                if (businessKeyAnalysis.MissingKeyItems.Any())
+                // Every sheet has an entry, empty or not, so only sheets holding rows count.
+                if (businessKeyAnalysis.MissingKeyItems.Values.Any(items => items.Count > 0))
                 {
                     var missingKeyItemCount = businessKeyAnalysis.MissingKeyItems.Values.Sum(items => items.Count);
                     _logger.LogInformation("Processing {MissingKeyItemCount} items with missing business keys using policy: {MissingKeyPolicy}",
@@ -117,9 +118,6 @@ public partial class ImportService : IImportService
                     switch (importOptions.MissingKeyHandling)
                     {
                         case MissingKeyPolicy.FailImport:
-                            // Any() can be true while the summed count is zero, because categories
-                            // may be present with empty lists. In that case FailImport lets the
-                            // import continue.
                             if (missingKeyItemCount > 0)
                             {
                                 _logger.LogError("Import failed due to MissingKeyPolicy.FailImport: {MissingKeyItemCount} items with missing business keys",

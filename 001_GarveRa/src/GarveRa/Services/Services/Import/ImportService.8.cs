@@ -701,12 +701,12 @@ public partial class ImportService : IImportService
         else if (value is DateTime dateTimeValue)
         {
             // 日期时间转换为ISO 8601格式字符串
-            return dateTimeValue.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return dateTimeValue.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
         }
         else if (value is DateTimeOffset dateTimeOffsetValue)
         {
             // DateTimeOffset转换为ISO 8601格式字符串
-            return dateTimeOffsetValue.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return dateTimeOffsetValue.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
         }
         else
         {

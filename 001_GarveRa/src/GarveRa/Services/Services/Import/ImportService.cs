@@ -180,11 +180,15 @@ namespace GarveRa.Services.Services.Import
             foreach (var sheet in excelData)
             {
                 var listData = sheet.Value;
+                // Columns with a blank name, left out of the mapping or mapped to a blank target
+                // ("Do not import") are dropped, so they never reach the list.
+                listData.Columns.RemoveAll(column => string.IsNullOrWhiteSpace(column.Name) ||
+                    !excelHeaderToSharePointFieldKey.TryGetValue(column.Name, out var target) ||
+                    string.IsNullOrWhiteSpace(target));
 
                 foreach (var column in listData.Columns)
                 {
-                    // Columns with a blank name, or mapped to a blank target, keep their current
-                    // name. DisplayName is overwritten with the same key as Name.
+                    // DisplayName is overwritten with the same key as Name.
                     if (!string.IsNullOrWhiteSpace(column.Name) &&
                         excelHeaderToSharePointFieldKey.TryGetValue(column.Name, out var mapped) &&
                         !string.IsNullOrWhiteSpace(mapped))
@@ -198,7 +202,8 @@ namespace GarveRa.Services.Services.Import
                 {
                     // The dictionary is rebuilt, not renamed in place, because keys cannot be
                     // changed in place. If a mapped name equals another field's key, whichever is
-                    // written later overwrites the earlier value.
+                    // written later overwrites the earlier value. A field that the mapping leaves
+                    // out, or maps to a blank target, is dropped with its column.
                     var newFields = new Dictionary<string, object?>();
                     foreach (var field in item.Fields)
                     {
@@ -207,10 +212,6 @@ namespace GarveRa.Services.Services.Import
                         {
                             // Unlike the column loop, an empty field key is still looked up here.
                             newFields[tracked] = field.Value;
-                        }
-                        else
-                        {
-                            newFields[field.Key] = field.Value;
                         }
                     }
 
