@@ -110,6 +110,17 @@ namespace GarveRa.WPF.ViewModels
                 var plannedWrites = analysis.NewItems.Values.Sum(v => v.Count)
                     + (options.DuplicatePolicy == DuplicateRecordPolicy.Skip ? 0 : analysis.MatchingItems.Values.Sum(v => v.Count))
                     + (options.MissingKeyHandling == MissingKeyPolicy.InsertAnyway ? analysis.MissingKeyItems.Values.Sum(v => v.Count) : 0);
+                if (options.PreviewMode)
+                {
+                    // Preview only: nothing is written; the ready screen comes back with what a run would write.
+                    dispatcher.Invoke(() =>
+                    {
+                        StatusMessage = $"Preview only: nothing was written. The import would write {plannedWrites:N0} row(s).";
+                        CanStartImport = true;
+                    });
+                    return;
+                }
+
                 dispatcher.Invoke(() =>
                 {
                     // A resume keeps the first run's plan so the bar continues where it stopped.
@@ -125,6 +136,7 @@ namespace GarveRa.WPF.ViewModels
                 var result = await _importService.ProcessBusinessKeyAnalysisAsync(
                     analysis,
                     _accessTokenProvider,
+                    batchSize: options.BatchSize,
                     importOptions: options,
                     progressCallback: HandleProgressUpdate,
                     cancellationToken: cancellationToken).ConfigureAwait(false);

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using GarveRa.WPF.ViewModels;
 
 namespace GarveRa.WPF.Views;
 
@@ -10,5 +12,13 @@ public partial class BusinessImportOptionsView : UserControl
     public BusinessImportOptionsView()
     {
         InitializeComponent();
+    }
+
+    private void BusinessImportOptionsView_OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is BusinessImportOptionsViewModel viewModel)
+        {
+            _ = viewModel.RefreshImportableRowCountAsync();
+        }
     }
 }
