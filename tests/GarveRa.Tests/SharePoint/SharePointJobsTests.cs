@@ -65,6 +65,9 @@ public sealed class SharePointJobsTests : IDisposable
         Assert.Equal(new[] { 2, 4, 5 }, reports);
         Assert.Equal(new[] { "1", "2", "3", "4", "5" }, all.Select(i => i.Id));
         Assert.Equal("Order 2", all[1].Fields["Title"]);
+        Assert.Equal("Order 2", all[1].Title);
+        Assert.Equal(_g.Orders.Items[2].Created, all[1].Created);
+        Assert.Equal(_g.Orders.Items[2].Modified, all[1].Modified);
         Assert.Equal(3.0, Convert.ToDouble(all[1].Fields["Amount"], System.Globalization.CultureInfo.InvariantCulture));
         Assert.Equal(new[] { "Amount", "OrderNo" }, byColumns[4].Fields.Keys.Order());
         Assert.Equal("N5", byColumns[4].Fields["OrderNo"]);

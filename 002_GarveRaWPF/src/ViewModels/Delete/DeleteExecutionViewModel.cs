@@ -200,6 +200,8 @@ public partial class DeleteExecutionViewModel : ObservableObject
                 deletedKeys.AddRange(previous.Items.Select(i => (i.SiteId, i.ListId, i.ItemId)));
             }
 
+            // Only user-column values are saved, as the Duplicates snapshot does, so Restore can recreate the items.
+            var userColumnKeys = DuplicateRestoreFieldMapper.GetUserColumnFieldKeysFromColumns(_wizardData.LoadedColumns);
             var snapshot = new DuplicateRollbackSnapshot
             {
                 SnapshotId = Guid.NewGuid().ToString("N"),
@@ -214,7 +216,7 @@ public partial class DeleteExecutionViewModel : ObservableObject
                     ItemId = i.ItemId,
                     Created = i.CreatedDateTime,
                     Modified = i.ModifiedDateTime,
-                    FieldsJson = JsonSerializer.Serialize(i.FieldValues),
+                    FieldsJson = JsonSerializer.Serialize(i.FieldValues.Where(kv => userColumnKeys.Contains(kv.Key)).ToDictionary()),
                 }).ToList(),
             };
 

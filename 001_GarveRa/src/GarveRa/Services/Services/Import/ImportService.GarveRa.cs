@@ -119,6 +119,11 @@ public partial class ImportService
                 }
             }
 
+            // Title, Created and Modified stand among the fields.
+            itemInfo.Title = itemInfo.Fields.GetValueOrDefault("Title")?.ToString();
+            itemInfo.Created = TryParseSharePointDateField(itemInfo.Fields.GetValueOrDefault("Created"));
+            itemInfo.Modified = TryParseSharePointDateField(itemInfo.Fields.GetValueOrDefault("Modified"));
+
             target.Add(itemInfo);
         }
     }
