@@ -81,6 +81,7 @@ public partial class ExportExecutionViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(StartExportCommand))]
     [NotifyPropertyChangedFor(nameof(ShowReadyScreen))]
     [NotifyPropertyChangedFor(nameof(ShowDashboard))]
+    [NotifyPropertyChangedFor(nameof(ShowSuccessActions))]
     private bool _isCompleted;
 
     /// <summary>True while a cancelled export is winding down (stop clicked, run not finished).</summary>
