@@ -1,6 +1,8 @@
 // Stand-in for Microsoft Graph / SharePoint Online (a server that can't be had here): an
-// HttpMessageHandler answering the Graph v1.0 calls the service library makes (gaps/services-001.md §5)
-// from the in-memory SharePointStore. It is handed to the named HttpClient "MicrosoftGraph" as its
+// HttpMessageHandler answering the Graph v1.0 calls the service library makes from the in-memory
+// SharePointStore: GET of me, sites (search, subsites), lists, columns, content types and items; POST of
+// items, PATCH of an item's fields, DELETE of items; $expand=fields, paging with @odata.nextLink, $batch
+// and Graph-shaped errors. It is handed to the named HttpClient "MicrosoftGraph" as its
 // primary handler, so the code keeps its https://graph.microsoft.com/v1.0 URLs.
 using System.Globalization;
 using System.Net;
