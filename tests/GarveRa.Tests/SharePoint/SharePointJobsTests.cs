@@ -196,7 +196,7 @@ public sealed class SharePointJobsTests : IDisposable
         using (var wb = new XLWorkbook())
         {
             var ws = wb.AddWorksheet("Orders");
-            object[][] cells = [["No", "Name", "Amount"], ["A-100", "New", 12.5], ["B-200", "Second", 20]];
+            object[][] cells = [["No", "Name", "Amount", "Customer"], ["A-100", "New", 12.5, "Fabrikam"], ["B-200", "Second", 20, "Fabrikam"]];
             for (var r = 0; r < cells.Length; r++)
                 for (var c = 0; c < cells[r].Length; c++)
                     ws.Cell(r + 1, c + 1).Value = XLCellValue.FromObject(cells[r][c]);
@@ -210,7 +210,7 @@ public sealed class SharePointJobsTests : IDisposable
         // "Amount" is left at "(Do not import)", so the wizard's mapping for the file does not name it.
         var mappings = new Dictionary<string, IReadOnlyDictionary<string, string>>
         {
-            [path] = new Dictionary<string, string> { ["No"] = "OrderNo", ["Name"] = "Title" },
+            [path] = new Dictionary<string, string> { ["No"] = "OrderNo", ["Name"] = "Title", ["Customer"] = "Customer" },
         };
 
         var excel = await _g.Import.ImportMergeMappedSourceFilesAsync([path], mappings);
@@ -219,7 +219,7 @@ public sealed class SharePointJobsTests : IDisposable
         var result = await _g.Import.ProcessBusinessKeyAnalysisAsync(analysis, _g.Tokens, importOptions: options);
 
         Assert.Empty(result.Errors);
-        Assert.Equal(("Old", "10"), (_g.Field(existing, "Title"), _g.Field(existing, "Amount")));
+        Assert.Equal(("Old", "10", "1"), (_g.Field(existing, "Title"), _g.Field(existing, "Amount"), _g.Field(existing, "CustomerLookupId")));
         var inserted = _g.Orders.Items.Values.Single(i => i.Id != existing).Fields;
         Assert.Equal(("Second", "true"), (inserted["Title"]?.ToString(), inserted["Paid"]?.ToString()));
         Assert.False(inserted.ContainsKey("Amount"));

@@ -302,10 +302,12 @@ namespace GarveRa.Services.Services.Import
                 };
                 
                 // Only fields whose key is in the requested set, compared case-insensitively, are
-                // copied. All other fields of the item are dropped.
+                // copied, and the "{Name}LookupId" field of a requested lookup column. All other
+                // fields of the item are dropped.
                 foreach (var kvp in item.Fields)
                 {
-                    if (allRequestedColumnNames.Contains(kvp.Key))
+                    if (allRequestedColumnNames.Contains(kvp.Key)
+                        || (kvp.Key.EndsWith("LookupId", StringComparison.OrdinalIgnoreCase) && allRequestedColumnNames.Contains(kvp.Key[..^"LookupId".Length])))
                     {
                         filteredItem.Fields[kvp.Key] = kvp.Value;
                     }
