@@ -48,6 +48,22 @@ public class FileServiceTests
         Assert.Equal(true, first["Paid"]);
         Assert.Null(orders.Items[1].Fields["Due"]);
         Assert.Equal("Contoso", Assert.Single(sheets["Customers"].Items).Fields["Name"]);
+
+        // A blank header cell leaves the next columns under their own names.
+        var gapsPath = Path.Combine(host.Folder, "gaps.xlsx");
+        using (var gaps = new XLWorkbook())
+        {
+            var ws = gaps.AddWorksheet("Gaps");
+            ws.Cell(1, 1).Value = "Code";
+            ws.Cell(1, 3).Value = "Amount";
+            ws.Cell(2, 1).Value = "B-1";
+            ws.Cell(2, 2).Value = "stray";
+            ws.Cell(2, 3).Value = 3;
+            gaps.SaveAs(gapsPath);
+        }
+
+        var gapRow = Assert.Single((await host.Get<IFileService>().ImportExcelFileAsync(gapsPath))["Gaps"].Items).Fields;
+        Assert.Equal(("B-1", 3d, 2), (gapRow["Code"], gapRow["Amount"], gapRow.Count));
     }
 
     [Fact]
@@ -71,6 +87,8 @@ public class FileServiceTests
         Assert.Equal(true, jane["Member"]);
         Assert.Equal("said \"hi\"", jane["Note"]);
         Assert.Equal("x", sheet.Value.Items[1].Fields["Age"]);
+        var gapRow = Assert.Single(Assert.Single(await files.ImportCSVFileAsync(host.WriteFile("gap.csv", "Name,,Age\nAl,stray,5\n"))).Value.Items).Fields;
+        Assert.Equal(("Al", 5d, 2), (gapRow["Name"], gapRow["Age"], gapRow.Count));
 
         Assert.Equal(new[] { "Name", "Age", "Born", "Member", "Note" }, await files.GetCsvColumnHeadersAsync(path));
         var types = await files.GetCsvColumnInferredTypesFromFirstDataRowAsync(path);

@@ -110,6 +110,7 @@ namespace GarveRa.Services.Services.File
                     var headerRow = firstRow;
                     var columnCount = 0;
                     var emptyHeaderCount = 0;
+                    var columnPositions = new Dictionary<int, int>();
                     
                     for (int col = firstColumn.ColumnNumber(); col <= lastColumn.ColumnNumber(); col++)
                     {
@@ -132,6 +133,7 @@ namespace GarveRa.Services.Services.File
                                 IsSystemColumn = false
                             };
                             
+                            columnPositions[col] = sheetResult.Columns.Count;
                             sheetResult.Columns.Add(columnInfo);
                             columnCount++;
                             _logger.LogDebug("Added column '{ColumnName}' (position {ColumnIndex}) to worksheet '{SheetName}'", 
@@ -179,12 +181,11 @@ namespace GarveRa.Services.Services.File
                             }
 
                             // Map the cell to the corresponding column name
-                            var columnIndex = col - firstColumn.ColumnNumber();
+                            var columnIndex = columnPositions.TryGetValue(col, out var position) ? position : -1;
                             // The columns list holds only non-blank headers, in sheet order. The
-                            // index counts from the first used column, so it lines up with a sheet
-                            // column only while no blank header comes before it. Cells past the
-                            // end of the list are counted for hasData but never stored.
-                            if (columnIndex < sheetResult.Columns.Count)
+                            // index is the sheet column's position in that list. Cells under a
+                            // blank header are counted for hasData but never stored.
+                            if (columnIndex >= 0 && columnIndex < sheetResult.Columns.Count)
                             {
                                 var columnName = sheetResult.Columns[columnIndex].Name;
                                 object? cellValue = null;
@@ -443,12 +444,11 @@ namespace GarveRa.Services.Services.File
                             hasData = true;
                         }
 
-                        // As in the Excel path, the index refers to the list of non-blank headers,
-                        // so it matches the file column only while no blank header comes before
-                        // it.
-                        if (col < sheetResult.Columns.Count)
+                        // As in the Excel path, fields under a blank header are skipped and the
+                        // others take the header of their own file column.
+                        if (!string.IsNullOrWhiteSpace(headers[col]))
                         {
-                            var columnName = sheetResult.Columns[col].Name;
+                            var columnName = headers[col].Trim();
                             object? value = null;
 
                             if (!string.IsNullOrEmpty(rawValue))
