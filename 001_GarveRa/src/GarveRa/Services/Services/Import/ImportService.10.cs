@@ -34,6 +34,7 @@ public partial class ImportService : IImportService
         Action<ImportProgressInfo>? progressCallback,
         CancellationToken cancellationToken)
     {
+        List<int>? unrecordedItems = null;
         try
         {
             using var httpClient = _httpClientFactory.CreateClient(MicrosoftGraphClientName);
@@ -274,6 +275,8 @@ public partial class ImportService : IImportService
                         }
                     }
 
+                    unrecordedItems = itemsToRetry.Select(t => t.itemIndex).ToList();
+
                     // Throttled items are retried exactly once; whatever still fails here is
                     // recorded as failed, with no further retry.
                     if (itemsToRetry.Count > 0)
@@ -327,6 +330,7 @@ public partial class ImportService : IImportService
                                         // "2" resolves to the second throttled item and then to
                                         // its original row index.
                                         var itemIndex = itemsToRetry[requestId - 1].itemIndex;
+                                        unrecordedItems.Remove(itemIndex);
 
                                         if (statusCodeValue >= 200 && statusCodeValue < 300)
                                         {
@@ -491,14 +495,20 @@ public partial class ImportService : IImportService
         {
             sheetResult.Errors.Add($"Batch processing failed for sheet '{sheetName}': {ex.Message}");
 
+            var remainingIndexes = unrecordedItems ?? Enumerable.Range(0, batchItems.Count).ToList();
+
             lock (sheetResult)
             {
-                sheetResult.FailedItems += batchItems.Count;
-                importResult.TotalFailedItems += batchItems.Count;
+                sheetResult.FailedItems += remainingIndexes.Count;
+                importResult.TotalFailedItems += remainingIndexes.Count;
             }
 
-            for (int i = 0; i < batchItems.Count; i++)
+            foreach (var i in remainingIndexes)
             {
+                if (i < 0 || i >= batchItems.Count)
+                {
+                    continue;
+                }
                 var item = batchItems[i];
                 var failedItem = new FailedItemInfo
                 {
