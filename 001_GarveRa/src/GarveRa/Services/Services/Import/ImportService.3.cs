@@ -711,10 +711,10 @@ namespace GarveRa.Services.Services.Import
                     }
                     catch (Exception ex)
                     {
-                        // A failure on a later page is logged and stops paging. The items gathered
-                        // so far are still returned rather than an exception.
+                        // A failure on a later page is logged and rethrown, so no partial list is
+                        // returned.
                         _logger.LogError(ex, "Error retrieving next page of items from site {SiteId}, list {ListId}", siteId, listId);
-                        break;
+                        throw;
                     }
                 }
 
@@ -723,7 +723,7 @@ namespace GarveRa.Services.Services.Import
             }
             catch (Exception ex)
             {
-                // Only a failure on the first request reaches here. It is logged and rethrown, so
+                // A failure on any page reaches here. It is logged and rethrown, so
                 // the caller gets no partial list.
                 _logger.LogError(ex, "Error retrieving items from site {SiteId}, list {ListId}", siteId, listId);
                 throw;
