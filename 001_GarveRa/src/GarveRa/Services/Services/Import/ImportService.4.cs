@@ -367,8 +367,7 @@ namespace GarveRa.Services.Services.Import
                                 sheetData.Key, ex.Message);
 
                             // Add to new items for processing (import will handle individual item errors)
-                            var processedItem = ProcessItemFields(excelItem, sharepointListColumns, businessOpts);
-                            sheetNewItems.Add(processedItem);
+                            sheetNewItems.Add(excelItem);
                             sheetErrors++;
                             totalErrorItems++;
                             // Error rows are counted both as errors and as new items, so the final
