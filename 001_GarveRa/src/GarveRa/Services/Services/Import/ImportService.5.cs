@@ -399,6 +399,7 @@ public partial class ImportService : IImportService
                 }
 
                 cumulativeResult.Errors.Add($"Error processing business key analysis: {ex.Message}");
+                cumulativeResult.Failed = true;
                 // The callback receives the error text so the UI can show why the import stopped.
                 progressInfo.StatusMessage = $"Error: {ex.Message}";
                 progressCallback?.Invoke(progressInfo);
