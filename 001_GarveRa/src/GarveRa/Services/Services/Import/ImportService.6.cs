@@ -116,8 +116,10 @@ namespace GarveRa.Services.Services.Import
                         // A required column must use the same normalization as the Excel names, or
                         // otherwise identical names would not match.
                         var normalizedSharePointName = requiredColumn.Name?.Replace(" ", "").ToLowerInvariant() ?? string.Empty;
+                        var normalizedSharePointDisplayName = requiredColumn.DisplayName?.Replace(" ", "").ToLowerInvariant() ?? string.Empty;
 
-                        if (!normalizedExcelColumns.Contains(normalizedSharePointName))
+                        if (!normalizedExcelColumns.Contains(normalizedSharePointName) &&
+                            !(normalizedSharePointDisplayName.Length > 0 && normalizedExcelColumns.Contains(normalizedSharePointDisplayName)))
                         {
                             sheetValidation.IsValid = false;
                             missingCount++;
@@ -149,7 +151,7 @@ namespace GarveRa.Services.Services.Import
                     {
                         var normalizedExcelColumnName = excelColumn.Name?.Replace(" ", "").ToLowerInvariant() ?? string.Empty;
                         // Extra Excel columns are matched against DisplayName, whereas the
-                        // required-column check above matches Name.
+                        // required-column check above accepts Name or DisplayName.
                         var existsInSharePoint = listColumns.Any(sp => 
                             sp.DisplayName?.Replace(" ", "").ToLowerInvariant() == normalizedExcelColumnName);
 
