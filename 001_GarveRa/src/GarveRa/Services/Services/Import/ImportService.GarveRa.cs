@@ -76,9 +76,9 @@ public partial class ImportService
                 catch (Exception pageEx)
                 {
                     _logger.LogError(pageEx, "Error retrieving next page of items from site {SiteId}, list {ListId}", siteId, listId);
-                    // A failure on a later page stops paging and returns the items already
-                    // gathered. Only a first-page failure reaches the outer catch and is rethrown.
-                    break;
+                    // A failure on a later page stops paging and is rethrown, so the caller never
+                    // receives a partial item list as if it were complete.
+                    throw;
                 }
             }
 
