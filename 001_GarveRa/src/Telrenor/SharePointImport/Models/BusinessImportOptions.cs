@@ -454,6 +454,7 @@ public static class BusinessImportOptionsExample
             .ForList("Contacts")
             .WithBusinessKey("FirstName", "LastName", "Email") // Composite business key
             .WithDuplicatePolicy(DuplicateRecordPolicy.UpdateExisting)
+            .ReplaceExistingValues(true)
             .ReplaceOnlyIfNotEmpty(true) // Only update non-empty values
             .WithDefaultValue("Country", "USA")
             .RequireFields("PhoneNumber", "Department")
