@@ -276,8 +276,8 @@ public partial class App : Application
 
     protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
     {
-        // Prevent shutdown during session ending
-        e.Cancel = true;
+        // Allow the session to end normally
+        e.Cancel = false;
         base.OnSessionEnding(e);
     }
     public static void ShutdownApplication()
