@@ -37,13 +37,24 @@ public class DuplicateTests
     [Fact]
     public async Task Scan_groups_items_by_trimmed_case_insensitive_business_key_and_skips_empty_keys()
     {
-        var (sp, _, _, _, groups) = await ScanAsync();
+        var (sp, graph, siteId, listId, groups) = await ScanAsync();
         using var _ = sp;
 
         Assert.Equal(["A1", "B2"], groups.Select(g => g.BusinessKeyDisplay));
         Assert.Equal(["Ann", "Ann B", "Cy"], groups[0].Items.Select(Title));
         Assert.All(groups, g => Assert.Equal(DuplicateResolutionAction.KeepSelected, g.ResolutionAction));
         Assert.All(groups, g => Assert.Contains(g.SelectedItemToKeep!, g.Items));
+
+        // With two key columns, rows blank in both still have an empty key and are skipped.
+        graph.Store.AddItem(siteId, listId, new Dictionary<string, object?> { ["Title"] = "Gus", ["Code"] = "" });
+        var code = (await sp.GetRequiredService<IImportService>().GetListColumnsAsync(Token, siteId, listId)).Single(c => c.Name == "Code");
+        var twoKeys = new DuplicateBusinessKeySelection
+        {
+            SiteId = siteId, ListId = listId, ListName = "Customers", SelectedColumns = [code, new() { Name = "Region", DisplayName = "Region" }],
+        };
+        var twoKeyGroups = await sp.GetRequiredService<IDuplicateDetectionService>().ScanAsync(
+            [twoKeys], new DuplicateScanOptions { ComparisonMode = DuplicateComparisonMode.WithinEachList }, null, CancellationToken.None);
+        Assert.Equal(["A1 | ", "B2 | "], twoKeyGroups.Select(g => g.BusinessKeyDisplay));
     }
 
     [Fact]

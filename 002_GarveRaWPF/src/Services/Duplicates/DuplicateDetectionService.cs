@@ -292,7 +292,9 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
         }
 
         var display = string.Join(" | ", names);
-        var normalized = string.Join(KeyPartSeparator.ToString(), values);
+        var normalized = values.All(string.IsNullOrEmpty)
+            ? string.Empty
+            : string.Join(KeyPartSeparator.ToString(), values);
         return (display, normalized);
     }
 
