@@ -74,12 +74,11 @@ internal static class DuplicateRollbackSnapshotHelper
                               .Where(i => keepSet.Contains(ComposeKey(i.SiteId, i.ListId, i.ItemId)))
                               .ToList();
 
-    // Delete the old file before writing the new one.
-    cache.Delete(existingSnapshotPath);
+    // The old file is deleted only after the new one has been written.
     cancellationToken.ThrowIfCancellationRequested();
 
-    // The old file is already gone here, so if the trimmed list is empty no file remains and null
-    // is returned.
+    // If the trimmed list is empty, the old file is removed, no file remains and null is
+    // returned.
     snapshot.Items = trimmedItems;
     snapshot.CreatedAtUtc = DateTime.UtcNow;
 
@@ -87,10 +86,13 @@ internal static class DuplicateRollbackSnapshotHelper
     // exists on disk.
     if (trimmedItems.Count == 0)
     {
+      cache.Delete(existingSnapshotPath);
       return null;
     }
 
-    return await cache.SaveSnapshotAsync(snapshot, cancellationToken).ConfigureAwait(false);
+    var trimmedPath = await cache.SaveSnapshotAsync(snapshot, cancellationToken).ConfigureAwait(false);
+    cache.Delete(existingSnapshotPath);
+    return trimmedPath;
   }
 
   /// <summary>
@@ -147,21 +149,25 @@ internal static class DuplicateRollbackSnapshotHelper
     // The merged snapshot gets a fresh timestamp, so it reads as newer than either source.
     existing.CreatedAtUtc = DateTime.UtcNow;
 
-    // Delete the old file before writing the new one.
+    // The old file is deleted only after the new one has been written.
+    cancellationToken.ThrowIfCancellationRequested();
+
+    // Saving is skipped when both snapshots were empty, and the old file is deleted.
+    if (existing.Items.Count == 0)
+    {
+      if (!string.IsNullOrWhiteSpace(existingSnapshotPath))
+      {
+        cache.Delete(existingSnapshotPath);
+      }
+      return null;
+    }
+
+    var mergedPath = await cache.SaveSnapshotAsync(existing, cancellationToken).ConfigureAwait(false);
     if (!string.IsNullOrWhiteSpace(existingSnapshotPath))
     {
       cache.Delete(existingSnapshotPath);
     }
-    cancellationToken.ThrowIfCancellationRequested();
-
-    // Saving is skipped when both snapshots were empty, after the old file has already been
-    // deleted.
-    if (existing.Items.Count == 0)
-    {
-      return null;
-    }
-
-    return await cache.SaveSnapshotAsync(existing, cancellationToken).ConfigureAwait(false);
+    return mergedPath;
   }
 
   private static readonly StringComparer OrdinalIgnoreComparer = StringComparer.OrdinalIgnoreCase;
