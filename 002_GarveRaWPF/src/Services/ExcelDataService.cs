@@ -26,6 +26,7 @@ namespace GarveRa.WPF.Services
         private readonly object _cacheLock = new object();
         private readonly int _maxCacheSize = 10;
         private XLWorkbook? _currentWorkbook;
+        private string? _currentWorkbookPath;
         private readonly object _workbookLock = new object();
 
         public event EventHandler? DataChanged;
@@ -295,7 +296,7 @@ namespace GarveRa.WPF.Services
                 lock (_workbookLock)
                 {
                     // Check if workbook is already initialized for this file
-                    if (_currentWorkbook != null && _currentFilePath != filePath)
+                    if (_currentWorkbook != null && _currentWorkbookPath != filePath)
                     {
                         _currentWorkbook.Dispose();
                         _currentWorkbook = null;
@@ -303,7 +304,7 @@ namespace GarveRa.WPF.Services
 
                     // Reuse is keyed only on the path, so a file changed on disk since it was
                     // opened is not reloaded here.
-                    if (_currentWorkbook != null && _currentFilePath == filePath)
+                    if (_currentWorkbook != null && _currentWorkbookPath == filePath)
                     {
                         _logger.LogDebug("Workbook already initialized for file: {FilePath}", filePath);
                         return true;
@@ -318,6 +319,7 @@ namespace GarveRa.WPF.Services
                 lock (_workbookLock)
                 {
                     _currentWorkbook = workbook;
+                    _currentWorkbookPath = filePath;
                     // The path field is set directly, without the property, so opening a workbook
                     // by itself does not raise DataChanged.
                     _currentFilePath = filePath;

@@ -10,6 +10,7 @@ public class ExcelDataServiceTests
     public async Task Reads_sheet_names_headers_and_a_capped_row_preview_of_a_workbook()
     {
         var path = Path.Combine(Path.GetTempPath(), $"garvera-{Guid.NewGuid():N}.xlsx");
+        var otherPath = Path.Combine(Path.GetTempPath(), $"garvera-{Guid.NewGuid():N}.xlsx");
         using (var workbook = new XLWorkbook())
         {
             var sheet = workbook.AddWorksheet("Orders");
@@ -41,11 +42,25 @@ public class ExcelDataServiceTests
             Assert.Equal([2, 3], preview.Rows.Select(r => r.RowNumber));
             var amount = preview.Rows[1].Cells[1];
             Assert.Equal((2, "Amount", "30", "Number"), (amount.ColumnIndex, amount.ColumnName, amount.Value, amount.DataType));
+
+            // A cached sheet of the first file, after another file was opened, leaves the next
+            // uncached sheet read from the first file.
+            using (var other = new XLWorkbook())
+            {
+                other.AddWorksheet("Other").Cell(1, 1).Value = "Name";
+                other.SaveAs(otherPath);
+            }
+
+            await excel.GetOrLoadSheetDataAsync(path, "Orders");
+            await excel.GetOrLoadSheetDataAsync(otherPath, "Other");
+            await excel.GetOrLoadSheetDataAsync(path, "Orders");
+            Assert.Equal("Empty", (await excel.GetOrLoadSheetDataAsync(path, "Empty")).SheetName);
         }
         finally
         {
             excel.DisposeWorkbook();
             File.Delete(path);
+            File.Delete(otherPath);
         }
     }
 }
