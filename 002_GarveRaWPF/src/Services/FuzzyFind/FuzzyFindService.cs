@@ -618,7 +618,10 @@ public sealed class FuzzyFindService : IFuzzyFindService
 
         lock (_itemsLock)
         {
-            _items.AddRange(bucketed);
+            if (!ct.IsCancellationRequested)
+            {
+                _items.AddRange(bucketed);
+            }
         }
     }
 
