@@ -54,7 +54,7 @@ public sealed class WizardTemplateService : IWizardTemplateService
         ArgumentNullException.ThrowIfNull(template);
 
         var path = GetExportTemplatesPath();
-        var list = (await LoadExportTemplatesAsync().ConfigureAwait(false)).ToList();
+        var list = await LoadListForWriteAsync<ExportTemplate>(path).ConfigureAwait(false);
         UpsertById(list, template);
         await WriteListAtomicAsync(path, list).ConfigureAwait(false);
         _logger.LogDebug("Wizard template upserted: {Name} ({Id}) in {File}", template.Name, template.Id, Path.GetFileName(path));
@@ -65,7 +65,7 @@ public sealed class WizardTemplateService : IWizardTemplateService
         ArgumentNullException.ThrowIfNull(template);
 
         var path = GetImportTemplatesPath();
-        var list = (await LoadImportTemplatesAsync().ConfigureAwait(false)).ToList();
+        var list = await LoadListForWriteAsync<ImportTemplate>(path).ConfigureAwait(false);
         UpsertById(list, template);
         await WriteListAtomicAsync(path, list).ConfigureAwait(false);
         _logger.LogDebug("Wizard template upserted: {Name} ({Id}) in {File}", template.Name, template.Id, Path.GetFileName(path));
@@ -76,7 +76,7 @@ public sealed class WizardTemplateService : IWizardTemplateService
         ArgumentNullException.ThrowIfNull(template);
 
         var path = GetDeduplicationTemplatesPath();
-        var list = (await LoadDeduplicationTemplatesAsync().ConfigureAwait(false)).ToList();
+        var list = await LoadListForWriteAsync<DeduplicationTemplate>(path).ConfigureAwait(false);
         UpsertById(list, template);
         await WriteListAtomicAsync(path, list).ConfigureAwait(false);
         _logger.LogDebug("Wizard template upserted: {Name} ({Id}) in {File}", template.Name, template.Id, Path.GetFileName(path));
@@ -93,7 +93,7 @@ public sealed class WizardTemplateService : IWizardTemplateService
             case WizardTemplateKind.Import:
             {
                 var path = GetImportTemplatesPath();
-                var list = (await LoadImportTemplatesAsync().ConfigureAwait(false)).ToList();
+                var list = await LoadListForWriteAsync<ImportTemplate>(path).ConfigureAwait(false);
                 if (list.RemoveAll(t => t.Id == id) > 0)
                 {
                     await WriteListAtomicAsync(path, list).ConfigureAwait(false);
@@ -106,7 +106,7 @@ public sealed class WizardTemplateService : IWizardTemplateService
             case WizardTemplateKind.Deduplication:
             {
                 var path = GetDeduplicationTemplatesPath();
-                var list = (await LoadDeduplicationTemplatesAsync().ConfigureAwait(false)).ToList();
+                var list = await LoadListForWriteAsync<DeduplicationTemplate>(path).ConfigureAwait(false);
                 if (list.RemoveAll(t => t.Id == id) > 0)
                 {
                     await WriteListAtomicAsync(path, list).ConfigureAwait(false);
@@ -119,7 +119,7 @@ public sealed class WizardTemplateService : IWizardTemplateService
             case WizardTemplateKind.Export:
             {
                 var path = GetExportTemplatesPath();
-                var list = (await LoadExportTemplatesAsync().ConfigureAwait(false)).ToList();
+                var list = await LoadListForWriteAsync<ExportTemplate>(path).ConfigureAwait(false);
                 if (list.RemoveAll(t => t.Id == id) > 0)
                 {
                     await WriteListAtomicAsync(path, list).ConfigureAwait(false);
@@ -219,6 +219,20 @@ public sealed class WizardTemplateService : IWizardTemplateService
             _logger.LogDebug("Wizard templates load skipped: deserialize failed for {File} ({Reason})", fileName, ex.GetType().Name);
             return new List<T>();
         }
+    }
+
+    /// <summary>
+    /// Loads the list ahead of a rewrite; read or deserialize errors propagate so the file is kept.
+    /// </summary>
+    private static async Task<List<T>> LoadListForWriteAsync<T>(string path)
+    {
+        if (!File.Exists(path))
+        {
+            return new List<T>();
+        }
+
+        var json = await File.ReadAllTextAsync(path).ConfigureAwait(false);
+        return JsonSerializer.Deserialize<List<T>>(json, JsonOptions) ?? new List<T>();
     }
 
     private async Task WriteListAtomicAsync<T>(string finalPath, List<T> list)
