@@ -536,8 +536,9 @@ namespace GarveRa.WPF.ViewModels
             if (!string.IsNullOrWhiteSpace(NewBusinessKeyColumn) && !BusinessKeyColumns.Contains(NewBusinessKeyColumn))
             {
                 // Changing the list in place does not raise a change event for BusinessKeyColumns,
-                // so BusinessKeySummary is not refreshed here.
+                // so BusinessKeySummary is refreshed here explicitly.
                 BusinessKeyColumns.Add(NewBusinessKeyColumn);
+                OnPropertyChanged(nameof(BusinessKeySummary));
                 NewBusinessKeyColumn = string.Empty;
                 ValidateConfiguration();
             }
@@ -549,6 +550,7 @@ namespace GarveRa.WPF.ViewModels
             if (BusinessKeyColumns.Contains(columnName))
             {
                 BusinessKeyColumns.Remove(columnName);
+                OnPropertyChanged(nameof(BusinessKeySummary));
                 ValidateConfiguration();
             }
         }
@@ -842,14 +844,24 @@ namespace GarveRa.WPF.ViewModels
 
         public BusinessImportOptions? GetBusinessImportOptions()
         {
-            // With an invalid configuration this returns null and saves nothing. Otherwise it
+            // With an invalid configuration, or when saving fails, this returns null. Otherwise it
             // saves first and returns the options that were just written.
             if (!HasValidConfiguration)
             {
                 return null;
             }
 
-            SaveConfiguration();
+            try
+            {
+                WriteBusinessImportOptionsToWizard();
+                _logger.LogInformation("Business import options saved successfully");
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error saving business import options");
+                return null;
+            }
+
             return _wizardData.BusinessImportOptions;
         }
 
