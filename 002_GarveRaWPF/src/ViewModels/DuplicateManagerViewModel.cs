@@ -225,7 +225,7 @@ public partial class DuplicateManagerViewModel : ObservableObject, IDisposable, 
                 scanReviewViewModel.PropertyChanged += OnChildPropertyChanged;
                 // Preparation is awaited before the scan is started so the scan runs against the
                 // template's lists and key columns rather than a half-prepared step.
-                await scanReviewViewModel.PrepareWizardStepAsync().ConfigureAwait(false);
+                await scanReviewViewModel.PrepareWizardStepAsync();
                 if (scanReviewViewModel.SearchDuplicatesCommand.CanExecute(null))
                     scanReviewViewModel.SearchDuplicatesCommand.Execute(null);
             }
