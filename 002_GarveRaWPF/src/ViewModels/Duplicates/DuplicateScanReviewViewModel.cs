@@ -205,7 +205,7 @@ namespace GarveRa.WPF.ViewModels.Duplicates
         }
 
         public int TotalGroupsFound => _duplicateWizardData.TotalGroupsFound;
-        public int DisplayedGroupCount => _duplicateWizardData.Groups.Count;
+        public int DisplayedGroupCount => Groups.Count;
         public bool HasGroupsFound => ScanCompleted && _duplicateWizardData.TotalGroupsFound > 0;
 
         /// <summary>
