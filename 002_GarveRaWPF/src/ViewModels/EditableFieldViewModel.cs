@@ -399,10 +399,10 @@ public partial class EditableFieldViewModel : ObservableObject
             return null;
         }
 
-        // Invariant culture is tried first, so "1,234" parses as 1234 even where the comma is the
-        // decimal separator. The current culture is only a fallback for text the invariant rules
-        // reject.
-        if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var invariantParsed))
+        // Invariant culture is tried first without group separators, so "1,5" is rejected there
+        // and read by the current culture, where the comma may be the decimal separator. The
+        // current culture is only a fallback for text the invariant rules reject.
+        if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariantParsed))
         {
             return invariantParsed;
         }
