@@ -419,6 +419,7 @@ namespace GarveRa.WPF.ViewModels.Templates
             {
                 _logger.LogError(ex, "Could not duplicate template");
                 StatusMessage = "Could not duplicate this template.";
+                return;
             }
             finally
             {
