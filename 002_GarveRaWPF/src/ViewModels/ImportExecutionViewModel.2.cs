@@ -90,7 +90,7 @@ public partial class ImportExecutionViewModel : ObservableObject
 
     /// <summary>Short status for busy-state banner on Step 7 (analysis / import progress).</summary>
     [ObservableProperty]
-    private string _preImtelreNorlysisStatus = string.Empty;
+    private string _preImportAnalysisStatus = string.Empty;
 
     /// <summary>Pre-import analysis progress: stage name and % (file + optional worksheet row counting).</summary>
     [ObservableProperty]

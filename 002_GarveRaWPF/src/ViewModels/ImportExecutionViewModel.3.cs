@@ -208,7 +208,7 @@ public partial class ImportExecutionViewModel : ObservableObject
     /// <summary>
     /// Runs the Step 7 readiness pass.
     /// </summary>
-    public Task RunPreImtelreNorlysisAsync(CancellationToken cancellationToken = default)
+    public Task RunPreImportAnalysisAsync(CancellationToken cancellationToken = default)
     {
         return RunStep7ReadinessAsync(cancellationToken);
     }

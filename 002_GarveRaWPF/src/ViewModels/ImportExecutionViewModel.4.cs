@@ -88,13 +88,13 @@ namespace GarveRa.WPF.ViewModels
         /// as it stands.
         /// </summary>
         [ObservableProperty]
-        private bool _showPreImtelreNorlysis;
+        private bool _showPreImportAnalysis;
 
         [ObservableProperty]
-        private bool _isPreImtelreNorlysisRunning;
+        private bool _isPreImportAnalysisRunning;
 
         [ObservableProperty]
-        private string _preImtelreNorlysisStatus;
+        private string _preImportAnalysisStatus;
 
         [ObservableProperty]
         private string _preImportProgressMessage;

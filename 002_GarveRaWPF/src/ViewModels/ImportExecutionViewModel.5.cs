@@ -116,12 +116,12 @@ namespace GarveRa.WPF.ViewModels
             RebuildPreImportValidationFilteredRows();
         }
 
-        partial void OnShowPreImtelreNorlysisChanged(bool value)
+        partial void OnShowPreImportAnalysisChanged(bool value)
         {
             OnPropertyChanged(nameof(PageTitle));
         }
 
-        partial void OnIsPreImtelreNorlysisRunningChanged(bool value)
+        partial void OnIsPreImportAnalysisRunningChanged(bool value)
         {
             OnPropertyChanged(nameof(IsAnyPreImportRunning));
             OnPropertyChanged(nameof(ShowPreparingImportArea));
@@ -144,9 +144,9 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationSummary =
                 "One or more import files are in use. Close them, then click Reload files.";
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             IsPreImportValidationRunning = false;
-            IsPreImtelreNorlysisRunning = false;
+            IsPreImportAnalysisRunning = false;
             CanStartImport = false;
         }
 
@@ -158,7 +158,7 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationSummary = string.Empty;
             PreImportValidationBlocksStart = false;
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             IsPreImportValidationRunning = false;
             PreviewTotalInserts = 0;
             PreviewTotalUpdates = 0;
@@ -169,35 +169,35 @@ namespace GarveRa.WPF.ViewModels
             CanStartImport = true;
         }
 
-        private void ResetPreImtelreNorlysisPanel()
+        private void ResetPreImportAnalysisPanel()
         {
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
         }
 
-        private void PreImtelreNorlysisClearForValidationQueued()
+        private void PreImportAnalysisClearForValidationQueued()
         {
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
         }
 
-        private void PreImtelreNorlysisBeginWork()
+        private void PreImportAnalysisBeginWork()
         {
-            IsPreImtelreNorlysisRunning = true;
+            IsPreImportAnalysisRunning = true;
             CanStartImport = false;
         }
 
         /// <summary>
         /// Files or selection changed: clear analysis UI so no stale totals remain (required for safe import).
         /// </summary>
-        private void PreImtelreNorlysisClearStaleResults()
+        private void PreImportAnalysisClearStaleResults()
         {
-            PreImtelreNorlysisStatus = string.Empty;
-            ShowPreImtelreNorlysis = false;
+            PreImportAnalysisStatus = string.Empty;
+            ShowPreImportAnalysis = false;
             CanStartImport = false;
         }
 
-        private void PreImtelreNorlysisEndWork()
+        private void PreImportAnalysisEndWork()
         {
-            IsPreImtelreNorlysisRunning = false;
+            IsPreImportAnalysisRunning = false;
         }
 
         private void PreImportValidationResetQueuedState()
@@ -206,7 +206,7 @@ namespace GarveRa.WPF.ViewModels
                 "Complete list, file, mapping, and options before validation.";
             CanStartImport = false;
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
         }
 
         private void PreImportValidationAddBlockedDuplicateColumns()
@@ -216,7 +216,7 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationSummary = "Add at least one business key column in Import Options.";
             PreImportValidationBlocksStart = true;
             ShowPreImportValidationSection = true;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             CanStartImport = false;
         }
 
@@ -224,7 +224,7 @@ namespace GarveRa.WPF.ViewModels
         {
             IsPreImportValidationRunning = true;
             // Pre-analysis runs in the same badge; keep the area visible until it completes.
-            IsPreImtelreNorlysisRunning = true;
+            IsPreImportAnalysisRunning = true;
             CanStartImport = false;
             _allPreImportValidationRecords.Clear();
             PreImportValidationRecords.Clear();
@@ -260,7 +260,7 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationBlocksStart = true;
             CanStartImport = false;
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             HasBusinessKeyAnalysis = false;
             BusinessKeyAnalysisSummary = string.Empty;
         }
@@ -269,7 +269,7 @@ namespace GarveRa.WPF.ViewModels
         {
             // Both flags drop together, matching PreImportValidationBeginWork, which raises both.
             IsPreImportValidationRunning = false;
-            IsPreImtelreNorlysisRunning = false;
+            IsPreImportAnalysisRunning = false;
             OnPropertyChanged(nameof(HasPreImportGridRows));
         }
 
@@ -367,7 +367,7 @@ namespace GarveRa.WPF.ViewModels
                 _messageService.ShowWarning($"Could not rebuild analysis: {ex.Message}");
                 // If the rebuild throws, the analysis is re-run by force so the page does not stay
                 // on half-reset counts.
-                await RequestPreImtelreNorlysisRefreshAsync(forceAnalysisRerun: true);
+                await RequestPreImportAnalysisRefreshAsync(forceAnalysisRerun: true);
                 StatusMessage = HasBusinessKeyAnalysis
                     ? NormalizeAlwaysInsertClubName(BusinessKeyAnalysisSummary)
                     : PreImportValidationSummary;
@@ -482,7 +482,7 @@ namespace GarveRa.WPF.ViewModels
                 // A zero planned count shows 0 rather than dividing by zero.
                 OverallProgress = _plannedRunItemCount == 0
                     ? 0
-                    : PreImtelreNorlysisWeightPercent + ((double)inner / _plannedRunItemCount) * 70.0;
+                    : PreImportAnalysisWeightPercent + ((double)inner / _plannedRunItemCount) * 70.0;
             }
 
             _importProgressSuccessfulItemKeysCursor = 0;
@@ -499,7 +499,7 @@ namespace GarveRa.WPF.ViewModels
             CurrentStepProgress = 0;
         }
 
-        private void SetPreImtelreNorlysisStep()
+        private void SetPreImportAnalysisStep()
         {
             CurrentStep = "Pre-import analysis";
             CurrentOperation = "Getting your import ready...";
@@ -566,7 +566,7 @@ namespace GarveRa.WPF.ViewModels
                 var innerProgress = _plannedRunItemCount > 0
                     ? ((double)innerCompleted / _plannedRunItemCount) * 70.0
                     : 0;
-                OverallProgress = PreImtelreNorlysisWeightPercent + innerProgress;
+                OverallProgress = PreImportAnalysisWeightPercent + innerProgress;
 
                 if (progress.FailedItems.Count > 0)
                 {

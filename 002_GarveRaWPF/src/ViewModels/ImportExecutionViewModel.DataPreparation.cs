@@ -51,18 +51,18 @@ namespace GarveRa.WPF.ViewModels
                 $"{PreviewTotalInserts:N0} row(s) to add, {PreviewTotalUpdates:N0} to update, {PreviewTotalSkips:N0} to skip " +
                 $"({analysis.TotalInFileDuplicateItems:N0} duplicate key(s) within the files, {missingKey:N0} row(s) without a business key).";
             HasBusinessKeyAnalysis = true;
-            PreImtelreNorlysisStatus = string.Empty;
-            ShowPreImtelreNorlysis = true;
+            PreImportAnalysisStatus = string.Empty;
+            ShowPreImportAnalysis = true;
             CanStartImport = true;
         }
 
         /// <summary>Shows why the analysis could not run; the start stays off until a retry succeeds.</summary>
-        private void ShowPreImtelreNorlysisWarning(string message)
+        private void ShowPreImportAnalysisWarning(string message)
         {
-            PreImtelreNorlysisStatus = message;
+            PreImportAnalysisStatus = message;
             HasBusinessKeyAnalysis = false;
             BusinessKeyAnalysisSummary = string.Empty;
-            ShowPreImtelreNorlysis = true;
+            ShowPreImportAnalysis = true;
             CanStartImport = false;
         }
 
@@ -80,7 +80,7 @@ namespace GarveRa.WPF.ViewModels
             {
                 HasBusinessKeyAnalysis = false;
                 BusinessKeyAnalysisSummary = string.Empty;
-                ShowPreImtelreNorlysis = false;
+                ShowPreImportAnalysis = false;
             }
 
             _allPreImportValidationRecords = built.Rows;
@@ -119,9 +119,9 @@ namespace GarveRa.WPF.ViewModels
                     {
                         PreImportValidationSummary = "One or more import files are in use. Close them, then click Reload files.";
                         ShowPreImportValidationSection = false;
-                        ShowPreImtelreNorlysis = false;
+                        ShowPreImportAnalysis = false;
                         IsPreImportValidationRunning = false;
-                        IsPreImtelreNorlysisRunning = false;
+                        IsPreImportAnalysisRunning = false;
                         CanStartImport = false;
                     });
                     // Called outside the Invoke because the progress UI is cleared separately from
@@ -142,7 +142,7 @@ namespace GarveRa.WPF.ViewModels
                         PreImportValidationSummary = string.Empty;
                         PreImportValidationBlocksStart = false;
                         ShowPreImportValidationSection = false;
-                        ShowPreImtelreNorlysis = false;
+                        ShowPreImportAnalysis = false;
                         IsPreImportValidationRunning = false;
                         PreviewTotalInserts = 0;
                         PreviewTotalUpdates = 0;
@@ -156,16 +156,16 @@ namespace GarveRa.WPF.ViewModels
                     // With no source file, no list or no business key column, analysis cannot run,
                     // so only the panel is hidden and CanStartImport stays true.
                     if (GetImportSourcePaths().Count == 0 || _wizardData.SelectedSharePointList == null)
-                        Application.Current.Dispatcher.Invoke(() => { ShowPreImtelreNorlysis = false; });
+                        Application.Current.Dispatcher.Invoke(() => { ShowPreImportAnalysis = false; });
                     else if (!(_wizardData.BusinessImportOptions?.BusinessKeyColumns ?? []).Any())
-                        Application.Current.Dispatcher.Invoke(() => { ShowPreImtelreNorlysis = false; });
+                        Application.Current.Dispatcher.Invoke(() => { ShowPreImportAnalysis = false; });
                     else
                     {
                         try
                         {
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                IsPreImtelreNorlysisRunning = true;
+                                IsPreImportAnalysisRunning = true;
                                 CanStartImport = false;
                             });
                             // The first tuple element is discarded; only the analysis result
@@ -184,15 +184,15 @@ namespace GarveRa.WPF.ViewModels
                                 await ShowBusyFileBannerAsync(ex).ConfigureAwait(false);
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
-                                    PreImtelreNorlysisStatus = string.Empty;
-                                    ShowPreImtelreNorlysis = false;
+                                    PreImportAnalysisStatus = string.Empty;
+                                    ShowPreImportAnalysis = false;
                                     CanStartImport = false;
                                 });
                             }
                             else
                             {
                                 _logger.LogError(ex, "Pre-import analysis failed");
-                                Application.Current.Dispatcher.Invoke(() => ShowPreImtelreNorlysisWarning(
+                                Application.Current.Dispatcher.Invoke(() => ShowPreImportAnalysisWarning(
                                     "Business key analysis could not run. Try Run analysis again, or reload the Import data step."));
                             }
                         }
@@ -200,7 +200,7 @@ namespace GarveRa.WPF.ViewModels
                         {
                             // The running flag is always cleared, including after cancellation or
                             // failure, so the spinner cannot stay on.
-                            Application.Current.Dispatcher.Invoke(() => { IsPreImtelreNorlysisRunning = false; });
+                            Application.Current.Dispatcher.Invoke(() => { IsPreImportAnalysisRunning = false; });
                             ClearPreImportProgressUi();
                         }
                     }
@@ -212,7 +212,7 @@ namespace GarveRa.WPF.ViewModels
                         PreImportValidationSummary = "Complete list, file, mapping, and options before validation.";
                         CanStartImport = false;
                         ShowPreImportValidationSection = false;
-                        ShowPreImtelreNorlysis = false;
+                        ShowPreImportAnalysis = false;
                     });
                 }
                 else
@@ -229,7 +229,7 @@ namespace GarveRa.WPF.ViewModels
                             // start and shows the validation section with the reason.
                             PreImportValidationBlocksStart = true;
                             ShowPreImportValidationSection = true;
-                            ShowPreImtelreNorlysis = false;
+                            ShowPreImportAnalysis = false;
                             CanStartImport = false;
                         });
                     }
@@ -238,7 +238,7 @@ namespace GarveRa.WPF.ViewModels
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             IsPreImportValidationRunning = true;
-                            IsPreImtelreNorlysisRunning = true;
+                            IsPreImportAnalysisRunning = true;
                             CanStartImport = false;
                             // Old records are cleared before the run so rows from an earlier
                             // validation never sit beside a new summary.
@@ -334,7 +334,7 @@ namespace GarveRa.WPF.ViewModels
                                     PreImportValidationBlocksStart = true;
                                     CanStartImport = false;
                                     ShowPreImportValidationSection = false;
-                                    ShowPreImtelreNorlysis = false;
+                                    ShowPreImportAnalysis = false;
                                     HasBusinessKeyAnalysis = false;
                                     BusinessKeyAnalysisSummary = string.Empty;
                                 });
@@ -343,7 +343,7 @@ namespace GarveRa.WPF.ViewModels
                             {
                                 _logger.LogError(ex, "Step 7 readiness pipeline failed");
                                 Application.Current.Dispatcher.Invoke(() =>
-                                    ShowPreImtelreNorlysisWarning("Readiness checks could not run. Use Run analysis or Revalidate to retry."));
+                                    ShowPreImportAnalysisWarning("Readiness checks could not run. Use Run analysis or Revalidate to retry."));
                             }
                         }
                         finally
@@ -351,7 +351,7 @@ namespace GarveRa.WPF.ViewModels
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 IsPreImportValidationRunning = false;
-                                IsPreImtelreNorlysisRunning = false;
+                                IsPreImportAnalysisRunning = false;
                                 // Raised in the finally so the grid visibility is recalculated
                                 // whether the run finished, failed or was cancelled.
                                 OnPropertyChanged(nameof(HasPreImportGridRows));
@@ -432,12 +432,12 @@ namespace GarveRa.WPF.ViewModels
             RebuildPreImportValidationFilteredRows();
         }
 
-        partial void OnShowPreImtelreNorlysisChanged(bool value)
+        partial void OnShowPreImportAnalysisChanged(bool value)
         {
             OnPropertyChanged(nameof(PageTitle));
         }
 
-        partial void OnIsPreImtelreNorlysisRunningChanged(bool value)
+        partial void OnIsPreImportAnalysisRunningChanged(bool value)
         {
             OnPropertyChanged(nameof(IsAnyPreImportRunning));
             OnPropertyChanged(nameof(ShowPreparingImportArea));
@@ -460,9 +460,9 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationSummary =
                 "One or more import files are in use. Close them, then click Reload files.";
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             IsPreImportValidationRunning = false;
-            IsPreImtelreNorlysisRunning = false;
+            IsPreImportAnalysisRunning = false;
             CanStartImport = false;
         }
 
@@ -474,7 +474,7 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationSummary = string.Empty;
             PreImportValidationBlocksStart = false;
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             IsPreImportValidationRunning = false;
             PreviewTotalInserts = 0;
             PreviewTotalUpdates = 0;
@@ -485,35 +485,35 @@ namespace GarveRa.WPF.ViewModels
             CanStartImport = true;
         }
 
-        private void ResetPreImtelreNorlysisPanel()
+        private void ResetPreImportAnalysisPanel()
         {
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
         }
 
-        private void PreImtelreNorlysisClearForValidationQueued()
+        private void PreImportAnalysisClearForValidationQueued()
         {
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
         }
 
-        private void PreImtelreNorlysisBeginWork()
+        private void PreImportAnalysisBeginWork()
         {
-            IsPreImtelreNorlysisRunning = true;
+            IsPreImportAnalysisRunning = true;
             CanStartImport = false;
         }
 
         /// <summary>
         /// Files or selection changed: clear analysis UI so no stale totals remain (required for safe import).
         /// </summary>
-        private void PreImtelreNorlysisClearStaleResults()
+        private void PreImportAnalysisClearStaleResults()
         {
-            PreImtelreNorlysisStatus = string.Empty;
-            ShowPreImtelreNorlysis = false;
+            PreImportAnalysisStatus = string.Empty;
+            ShowPreImportAnalysis = false;
             CanStartImport = false;
         }
 
-        private void PreImtelreNorlysisEndWork()
+        private void PreImportAnalysisEndWork()
         {
-            IsPreImtelreNorlysisRunning = false;
+            IsPreImportAnalysisRunning = false;
         }
 
         private void PreImportValidationResetQueuedState()
@@ -522,7 +522,7 @@ namespace GarveRa.WPF.ViewModels
                 "Complete list, file, mapping, and options before validation.";
             CanStartImport = false;
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
         }
 
         private void PreImportValidationAddBlockedDuplicateColumns()
@@ -532,7 +532,7 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationSummary = "Add at least one business key column in Import Options.";
             PreImportValidationBlocksStart = true;
             ShowPreImportValidationSection = true;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             CanStartImport = false;
         }
 
@@ -540,7 +540,7 @@ namespace GarveRa.WPF.ViewModels
         {
             IsPreImportValidationRunning = true;
             // Pre-analysis runs in the same badge; keep the area visible until it completes.
-            IsPreImtelreNorlysisRunning = true;
+            IsPreImportAnalysisRunning = true;
             CanStartImport = false;
             _allPreImportValidationRecords.Clear();
             PreImportValidationRecords.Clear();
@@ -576,7 +576,7 @@ namespace GarveRa.WPF.ViewModels
             PreImportValidationBlocksStart = true;
             CanStartImport = false;
             ShowPreImportValidationSection = false;
-            ShowPreImtelreNorlysis = false;
+            ShowPreImportAnalysis = false;
             HasBusinessKeyAnalysis = false;
             BusinessKeyAnalysisSummary = string.Empty;
         }
@@ -585,7 +585,7 @@ namespace GarveRa.WPF.ViewModels
         {
             // Both flags drop together, matching PreImportValidationBeginWork, which raises both.
             IsPreImportValidationRunning = false;
-            IsPreImtelreNorlysisRunning = false;
+            IsPreImportAnalysisRunning = false;
             OnPropertyChanged(nameof(HasPreImportGridRows));
         }
 

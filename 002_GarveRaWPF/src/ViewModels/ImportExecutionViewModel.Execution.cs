@@ -70,7 +70,7 @@ namespace GarveRa.WPF.ViewModels
                     throw new InvalidOperationException("Failed to get access token. Please ensure you are authenticated.");
                 }
 
-                dispatcher.Invoke(SetPreImtelreNorlysisStep);
+                dispatcher.Invoke(SetPreImportAnalysisStep);
                 BusinessKeyAnalysisResult analysis;
                 await _step7ReadinessSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try
@@ -326,7 +326,7 @@ namespace GarveRa.WPF.ViewModels
                 // A zero planned count shows 0 rather than dividing by zero.
                 OverallProgress = _plannedRunItemCount == 0
                     ? 0
-                    : PreImtelreNorlysisWeightPercent + ((double)inner / _plannedRunItemCount) * 70.0;
+                    : PreImportAnalysisWeightPercent + ((double)inner / _plannedRunItemCount) * 70.0;
             }
 
             _importProgressSuccessfulItemKeysCursor = 0;
@@ -343,7 +343,7 @@ namespace GarveRa.WPF.ViewModels
             CurrentStepProgress = 0;
         }
 
-        private void SetPreImtelreNorlysisStep()
+        private void SetPreImportAnalysisStep()
         {
             CurrentStep = "Pre-import analysis";
             CurrentOperation = "Getting your import ready...";
@@ -410,7 +410,7 @@ namespace GarveRa.WPF.ViewModels
                 var innerProgress = _plannedRunItemCount > 0
                     ? ((double)innerCompleted / _plannedRunItemCount) * 70.0
                     : 0;
-                OverallProgress = PreImtelreNorlysisWeightPercent + innerProgress;
+                OverallProgress = PreImportAnalysisWeightPercent + innerProgress;
 
                 if (progress.FailedItems.Count > 0)
                 {

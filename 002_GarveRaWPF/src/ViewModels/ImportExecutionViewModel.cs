@@ -92,8 +92,8 @@ namespace GarveRa.WPF.ViewModels
         /// The generated property name follows this field's spelling exactly; bindings must use it
         /// as it stands.
         /// </summary>
-        [ObservableProperty] private bool _showPreImtelreNorlysis;
-        [ObservableProperty] private bool _isPreImtelreNorlysisRunning;
+        [ObservableProperty] private bool _showPreImportAnalysis;
+        [ObservableProperty] private bool _isPreImportAnalysisRunning;
         [ObservableProperty] private double _preImportOverallProgress;
 
         /// <summary>Top-of-progress hint when Excel or SharePoint files are locked (File in use).</summary>
@@ -104,7 +104,7 @@ namespace GarveRa.WPF.ViewModels
         private const double PreImportPrepSharePointWeightPercent = 18.0;
         private const double PreImportPrepValidateWeightPercent = 15.0;
         private const double PreImportPrepLookupWeightPercent = 15.0;
-        private const double PreImtelreNorlysisWeightPercent = 30.0;
+        private const double PreImportAnalysisWeightPercent = 30.0;
         private const double PreImportFinalizeWeightPercent = 10.0;
 
         private double _preImportPrepPercentComplete;
@@ -133,7 +133,7 @@ namespace GarveRa.WPF.ViewModels
         public bool HasPreImportGridRows => PreImportValidationRecords.Count > 0;
 
         public bool HasAnyPreImportValidationRecords => _allPreImportValidationRecords.Count > 0;
-        public bool IsAnyPreImportRunning => IsPreImportValidationRunning || IsPreImtelreNorlysisRunning;
+        public bool IsAnyPreImportRunning => IsPreImportValidationRunning || IsPreImportAnalysisRunning;
         public bool ShowReadyScreen => !IsExecuting && !IsCompleted;
         public bool ShowDashboard => IsExecuting || IsCompleted;
         public bool ShowPreparingImportArea =>
@@ -146,7 +146,7 @@ namespace GarveRa.WPF.ViewModels
                 if (ShowImportFileAccessWarning) return "Import files in use";
                 if (IsAnyPreImportRunning) return "Preparing import";
                 if (ShowPreImportValidationSection && PreImportValidationBlocksStart) return "Validation issues found";
-                if (ShowPreImportValidationSection || ShowPreImtelreNorlysis) return "Review validation";
+                if (ShowPreImportValidationSection || ShowPreImportAnalysis) return "Review validation";
                 return "Ready to Import";
             }
         }
@@ -453,11 +453,11 @@ namespace GarveRa.WPF.ViewModels
             var segmentFraction = totalItemsForProgress > 0 ? (double)processedItems / denominator : 0;
             // The row comparison fills the 30-point segment on top of the completed prep
             // milestones. For example, with 60 done and 50 of 100 rows compared, the bar shows 75.
-            var cumulative = _preImportPrepPercentComplete + PreImtelreNorlysisWeightPercent * segmentFraction;
+            var cumulative = _preImportPrepPercentComplete + PreImportAnalysisWeightPercent * segmentFraction;
             // If processed exceeds the total, the bar is capped at the end of the comparison
             // segment so it cannot spill into the finalize segment. For example, with 60 done, 120
             // of 100 processed is held at 90, not 96.
-            cumulative = Math.Min(_preImportPrepPercentComplete + PreImtelreNorlysisWeightPercent, cumulative);
+            cumulative = Math.Min(_preImportPrepPercentComplete + PreImportAnalysisWeightPercent, cumulative);
             SetPreImportOverallProgress(cumulative);
         }
 

@@ -39,7 +39,7 @@ namespace GarveRa.Services.Services.Import
             bool assumeAccessTokenAlreadyValidated = false,
             Action<int, int>? analysisProgressCallback = null)
         {
-            void RetelreNorlysisProgress(int processedItems, int totalItems)
+            void ReportAnalysisProgress(int processedItems, int totalItems)
             {
                 // Clamping the total to at least 1 lets a callback that divides by the total still
                 // work when nothing is left to analyse, so an empty import reports 0 of 1 and then
@@ -234,7 +234,7 @@ namespace GarveRa.Services.Services.Import
                     totalExcelItems, sharepointListItems.Count);
                 // Progress starts at 0 so the caller gets a known starting point before any row is
                 // processed.
-                RetelreNorlysisProgress(0, totalExcelItems);
+                ReportAnalysisProgress(0, totalExcelItems);
 
                 // Pre-build business key to SharePoint item lookup for O(1) matching per Excel row
                 var sharepointBusinessKeyMap = new Dictionary<string, ItemInfo>(
@@ -381,7 +381,7 @@ namespace GarveRa.Services.Services.Import
                             var progressPercentage = (double)totalProcessedItems / totalExcelItems * 100;
                             _logger.LogInformation("Business key analysis progress: {Progress:F1}% ({ProcessedItems}/{TotalItems} items processed)",
                                 progressPercentage, totalProcessedItems, totalExcelItems);
-                            RetelreNorlysisProgress(totalProcessedItems, totalExcelItems);
+                            ReportAnalysisProgress(totalProcessedItems, totalExcelItems);
                         }
                     }
 
@@ -401,7 +401,7 @@ namespace GarveRa.Services.Services.Import
 
                 // The final progress call always reports completion, even when the row count is
                 // not a multiple of 500 or the run was too small for intermediate reports.
-                RetelreNorlysisProgress(totalExcelItems, totalExcelItems);
+                ReportAnalysisProgress(totalExcelItems, totalExcelItems);
                 analysisStopwatch.Stop();
                 stopwatch.Stop();
 
