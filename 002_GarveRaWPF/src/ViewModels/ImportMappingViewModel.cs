@@ -501,7 +501,7 @@ namespace GarveRa.WPF.ViewModels
             // Full suggestions apply only when neither JSON nor wizard state exists. Partial
             // suggestions fill only the headers missing from the JSON, such as columns added to
             // the file after the save.
-            bool suggestFullBecau = persistedByHeader == null && !hasWizardMappingsEntry;
+            bool suggestFull = persistedByHeader == null && !hasWizardMappingsEntry;
             bool suggestPartial = persistedByHeader != null &&
                                   fileHeaders.Any(h => !persistedByHeader.ContainsKey(h));
             string mappingSource = persistedByHeader != null
@@ -514,11 +514,11 @@ namespace GarveRa.WPF.ViewModels
                 Path.GetFileName(path),
                 fileHeaders.Count,
                 mappingSource,
-                suggestFullBecau,
+                suggestFull,
                 suggestPartial);
 
             var suggestions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            if (suggestFullBecau || suggestPartial)
+            if (suggestFull || suggestPartial)
             {
                 // When the token is missing, suggestions stay empty and rows start as "(Do not
                 // import)" without failing the load.

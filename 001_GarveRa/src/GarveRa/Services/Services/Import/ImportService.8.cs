@@ -409,8 +409,8 @@ public partial class ImportService : IImportService
                 // True when no hop has a map yet, when hop i has no earlier map, or when its
                 // earlier map was non-empty. Only a hop whose earlier map came back empty is
                 // blocked from taking a new one.
-                var shringked = conversionMap.Count == 0 || !conversionMap.TryGetValue(i, out var priorMap) || priorMap.Count != 0;
-                if (map.Count > 0 && shringked)
+                var mayTakeNewMap = conversionMap.Count == 0 || !conversionMap.TryGetValue(i, out var priorMap) || priorMap.Count != 0;
+                if (map.Count > 0 && mayTakeNewMap)
                 {
                     conversionMap[i] = map;
                     var lookupFieldName = (lookupInfo.HostColumn.DisplayName ?? lookupInfo.HostColumn.Name)
