@@ -41,7 +41,7 @@ public partial class ImportService : IImportService
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
             var batchRequests = new List<object>();
-            var requestIdToItemInfo = new Dictionary<int, Dictionary<string, object>>();
+            var requestByItemIndex = new Dictionary<int, Dictionary<string, object>>();
 
             // Prepare batch requests
             for (int i = 0; i < batchItems.Count; i++)
@@ -110,7 +110,7 @@ public partial class ImportService : IImportService
                     batchRequests.Add(updateRequest);
                     // Keyed by the zero-based row index, not the request id string, so the retry
                     // pass can find the original request from the item index it recovered.
-                    requestIdToItemInfo[i] = updateRequest;
+                    requestByItemIndex[i] = updateRequest;
                 }
                 else
                 {
@@ -128,7 +128,7 @@ public partial class ImportService : IImportService
                     };
 
                     batchRequests.Add(createRequest);
-                    requestIdToItemInfo[i] = createRequest;
+                    requestByItemIndex[i] = createRequest;
                 }
             }
 
@@ -290,7 +290,7 @@ public partial class ImportService : IImportService
                         for (int i = 0; i < itemsToRetry.Count; i++)
                         {
                             var originalItemIndex = itemsToRetry[i].itemIndex;
-                            if (requestIdToItemInfo.TryGetValue(originalItemIndex, out var originalRequest))
+                            if (requestByItemIndex.TryGetValue(originalItemIndex, out var originalRequest))
                             {
                                 // Copies the original request and only renumbers it, so retry ids
                                 // are 1-based positions in itemsToRetry. The body and headers

@@ -203,7 +203,7 @@ namespace GarveRa.Services.Services.Import
                 var businessOpts = importOptions ?? new BusinessImportOptions();
 
                 // Collapse duplicate business keys within the merged Excel dataset before matching (affects match counts, panel rows, and import input)
-                var filteredExcelData = ApplyInFileDuplicatePolicyToExcelData(
+                var removedInFileDuplicates = ApplyInFileDuplicatePolicyToExcelData(
                     excelData,
                     businessOpts,
                     sharepointListColumns,
@@ -211,14 +211,14 @@ namespace GarveRa.Services.Services.Import
 
                 // Only rows removed by the duplicate policy are copied here, grouped by sheet. The
                 // rows that stay are the ones read from excelData below.
-                foreach (var kvp in filteredExcelData)
+                foreach (var kvp in removedInFileDuplicates)
                 {
                     result.InFileDuplicateItems[kvp.Key] = kvp.Value;
                 }
 
                 // This counts removed rows across all sheets. For example, 3 removed in one sheet
                 // and 2 in another gives 5.
-                result.TotalInFileDuplicateItems = filteredExcelData.Values.Sum(list => list.Count);
+                result.TotalInFileDuplicateItems = removedInFileDuplicates.Values.Sum(list => list.Count);
                 if (result.TotalInFileDuplicateItems > 0)
                 {
                     _logger.LogInformation(

@@ -103,7 +103,7 @@ namespace GarveRa.Services.Services.Import
             var columnsSnapshot = CloneColumnInfos(columns);
             // Entries live 60 seconds. A list read when the clock shows 10:00:00 is refetched on
             // the first call after 10:01:00.
-            _listColumnsCache[cacheKey] = (DateTime.UtcNow.AddSeconds(60), columnsSnapshot);
+            _listColumnsCache[cacheKey] = (DateTime.UtcNow.AddSeconds(ListColumnsCacheTtlSeconds), columnsSnapshot);
             // The caller gets a second clone, never the cached snapshot itself.
             return CloneColumnInfos(columnsSnapshot);
         }
@@ -280,17 +280,17 @@ namespace GarveRa.Services.Services.Import
                 }
             }
 
-            // Adapts the page-level progress tuple to the public progress type. When no reporter
+            // Adapts the item-count progress tuple to the public progress type. When no reporter
             // is given, none is created.
-            IProgress<(int PagesFetched, int? TotalBatches)>? pageProgress = downloadProgress == null
+            IProgress<(int Completed, int? TotalHint)>? itemProgress = downloadProgress == null
                 ? null
-                : new DelegateProgress<(int PagesFetched, int? TotalBatches)>(t =>
-                    downloadProgress.Report(new SharePointItemsDownloadProgress(t.PagesFetched, t.TotalBatches)));
+                : new DelegateProgress<(int Completed, int? TotalHint)>(t =>
+                    downloadProgress.Report(new SharePointItemsDownloadProgress(t.Completed, t.TotalHint)));
             var allItems = await GetAllListItemsWithProgressAsync(
                 accessToken,
                 siteId,
                 listId,
-                pageProgress,
+                itemProgress,
                 cancellationToken,
                 assumeAccessTokenAlreadyValidated: true);
             var items = new List<ItemInfo>();

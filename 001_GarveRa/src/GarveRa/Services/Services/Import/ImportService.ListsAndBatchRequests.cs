@@ -282,8 +282,7 @@ namespace GarveRa.Services.Services.Import
             // When suppression is requested, the HTTP calls get CancellationToken.None so an
             // in-flight batch is not torn down mid-write. Cancellation is then only observed
             // between batches, through cancellationToken.
-            var gateHttpToToken = suppressGraphBatchHttpCancellation;
-            var batchHttpToken = gateHttpToToken ? CancellationToken.None : cancellationToken;
+            var batchHttpToken = suppressGraphBatchHttpCancellation ? CancellationToken.None : cancellationToken;
 
             using var httpClient = _httpClientFactory.CreateClient(MicrosoftGraphClientName);
             try

@@ -43,8 +43,7 @@ namespace GarveRa.Services.Services.Import
             // Keyed by column InternalName, case-insensitive, mapping a cell value to the target
             // item id as strings.
             var lookupTargetCache = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-            var lookupResolutionTimer = Stopwatch.StartNew();
-            var lookupResolutionParallelTimer = new Stopwatch();
+            var lookupTargetResolutionTimer = new Stopwatch();
 
             foreach (var columnInfo in listColumns)
             {
@@ -55,20 +54,20 @@ namespace GarveRa.Services.Services.Import
                     if (string.IsNullOrEmpty(columnInfo.LookupListId))
                     {
                         var found = false;
-                        foreach (var item in excelData.Values)
+                        foreach (var sheet in excelData.Values)
                         {
-                            if (item.Fields.Keys.Any(k => string.Equals(k, columnInfo.InternalName, StringComparison.OrdinalIgnoreCase)))
+                            if (sheet.Fields.Keys.Any(k => string.Equals(k, columnInfo.InternalName, StringComparison.OrdinalIgnoreCase)))
                             {
-                                var ln = item.LookupTargetListDisplayName;
+                                var listName = sheet.LookupTargetListDisplayName;
                                 // A row-wide target name takes priority; the per-column name is
                                 // used only when the row-wide one is blank.
-                                if (string.IsNullOrWhiteSpace(ln) && item.LookupTargetListDisplayNamesByColumn.TryGetValue(columnInfo.InternalName, out var also))
+                                if (string.IsNullOrWhiteSpace(listName) && sheet.LookupTargetListDisplayNamesByColumn.TryGetValue(columnInfo.InternalName, out var perColumnListName))
                                 {
-                                    ln = also;
+                                    listName = perColumnListName;
                                 }
-                                if (!string.IsNullOrWhiteSpace(ln))
+                                if (!string.IsNullOrWhiteSpace(listName))
                                 {
-                                    columnInfo.LookupListName = ln;
+                                    columnInfo.LookupListName = listName;
                                     found = true;
                                     break;
                                 }
@@ -111,7 +110,7 @@ namespace GarveRa.Services.Services.Import
 
                         // This timer accumulates across columns, so its total is the sum of all
                         // target resolutions, not wall time of one.
-                        lookupResolutionParallelTimer.Start();
+                        lookupTargetResolutionTimer.Start();
                         try
                         {
                             // Reads the target list's value-to-id map for this column only.
@@ -133,7 +132,7 @@ namespace GarveRa.Services.Services.Import
                         {
                             // Stopped in finally so a thrown resolution does not leave the timer
                             // running into the next column.
-                            lookupResolutionParallelTimer.Stop();
+                            lookupTargetResolutionTimer.Stop();
                         }
                     }
                 }
@@ -160,26 +159,24 @@ namespace GarveRa.Services.Services.Import
 
             // --- Build sets of available Excel columns ---
             var excelFieldKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var sp in excelData.Values)
+            foreach (var sheet in excelData.Values)
             {
-                foreach (var k in sp.Fields.Keys) { excelFieldKeys.Add(k); }
+                foreach (var k in sheet.Fields.Keys) { excelFieldKeys.Add(k); }
             }
             // Counts lookup columns that have a target list id and a non-empty column id or
             // internal name.
             var lookupColumnsWithGraphHosts = listColumns
                 .Where(c => c.IsLookup && !string.IsNullOrEmpty(c.LookupListId))
                 .Select(c => c.LookupColumnId ?? c.InternalName)
-                .OfType<string>()
                 .Count(id => !string.IsNullOrEmpty(id));
-            // Equals the count above, so the message always reports all such columns as having a
-            // host.
-            var lookupsWithHostSiteInGraph = lookupColumnsWithGraphHosts;
-            Console.WriteLine(lookupsWithHostSiteInGraph == 0
+            // The count fills both places in the message, so it always reports all such columns as
+            // having a host.
+            Console.WriteLine(lookupColumnsWithGraphHosts == 0
                 ? "Lookup: HostSiteList для lookup-колонок не найден (fallback на запрос по всем сайтам)."
-                : $"Lookup: графовый hostSiteUrl есть для {lookupsWithHostSiteInGraph} из {lookupColumnsWithGraphHosts} колонок, остальные — fallback на запрос по всем сайтам.");
+                : $"Lookup: графовый hostSiteUrl есть для {lookupColumnsWithGraphHosts} из {lookupColumnsWithGraphHosts} колонок, остальные — fallback на запрос по всем сайтам.");
 
             perfTotal.Stop();
-            var autoResolveTime = lookupResolutionParallelTimer.Elapsed;
+            var autoResolveTime = lookupTargetResolutionTimer.Elapsed;
 
             // Phase time is the whole method, including column loading, not only lookup
             // resolution.

@@ -517,10 +517,10 @@ namespace GarveRa.Services.Services.Import
                         {
                             var fkName = excelFieldKeys[hi];
                             rowProcessed.Fields.TryGetValue(fkName, out var bkRaw);
-                            var id = bkRaw?.ToString() ?? string.Empty;
-                            if (id.Length > 120)
-                                id = id[..120] + "…";
-                            inFileGroup.BusinessKeyPairs.Add(new KeyValuePair<string, string>(keyHeaders[hi], id));
+                            var keyPartValue = bkRaw?.ToString() ?? string.Empty;
+                            if (keyPartValue.Length > 120)
+                                keyPartValue = keyPartValue[..120] + "…";
+                            inFileGroup.BusinessKeyPairs.Add(new KeyValuePair<string, string>(keyHeaders[hi], keyPartValue));
                         }
                     }
 

@@ -207,11 +207,11 @@ namespace GarveRa.Services.Services.Import
                     var newFields = new Dictionary<string, object?>();
                     foreach (var field in item.Fields)
                     {
-                        if (excelHeaderToSharePointFieldKey.TryGetValue(field.Key, out var tracked) &&
-                            !string.IsNullOrWhiteSpace(tracked))
+                        if (excelHeaderToSharePointFieldKey.TryGetValue(field.Key, out var mapped) &&
+                            !string.IsNullOrWhiteSpace(mapped))
                         {
                             // Unlike the column loop, an empty field key is still looked up here.
-                            newFields[tracked] = field.Value;
+                            newFields[mapped] = field.Value;
                         }
                     }
 
