@@ -404,9 +404,7 @@ public partial class App : Application
             Directory.CreateDirectory(logPath);
 
             // Return full path
-            var fullLogPath = Path.Combine(logPath, logFileName);
-
-            return fullLogPath;
+            return Path.Combine(logPath, logFileName);
         }
         catch (Exception)
         {

@@ -66,8 +66,7 @@ public static class RadGridViewScrollBehaviors
         }
 
         // Subtract the delta so that scrolling the wheel down (negative delta) moves the view to the right.
-        var delta = e.Delta;
-        scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset - delta);
+        scrollViewer.ScrollToHorizontalOffset(scrollViewer.HorizontalOffset - e.Delta);
         // Marking the event handled stops the grid from also scrolling vertically.
         e.Handled = true;
     }

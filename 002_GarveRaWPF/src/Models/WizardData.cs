@@ -327,12 +327,12 @@ public class WizardData : INotifyPropertyChanged
     {
         var paths = GetEffectiveImportFilePaths();
         var result = new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-        var site = SelectedSharePointList;
+        var selectedList = SelectedSharePointList;
         // Ids are trimmed because the mapping id built from them must match the one used when the
         // JSON was saved.
-        var siteId = site?.SiteId?.Trim();
-        var listId = site?.Id?.Trim();
-        var canResolveFromDisk = site != null
+        var siteId = selectedList?.SiteId?.Trim();
+        var listId = selectedList?.Id?.Trim();
+        var canResolveFromDisk = selectedList != null
             && !string.IsNullOrEmpty(siteId)
             && !string.IsNullOrEmpty(listId);
 

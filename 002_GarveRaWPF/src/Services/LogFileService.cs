@@ -49,8 +49,7 @@ namespace GarveRa.WPF.Services
                 }
 
                 // Find the actual log file that exists
-                var actualLogFile = FindActualLogFile(logsDirectory, fileNamePattern);
-                return actualLogFile;
+                return FindActualLogFile(logsDirectory, fileNamePattern);
             }
             catch (Exception ex)
             {

@@ -118,7 +118,7 @@ public sealed class ProtectedFileSharePointListsCache : ISharePointListsCache
         {
             var cached = ToCachedSnapshot(snapshot);
 
-            byte[] jsonBytes;
+            byte[] compressedBytes;
             using (var compressedStream = new MemoryStream())
             {
                 // leaveOpen keeps the MemoryStream usable after the brotli stream is disposed, and
@@ -131,11 +131,11 @@ public sealed class ProtectedFileSharePointListsCache : ISharePointListsCache
 
                 // ToArray must run after the inner using block ends, otherwise the last compressed
                 // bytes would be missing.
-                jsonBytes = compressedStream.ToArray();
+                compressedBytes = compressedStream.ToArray();
             }
 
             var protectedBytes = ProtectedData.Protect(
-                jsonBytes,
+                compressedBytes,
                 OptionalEntropy,
                 DataProtectionScope.CurrentUser);
 

@@ -46,9 +46,9 @@ public sealed class SharePointListCatalogPresenter : ISharePointListCatalogPrese
             .ConfigureAwait(false);
         // True only for a non-empty cache. An empty cached list counts as a miss and goes to the
         // API path, so the picker never opens blank when a fetch could fill it.
-        bool hydratedWithoutApiWaitPath = cached is { Count: > 0 };
+        bool hydratedFromCache = cached is { Count: > 0 };
 
-        if (hydratedWithoutApiWaitPath)
+        if (hydratedFromCache)
         {
             _logger.LogDebug("SharePoint catalog prepared from cache: {Count} list(s)", cached!.Count);
             RaiseListsUpdated(cached);
@@ -90,9 +90,9 @@ public sealed class SharePointListCatalogPresenter : ISharePointListCatalogPrese
         // swallowed, so a refresh error never fails a prepare that has already shown data.
         await TriggerBackgroundRefreshAsync().ConfigureAwait(false);
 
-        _logger.LogDebug("SharePoint catalog prepare completed; hydratedFromCache={HydratedFromCache}", hydratedWithoutApiWaitPath);
+        _logger.LogDebug("SharePoint catalog prepare completed; hydratedFromCache={HydratedFromCache}", hydratedFromCache);
         // Returns true only when the first data came from the cache, not from the API.
-        return hydratedWithoutApiWaitPath;
+        return hydratedFromCache;
     }
 
     /// <inheritdoc />

@@ -238,7 +238,7 @@ public partial class DeleteManagerViewModel : ObservableObject, IDiscardableProg
                 "Starting a new deletion will discard the current wizard progress. Continue?",
                 "Discard",
                 "Keep changes",
-                maxWidth: 320);
+                maxWidth: ConfirmationDialogFactory.DefaultDiscardMessageMaxWidth);
             if (!confirmed)
             {
                 return;

@@ -343,7 +343,7 @@ public partial class MainViewModel : ObservableObject
             message: "Leaving this view will discard the current wizard progress. Continue?",
             okText: "Discard",
             cancelText: "Keep changes",
-            maxWidth: 320);
+            maxWidth: ConfirmationDialogFactory.DefaultDiscardMessageMaxWidth);
     }
 
     /// <summary>

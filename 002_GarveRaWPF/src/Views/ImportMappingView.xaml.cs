@@ -219,22 +219,21 @@ namespace GarveRa.WPF.Views
                 return;
 
             // Defer the edit activation so the grid's default click handling (row focus, etc.) completes first.
-            var capturedCell = cell;
             // Input priority runs after the grid has handled the click but before idle work, so
             // editing starts promptly.
-            capturedCell.Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
+            cell.Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
             {
                 // The grid may have entered edit mode on its own before this ran.
-                if (capturedCell.IsInEditMode)
+                if (cell.IsInEditMode)
                     return;
 
-                var item = capturedCell.DataContext;
+                var item = cell.DataContext;
                 if (item != null)
                     grid.SelectedItem = item;
 
                 // The cell has to be current before BeginEdit acts on it.
-                capturedCell.IsCurrent = true;
-                capturedCell.BeginEdit();
+                cell.IsCurrent = true;
+                cell.BeginEdit();
             });
         }
 
@@ -283,8 +282,7 @@ namespace GarveRa.WPF.Views
 
         private void MappingGrid_PreparedCellForEdit(object? sender, GridViewPreparingCellForEditEventArgs e)
         {
-            var editingElement = e.EditingElement;
-            if (editingElement is not RadComboBox comboBox)
+            if (e.EditingElement is not RadComboBox comboBox)
                 return;
 
             // Deferred because the editor is not yet in the visual tree when this event is raised.

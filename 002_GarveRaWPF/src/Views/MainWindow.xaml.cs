@@ -104,7 +104,7 @@ namespace GarveRa.WPF.Views
                             "Closing will discard the current wizard progress. Close anyway?",
                             okText: "Close",
                             cancelText: "Stay",
-                            maxWidth: 320);
+                            maxWidth: ConfirmationDialogFactory.DefaultDiscardMessageMaxWidth);
 
                         if (!shouldClose)
                             return;

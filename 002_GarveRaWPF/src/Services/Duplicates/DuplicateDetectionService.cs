@@ -268,8 +268,8 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
         IReadOnlyList<ColumnInfo> keyColumns,
         DuplicateScanOptions options)
     {
-        var names = new List<string>();
-        var values = new List<string>();
+        var displayParts = new List<string>();
+        var normalizedParts = new List<string>();
         foreach (var col in keyColumns)
         {
             var raw = GetFieldRaw(row, col) ?? string.Empty;
@@ -281,20 +281,20 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
             // The display part keeps the trimmed raw text, original case included; only the
             // normalized part is upper-cased, so two rows in one group can show different display
             // keys.
-            names.Add(raw);
+            displayParts.Add(raw);
             var norm = raw;
             if (options.IgnoreCase)
             {
                 norm = norm.ToUpperInvariant();
             }
 
-            values.Add(norm);
+            normalizedParts.Add(norm);
         }
 
-        var display = string.Join(" | ", names);
-        var normalized = values.All(string.IsNullOrEmpty)
+        var display = string.Join(" | ", displayParts);
+        var normalized = normalizedParts.All(string.IsNullOrEmpty)
             ? string.Empty
-            : string.Join(KeyPartSeparator.ToString(), values);
+            : string.Join(KeyPartSeparator.ToString(), normalizedParts);
         return (display, normalized);
     }
 

@@ -95,14 +95,14 @@ public sealed class DuplicateResolutionService : IDuplicateResolutionService
             .ToList();
 
         // This is the size of the skip set, not the number of planned items it removed.
-        int skippedCount = skipItemKeys?.Count ?? 0;
+        int skipKeyCount = skipItemKeys?.Count ?? 0;
         _logger.LogDebug(
             "Duplicate resolve started: {GroupCount} group(s), {DeleteCount} delete(s), batch size {BatchSize}, maxDeletes={MaxDeletes}, skipKeys={SkipCount}",
             totalGroups,
             deleteRequests.Count,
             BatchSize,
             maxDeletesInThisRun,
-            skippedCount);
+            skipKeyCount);
 
         // Nothing to delete still sends a "Completed" report, so listeners always receive a final
         // update.
@@ -164,7 +164,7 @@ public sealed class DuplicateResolutionService : IDuplicateResolutionService
                             // Indexes outside the planned list are dropped rather than thrown on.
                             if (b.Index >= 0 && b.Index < flatWithIndex.Count)
                             {
-                                var (gi, group, item) = flatWithIndex[b.Index];
+                                var (_, group, item) = flatWithIndex[b.Index];
                                 list.Add(new DuplicateResolutionResult
                                 {
                                     GroupId = group.GroupId,

@@ -711,7 +711,7 @@ public sealed class FuzzyFindService : IFuzzyFindService
 
             _cache.Save(new FuzzyFindCacheSnapshot
             {
-                Version = 1,
+                Version = FuzzyFindCacheSnapshot.CurrentVersion,
                 UserKey = _cachedUserKey,
                 SavedAtUtc = DateTimeOffset.UtcNow,
                 Items = snapshot,

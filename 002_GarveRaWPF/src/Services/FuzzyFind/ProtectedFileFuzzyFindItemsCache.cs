@@ -124,7 +124,7 @@ public sealed class ProtectedFileFuzzyFindItemsCache : IFuzzyFindItemsCache
         // Field order here must match Deserialize exactly; the format has no field tags, so any
         // reorder needs a new version number.
         writer.Write(MagicHeader);
-        writer.Write(1);
+        writer.Write(FuzzyFindCacheSnapshot.CurrentVersion);
 
         // Null strings are written as empty, so after a round trip a null UserKey, id or field
         // value comes back as an empty string, not null.
@@ -161,7 +161,7 @@ public sealed class ProtectedFileFuzzyFindItemsCache : IFuzzyFindItemsCache
             throw new InvalidDataException("Unexpected cache header.");
 
         var version = reader.ReadInt32();
-        if (version != 1)
+        if (version != FuzzyFindCacheSnapshot.CurrentVersion)
             throw new InvalidDataException("Unsupported cache version.");
 
         var snapshot = new FuzzyFindCacheSnapshot
