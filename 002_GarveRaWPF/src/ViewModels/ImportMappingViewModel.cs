@@ -543,15 +543,15 @@ namespace GarveRa.WPF.ViewModels
                 ExecuteOnUiThread(() =>
                 {
                     ObservableCollection<string> fileColumnOptions = BuildFileColumnOptionsCollection(fileHeaders);
-                    Dictionary<string, string> headerGuess =
-                        BuildHeaderGuessFromPersisted(fileHeaders, persistedByHeader, suggestions);
+                    Dictionary<string, string> headerToTarget =
+                        BuildHeaderToTargetFromPersisted(fileHeaders, persistedByHeader, suggestions);
                     Dictionary<string, SharePointColumnType> persistedTypes =
                         BuildPersistedFileColumnTypes(fileHeaders, persistedByHeader);
                     PopulateMappingRowsIntoFile(
                         fileItem,
                         fileColumnOptions,
                         fileHeaders,
-                        headerGuess,
+                        headerToTarget,
                         persistedTypes);
                     FinishMappingUiForLoadedFile(path, fileItem, "restored from JSON");
                 });
@@ -563,9 +563,9 @@ namespace GarveRa.WPF.ViewModels
                 ExecuteOnUiThread(() =>
                 {
                     ObservableCollection<string> fileColumnOptions = BuildFileColumnOptionsCollection(fileHeaders);
-                    Dictionary<string, string> headerGuess =
-                        BuildHeaderGuessFromWizard(saved!, fileHeaders);
-                    PopulateMappingRowsIntoFile(fileItem, fileColumnOptions, fileHeaders, headerGuess, null);
+                    Dictionary<string, string> headerToTarget =
+                        BuildHeaderToTargetFromWizard(saved!, fileHeaders);
+                    PopulateMappingRowsIntoFile(fileItem, fileColumnOptions, fileHeaders, headerToTarget, null);
                     FinishMappingUiForLoadedFile(path, fileItem, "restored");
                 });
                 return;
@@ -574,9 +574,9 @@ namespace GarveRa.WPF.ViewModels
             ExecuteOnUiThread(() =>
             {
                 ObservableCollection<string> fileColumnOptions = BuildFileColumnOptionsCollection(fileHeaders);
-                Dictionary<string, string> headerGuess =
-                    BuildHeaderGuessFromSuggestions(fileHeaders, suggestions);
-                PopulateMappingRowsIntoFile(fileItem, fileColumnOptions, fileHeaders, headerGuess, null);
+                Dictionary<string, string> headerToTarget =
+                    BuildHeaderToTargetFromSuggestions(fileHeaders, suggestions);
+                PopulateMappingRowsIntoFile(fileItem, fileColumnOptions, fileHeaders, headerToTarget, null);
                 FinishMappingUiForLoadedFile(path, fileItem, "suggested");
             });
         }
@@ -589,7 +589,7 @@ namespace GarveRa.WPF.ViewModels
             return fileColumnOptions;
         }
 
-        private static Dictionary<string, string> BuildHeaderGuessFromPersisted(
+        private static Dictionary<string, string> BuildHeaderToTargetFromPersisted(
             IReadOnlyList<string> fileHeaders,
             Dictionary<string, ColumnMappingRowPersistence> persistedByHeader,
             Dictionary<string, string> suggestions)
@@ -624,7 +624,7 @@ namespace GarveRa.WPF.ViewModels
             return map;
         }
 
-        private static Dictionary<string, string> BuildHeaderGuessFromWizard(
+        private static Dictionary<string, string> BuildHeaderToTargetFromWizard(
             Dictionary<string, string> wizardSavedMappings,
             IReadOnlyList<string> fileHeaders)
         {
@@ -642,7 +642,7 @@ namespace GarveRa.WPF.ViewModels
             return map;
         }
 
-        private static Dictionary<string, string> BuildHeaderGuessFromSuggestions(
+        private static Dictionary<string, string> BuildHeaderToTargetFromSuggestions(
             IReadOnlyList<string> fileHeaders,
             Dictionary<string, string> suggestions)
         {
@@ -658,14 +658,14 @@ namespace GarveRa.WPF.ViewModels
             MappingFileListItem fileItem,
             ObservableCollection<string> fileColumnOptions,
             IReadOnlyList<string> fileHeaders,
-            Dictionary<string, string> headerGuessToTargetGuess,
+            Dictionary<string, string> headerToTarget,
             Dictionary<string, SharePointColumnType>? persistedFileColumnSharePointTypes)
         {
             var rows = CreateMappingRowsForFile(
                 fileItem,
                 fileHeaders,
                 fileColumnOptions,
-                headerGuessToTargetGuess,
+                headerToTarget,
                 persistedFileColumnSharePointTypes);
 
             foreach (var row in rows)
@@ -692,7 +692,7 @@ namespace GarveRa.WPF.ViewModels
             MappingFileListItem fileItem,
             IReadOnlyList<string> fileHeaders,
             ObservableCollection<string> fileColumnOptions,
-            Dictionary<string, string> headerGuessToSharePointTarget,
+            Dictionary<string, string> headerToSharePointTarget,
             Dictionary<string, SharePointColumnType>? persistedFileColumnSharePointTypes)
         {
             var rows = new List<ImportColumnMappingRow>();
@@ -704,13 +704,13 @@ namespace GarveRa.WPF.ViewModels
             {
                 foreach (string header in fileHeaders)
                 {
-                    headerGuessToSharePointTarget.TryGetValue(header, out string? rawTargetGuess);
-                    string trimmedTargetGuess = NormalizeSharePointMappingTargetGuess(rawTargetGuess);
-                    var row = NewOptionalMappingRowGuess(
+                    headerToSharePointTarget.TryGetValue(header, out string? rawTarget);
+                    string trimmedTarget = NormalizeSharePointMappingTarget(rawTarget);
+                    var row = NewOptionalMappingRow(
                         fileItem,
                         fileColumnOptions,
                         header,
-                        trimmedTargetGuess,
+                        trimmedTarget,
                         persistedFileColumnSharePointTypes);
                     rows.Add(row);
                 }
@@ -722,38 +722,38 @@ namespace GarveRa.WPF.ViewModels
 
             // Each required field gets one locked row, sorted by display label and then by key.
             // Required rows come before all optional rows.
-            foreach (var reqKeyGuess in GetSortedRequiredSharePointFieldKeysGuess())
+            foreach (var requiredKey in GetSortedRequiredSharePointFieldKeys())
             {
                 // Only the first header guessed for a required key is linked to it. Any later
                 // header with the same guess becomes an optional row, and its prefill is cleared
                 // below.
-                string linkedHeaderGuess =
-                    PickFirstFileHeaderMappedToSharePointTargetGuess(fileHeaders, headerGuessToSharePointTarget, reqKeyGuess)
+                string linkedHeader =
+                    PickFirstFileHeaderMappedToSharePointTarget(fileHeaders, headerToSharePointTarget, requiredKey)
                     ?? string.Empty;
 
                 // A claimed header gets no optional row, so each file column appears at most once
                 // in the grid.
-                if (!string.IsNullOrEmpty(linkedHeaderGuess))
-                    claimedHeaders.Add(linkedHeaderGuess);
+                if (!string.IsNullOrEmpty(linkedHeader))
+                    claimedHeaders.Add(linkedHeader);
 
                 // The persisted type is used first, then the inferred type. Unknown applies
                 // only when no header is linked.
-                SharePointColumnType fileColumnSpTypeGuess =
-                    !string.IsNullOrEmpty(linkedHeaderGuess) &&
+                SharePointColumnType fileColumnSpType =
+                    !string.IsNullOrEmpty(linkedHeader) &&
                     persistedFileColumnSharePointTypes != null &&
-                    persistedFileColumnSharePointTypes.TryGetValue(linkedHeaderGuess, out var savedFileTypeGuess)
-                        ? savedFileTypeGuess
-                        : !string.IsNullOrEmpty(linkedHeaderGuess)
-                            ? GetInferredSharePointTypeForHeader(linkedHeaderGuess, fileItem)
+                    persistedFileColumnSharePointTypes.TryGetValue(linkedHeader, out var savedFileType)
+                        ? savedFileType
+                        : !string.IsNullOrEmpty(linkedHeader)
+                            ? GetInferredSharePointTypeForHeader(linkedHeader, fileItem)
                             : SharePointColumnType.Unknown;
 
                 var reqRow = new ImportColumnMappingRow
                 {
                     IsLockedSharePointTarget = true,
-                    SelectedSharePointField = reqKeyGuess,
-                    SelectedFileColumn = string.IsNullOrEmpty(linkedHeaderGuess) ? string.Empty : linkedHeaderGuess,
-                    SharePointFieldLockedDisplayLabel = LookupSharePointFieldDisplayLabelForGraphKeyGuess(reqKeyGuess),
-                    SelectedFileColumnSharePointType = fileColumnSpTypeGuess,
+                    SelectedSharePointField = requiredKey,
+                    SelectedFileColumn = string.IsNullOrEmpty(linkedHeader) ? string.Empty : linkedHeader,
+                    SharePointFieldLockedDisplayLabel = LookupSharePointFieldDisplayLabelForGraphKey(requiredKey),
+                    SelectedFileColumnSharePointType = fileColumnSpType,
                     FileColumnOptions = fileColumnOptions,
                     SharePointFieldOptions = new ObservableCollection<SharePointFieldPickItem>(),
                     FileColumnTypeOptions = FileColumnSharePointTypeOptions
@@ -767,19 +767,19 @@ namespace GarveRa.WPF.ViewModels
                 if (claimedHeaders.Contains(header))
                     continue;
 
-                headerGuessToSharePointTarget.TryGetValue(header, out string? rawTargetGuess);
-                string trimmedTargetGuess = NormalizeSharePointMappingTargetGuess(rawTargetGuess);
-                string targetPrefill = trimmedTargetGuess;
+                headerToSharePointTarget.TryGetValue(header, out string? rawTarget);
+                string trimmedTarget = NormalizeSharePointMappingTarget(rawTarget);
+                string targetPrefill = trimmedTarget;
 
                 // Optional combo lists only Do-not-import + optional keys; a guess that
                 // duplicates a required graph key is cleared so the row starts as "(Do not import)".
-                if (!string.IsNullOrEmpty(trimmedTargetGuess) &&
-                    _requiredGraphFieldKeys.Contains(trimmedTargetGuess))
+                if (!string.IsNullOrEmpty(trimmedTarget) &&
+                    _requiredGraphFieldKeys.Contains(trimmedTarget))
                 {
                     targetPrefill = string.Empty;
                 }
 
-                var optionalRow = NewOptionalMappingRowGuess(
+                var optionalRow = NewOptionalMappingRow(
                     fileItem,
                     fileColumnOptions,
                     header,
@@ -792,84 +792,84 @@ namespace GarveRa.WPF.ViewModels
             return rows;
         }
 
-        private ImportColumnMappingRow NewOptionalMappingRowGuess(
+        private ImportColumnMappingRow NewOptionalMappingRow(
             MappingFileListItem fileItem,
             ObservableCollection<string> fileColumnOptions,
-            string fixedFileColumnHeaderGuess,
-            string trimmedSharePointFieldKeyGuessGuess,
+            string fileColumnHeader,
+            string sharePointFieldKey,
             Dictionary<string, SharePointColumnType>? persistedFileColumnSharePointTypes)
         {
-            SharePointColumnType initialTypeGuess =
+            SharePointColumnType initialType =
                 persistedFileColumnSharePointTypes != null &&
-                persistedFileColumnSharePointTypes.TryGetValue(fixedFileColumnHeaderGuess, out var savedTypeGuess)
-                    ? savedTypeGuess
-                    : GetInferredSharePointTypeForHeader(fixedFileColumnHeaderGuess, fileItem);
+                persistedFileColumnSharePointTypes.TryGetValue(fileColumnHeader, out var savedType)
+                    ? savedType
+                    : GetInferredSharePointTypeForHeader(fileColumnHeader, fileItem);
 
             var row = new ImportColumnMappingRow
             {
                 IsLockedSharePointTarget = false,
                 SharePointFieldLockedDisplayLabel = string.Empty,
-                SelectedFileColumn = fixedFileColumnHeaderGuess,
-                SelectedSharePointField = trimmedSharePointFieldKeyGuessGuess,
+                SelectedFileColumn = fileColumnHeader,
+                SelectedSharePointField = sharePointFieldKey,
                 FileColumnOptions = fileColumnOptions,
                 SharePointFieldOptions = SharePointFieldOptionsOptional,
                 FileColumnTypeOptions = FileColumnSharePointTypeOptions,
-                SelectedFileColumnSharePointType = initialTypeGuess
+                SelectedFileColumnSharePointType = initialType
             };
 
             return row;
         }
 
-        private static string NormalizeSharePointMappingTargetGuess(string? rawGuessGuessGuess)
+        private static string NormalizeSharePointMappingTarget(string? rawTarget)
         {
-            if (!string.IsNullOrWhiteSpace(rawGuessGuessGuess))
-                return rawGuessGuessGuess.Trim();
+            if (!string.IsNullOrWhiteSpace(rawTarget))
+                return rawTarget.Trim();
             return string.Empty;
         }
 
-        private IEnumerable<string> GetSortedRequiredSharePointFieldKeysGuess()
+        private IEnumerable<string> GetSortedRequiredSharePointFieldKeys()
         {
             return _requiredGraphFieldKeys
-                .OrderBy(keyGuessGuess => LookupSharePointFieldDisplayLabelForGraphKeyGuess(keyGuessGuess), StringComparer.OrdinalIgnoreCase)
-                .ThenBy(keyIterateGuessGuess => keyIterateGuessGuess, StringComparer.OrdinalIgnoreCase);
+                .OrderBy(key => LookupSharePointFieldDisplayLabelForGraphKey(key), StringComparer.OrdinalIgnoreCase)
+                .ThenBy(key => key, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
         /// Falls back to the raw key, so a field missing from both option lists still gets a label.
         /// </summary>
-        private string LookupSharePointFieldDisplayLabelForGraphKeyGuess(string graphFieldKeyGuessGuess)
+        private string LookupSharePointFieldDisplayLabelForGraphKey(string graphFieldKey)
         {
             foreach (var item in SharePointFieldOptionsRequired)
             {
-                if (string.Equals(item.FieldKey, graphFieldKeyGuessGuess, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(item.FieldKey, graphFieldKey, StringComparison.OrdinalIgnoreCase))
                     return item.DisplayLabel;
             }
 
             foreach (var item in SharePointFieldOptions)
             {
-                if (string.Equals(item.FieldKey, graphFieldKeyGuessGuess, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(item.FieldKey, graphFieldKey, StringComparison.OrdinalIgnoreCase))
                     return item.DisplayLabel;
             }
 
-            return graphFieldKeyGuessGuess;
+            return graphFieldKey;
         }
 
-        private static string PickFirstFileHeaderMappedToSharePointTargetGuess(
-            IReadOnlyList<string> iterationHeaderOrderGuess,
-            IReadOnlyDictionary<string, string> iterationHeaderGuessToTargetGuess,
-            string expectedSharePointFieldKeyGuessGuess)
+        private static string PickFirstFileHeaderMappedToSharePointTarget(
+            IReadOnlyList<string> headerOrder,
+            IReadOnlyDictionary<string, string> headerToTarget,
+            string expectedSharePointFieldKey)
         {
-            foreach (var headerKeyGuess in iterationHeaderOrderGuess)
+            foreach (var header in headerOrder)
             {
-                if (!iterationHeaderGuessToTargetGuess.TryGetValue(headerKeyGuess, out string? rawTargetAmbiguousGuess))
+                if (!headerToTarget.TryGetValue(header, out string? rawTarget))
                     continue;
 
-                string normalizedTargetGuess = NormalizeSharePointMappingTargetGuess(rawTargetAmbiguousGuess);
-                if (string.IsNullOrEmpty(normalizedTargetGuess))
+                string normalizedTarget = NormalizeSharePointMappingTarget(rawTarget);
+                if (string.IsNullOrEmpty(normalizedTarget))
                     continue;
 
-                if (string.Equals(normalizedTargetGuess, expectedSharePointFieldKeyGuessGuess, StringComparison.OrdinalIgnoreCase))
-                    return headerKeyGuess;
+                if (string.Equals(normalizedTarget, expectedSharePointFieldKey, StringComparison.OrdinalIgnoreCase))
+                    return header;
             }
 
             // Callers must treat null as "no header". The null-forgiving operator only silences
