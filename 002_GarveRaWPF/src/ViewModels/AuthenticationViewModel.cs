@@ -125,7 +125,7 @@ namespace GarveRa.WPF.ViewModels
                 if (result != null)
                 {
                     // User has valid authentication, update state
-                    UpdateAuthenticationStateAsync(result);
+                    UpdateAuthenticationState(result);
                     StatusMessage = "You are already connected. Opening Telrenor...";
                 }
                 else
@@ -176,7 +176,7 @@ namespace GarveRa.WPF.ViewModels
 
                 if (result != null)
                 {
-                    UpdateAuthenticationStateAsync(result);
+                    UpdateAuthenticationState(result);
                     StatusMessage = "You're signed in. Opening Telrenor...";
                     _logger.LogDebug("Interactive sign-in completed successfully for user: {User}", result.Account?.Username);
                 }
@@ -302,7 +302,7 @@ namespace GarveRa.WPF.ViewModels
                 var result = await _authenticationService.SignInSilentAsync();
                 if (result != null)
                 {
-                    UpdateAuthenticationStateAsync(result);
+                    UpdateAuthenticationState(result);
                     StatusMessage = "Token refreshed successfully";
                     _logger.LogInformation("Token refreshed successfully");
                 }
@@ -337,7 +337,7 @@ namespace GarveRa.WPF.ViewModels
         /// Updates the authentication ViewModel state with authentication result information.
         /// </summary>
         /// <param name="result">The authentication result.</param>
-        private void UpdateAuthenticationStateAsync(AuthenticationResult result)
+        private void UpdateAuthenticationState(AuthenticationResult result)
         {
             try
             {

@@ -381,14 +381,14 @@ namespace GarveRa.WPF.ViewModels
                 int unionSourceRows;
                 int blockCount;
 
-                var cachedRowCount = _wizardData.ImportRowScopeCache;
+                var rowScopeCache = _wizardData.ImportRowScopeCache;
                 // The cache is reused only when it was built for this same list of normalized
                 // paths; any change to the selection forces a fresh merge and count.
-                if (cachedRowCount is not null && cachedRowCount.Matches(normalizedPaths))
+                if (rowScopeCache is not null && rowScopeCache.Matches(normalizedPaths))
                 {
-                    rowsByFileIndex = cachedRowCount.MaxRowsByFileIndex;
-                    unionSourceRows = cachedRowCount.TotalRowsAllBlocks;
-                    blockCount = cachedRowCount.BlockCount;
+                    rowsByFileIndex = rowScopeCache.MaxRowsByFileIndex;
+                    unionSourceRows = rowScopeCache.TotalRowsAllBlocks;
+                    blockCount = rowScopeCache.BlockCount;
                 }
                 else
                 {
@@ -583,8 +583,7 @@ namespace GarveRa.WPF.ViewModels
             {
                 // Duplicate keys are not checked here, so two entries with the same key would make
                 // ToDictionary throw when saving; SaveConfiguration catches and logs that.
-                var kvp = new KeyValuePair<string, object>(NewDefaultValueKey, NewDefaultValueValue);
-                DefaultValues.Add(kvp);
+                DefaultValues.Add(new KeyValuePair<string, object>(NewDefaultValueKey, NewDefaultValueValue));
                 NewDefaultValueKey = string.Empty;
                 NewDefaultValueValue = string.Empty;
                 ValidateConfiguration();

@@ -250,7 +250,7 @@ namespace GarveRa.WPF.ViewModels
 
                         try
                         {
-                            var (sourcePaths, mappings, spItems, spColumns, columnValidation, spItemsAllForSuggestions) =
+                            var (accessToken, excelData, spItems, spColumns, columnValidation, lookupResolvedExcelData) =
                                 await PrepareStep7ImportDataAsync(cancellationToken).ConfigureAwait(false);
 
                             // Missing required columns stop the run before the list comparison;
@@ -284,15 +284,15 @@ namespace GarveRa.WPF.ViewModels
                             var importOptions = _wizardData.BusinessImportOptions ?? new BusinessImportOptions();
                             ReportPreImportProgress("Comparing your rows with the SharePoint list...");
                             var report = await _importService.RunPreImportValidationAsync(
-                                mappings,
-                                sourcePaths,
+                                excelData,
+                                accessToken,
                                 _wizardData.SelectedSharePointList.SiteId,
                                 _wizardData.SelectedSharePointList.Id,
                                 businessKeyColumns,
                                 importOptions,
                                 cancellationToken,
                                 columnValidation,
-                                spItemsAllForSuggestions,
+                                lookupResolvedExcelData,
                                 spItems,
                                 spColumns,
                                 analysisProgressCallback: (done, total) =>

@@ -124,7 +124,7 @@ public partial class ImportExecutionViewModel : ObservableObject
             && string.Equals(_cachedRequiredColumnsSignature, step7ProcessingFingerprint, StringComparison.Ordinal))
         {
             requiredColumnsStructuralValidation = _cachedRequiredColumnsValidation;
-            AddPreImportPrepSegmentComplete(15);
+            AddPreImportPrepSegmentComplete(PreImportPrepValidateWeightPercent);
         }
         else
         {
@@ -139,7 +139,7 @@ public partial class ImportExecutionViewModel : ObservableObject
                 preloadedListColumns: listColumns);
             _cachedRequiredColumnsValidation = requiredColumnsStructuralValidation;
             _cachedRequiredColumnsSignature = step7ProcessingFingerprint;
-            AddPreImportPrepSegmentComplete(15);
+            AddPreImportPrepSegmentComplete(PreImportPrepValidateWeightPercent);
         }
 
         Dictionary<string, ListColumnsAndItemsResult> excelLookupResolved;
@@ -149,14 +149,14 @@ public partial class ImportExecutionViewModel : ObservableObject
         if (!requiredColumnsStructuralValidation.IsValid)
         {
             excelLookupResolved = excelSlicedWithLicenseCap;
-            AddPreImportPrepSegmentComplete(15);
+            AddPreImportPrepSegmentComplete(PreImportPrepLookupWeightPercent);
         }
         else if (_cachedLookupResolvedExcel != null && string.Equals(_cachedLookupResolvedSignature, step7ProcessingFingerprint, StringComparison.Ordinal))
         {
             // A clone is returned so later changes to the rows cannot alter the cached copy used
             // on the next pass.
             excelLookupResolved = _importService.CloneImportWorkbook(_cachedLookupResolvedExcel);
-            AddPreImportPrepSegmentComplete(15);
+            AddPreImportPrepSegmentComplete(PreImportPrepLookupWeightPercent);
         }
         else
         {
@@ -179,13 +179,13 @@ public partial class ImportExecutionViewModel : ObservableObject
                     var colFraction = lp.TotalColumns > 0
                         ? (double)completedColsBeforeNow / lp.TotalColumns
                         : 0.0;
-                    ReportPreImportPrepSegmentProgress(15, colFraction);
+                    ReportPreImportPrepSegmentProgress(PreImportPrepLookupWeightPercent, colFraction);
                 });
             // The cache stores its own clone for the same reason, keeping it separate from the
             // workbook returned to the caller.
             _cachedLookupResolvedExcel = _importService.CloneImportWorkbook(excelLookupResolved);
             _cachedLookupResolvedSignature = step7ProcessingFingerprint;
-            AddPreImportPrepSegmentComplete(15);
+            AddPreImportPrepSegmentComplete(PreImportPrepLookupWeightPercent);
         }
 
         return (

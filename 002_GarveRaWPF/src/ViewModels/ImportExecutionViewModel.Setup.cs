@@ -396,17 +396,17 @@ public partial class ImportExecutionViewModel : ObservableObject
         var list = _wizardData.SelectedSharePointList;
         var siteId = list?.SiteId ?? string.Empty;
         var listId = list?.Id ?? string.Empty;
-        var five = _wizardData.BusinessImportOptions ?? new BusinessImportOptions();
-        var bkeys = string.Join(
+        var options = _wizardData.BusinessImportOptions ?? new BusinessImportOptions();
+        var businessKeys = string.Join(
             '\u001e',
-            five.BusinessKeyColumns.OrderBy(c => c, StringComparer.OrdinalIgnoreCase));
-        var rng = new StringBuilder();
-        rng.Append(five.ImportRowRangeStartOrdinal).Append('\u001e').Append(five.ImportRowRangeEndOrdinal).Append('\u001e');
-        if (five.ImportRowRangeBySourceFilePath?.Count > 0)
+            options.BusinessKeyColumns.OrderBy(c => c, StringComparer.OrdinalIgnoreCase));
+        var rowRanges = new StringBuilder();
+        rowRanges.Append(options.ImportRowRangeStartOrdinal).Append('\u001e').Append(options.ImportRowRangeEndOrdinal).Append('\u001e');
+        if (options.ImportRowRangeBySourceFilePath?.Count > 0)
         {
-            foreach (var kv in five.ImportRowRangeBySourceFilePath.OrderBy(static kv => kv.Key, StringComparer.OrdinalIgnoreCase))
+            foreach (var kv in options.ImportRowRangeBySourceFilePath.OrderBy(static kv => kv.Key, StringComparer.OrdinalIgnoreCase))
             {
-                rng.Append(kv.Key).Append('=').Append(kv.Value.StartOrdinal).Append(',').Append(kv.Value.EndOrdinal).Append(';');
+                rowRanges.Append(kv.Key).Append('=').Append(kv.Value.StartOrdinal).Append(',').Append(kv.Value.EndOrdinal).Append(';');
             }
         }
 
@@ -417,9 +417,9 @@ public partial class ImportExecutionViewModel : ObservableObject
         var dup = new StringBuilder();
         // Manual duplicate decisions are ordered by key so that the same set of decisions always
         // produces the same string regardless of dictionary order.
-        if (five.InFileDuplicateManualDecisions is { Count: > 0 })
+        if (options.InFileDuplicateManualDecisions is { Count: > 0 })
         {
-            foreach (var kv in five.InFileDuplicateManualDecisions.OrderBy(static kv => kv.Key, StringComparer.OrdinalIgnoreCase))
+            foreach (var kv in options.InFileDuplicateManualDecisions.OrderBy(static kv => kv.Key, StringComparer.OrdinalIgnoreCase))
             {
                 // Resolution is written as its integer value and a missing KeepRowKey as empty, so
                 // a null and an empty key give the same signature.
@@ -429,25 +429,25 @@ public partial class ImportExecutionViewModel : ObservableObject
 
         // Segments are joined with U+007F, while the segments use U+001E, U+001F, '=', ',' and ';'
         // inside them, so adjacent segments cannot run together into the same signature.
-        const string part = "\u007f";
+        const string segmentSeparator = "\u007f";
         ReadOnlySpan<string> step7SignatureSegments =
         [
             fileSig,
             siteId,
             listId,
-            bkeys,
-            rng.ToString(),
+            businessKeys,
+            rowRanges.ToString(),
             licenseMaxImportRows,
-            five.InFileDuplicateHandling.ToString(),
-            five.DuplicatePolicy.ToString(),
-            five.MissingKeyHandling.ToString(),
-            five.TrimWhitespace.ToString(),
-            ((int)five.TextCasing).ToString(),
-            five.ReplaceExistingValues.ToString(),
-            five.OnlyReplaceIfNotEmpty.ToString(),
+            options.InFileDuplicateHandling.ToString(),
+            options.DuplicatePolicy.ToString(),
+            options.MissingKeyHandling.ToString(),
+            options.TrimWhitespace.ToString(),
+            ((int)options.TextCasing).ToString(),
+            options.ReplaceExistingValues.ToString(),
+            options.OnlyReplaceIfNotEmpty.ToString(),
             dup.ToString()
         ];
-        return string.Join(part, step7SignatureSegments);
+        return string.Join(segmentSeparator, step7SignatureSegments);
     }
 
     /// <summary>SharePoint list rows + columns only — used to reuse Graph download across pre-import and import when Excel / mapping signature unchanged (avoids a second full Excel read purely for auth prompts).</summary>
@@ -543,7 +543,7 @@ public partial class ImportExecutionViewModel : ObservableObject
         // With no key columns configured, items are still fetched with an empty column set.
         var businessKeyColumns = _wizardData.BusinessImportOptions?.BusinessKeyColumns?.ToList() ?? new List<string>();
 
-        var requiredColumns = await _importService.GetListColumnsAsync(
+        var listColumns = await _importService.GetListColumnsAsync(
                 accessToken,
                 selectedList.SiteId,
                 selectedList.Id,
@@ -561,9 +561,9 @@ public partial class ImportExecutionViewModel : ObservableObject
         // The cache is written only after both calls succeed, so a failed or cancelled
         // download leaves the previous cache untouched.
         _cachedSharePointListItems = listItems;
-        _cachedSharePointListColumns = requiredColumns;
+        _cachedSharePointListColumns = listColumns;
         _cachedSharePointDataSignature = dataSignature;
 
-        return (listItems, requiredColumns);
+        return (listItems, listColumns);
     }
 }

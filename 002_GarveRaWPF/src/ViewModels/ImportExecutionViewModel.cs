@@ -88,10 +88,6 @@ namespace GarveRa.WPF.ViewModels
         /// <summary>Rows per pre-import validation grid page.</summary>
         public const int PreImportGridPageSize = 200;
 
-        /// <summary>
-        /// The generated property name follows this field's spelling exactly; bindings must use it
-        /// as it stands.
-        /// </summary>
         [ObservableProperty] private bool _showPreImportAnalysis;
         [ObservableProperty] private bool _isPreImportAnalysisRunning;
         [ObservableProperty] private double _preImportOverallProgress;

@@ -1214,7 +1214,7 @@ namespace GarveRa.WPF.ViewModels
             _logger.LogDebug("Column mapping validity (all files): {Valid}", value);
         }
 
-        /// <summary>Saves one file card’s grid back to <see cref="WizardData.ColumnMappingsByImportFile"/> (headers → SharePoint field keys; Do-not-import omitted).</summary>
+        /// <summary>Saves one file card’s grid back to <see cref="WizardData.ColumnMappingsByImportFilePath"/> (headers → SharePoint field keys; Do-not-import omitted).</summary>
         public void PersistFileMappingsToWizard(MappingFileListItem fileItem)
         {
             string normalized = WizardData.NormalizeImportFilePath(fileItem.FullPath);
@@ -1244,7 +1244,7 @@ namespace GarveRa.WPF.ViewModels
                 return;
             }
 
-            // Incomplete grids still seed <see cref="WizardData.ColumnMappingsByImportFile"/> for the wizard;
+            // Incomplete grids still seed <see cref="WizardData.ColumnMappingsByImportFilePath"/> for the wizard;
             // only persist JSON when required baseline mapping is satisfied.
             if (!IsFileMappingValid(fileItem))
             {

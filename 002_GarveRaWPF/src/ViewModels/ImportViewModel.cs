@@ -358,9 +358,9 @@ namespace GarveRa.WPF.ViewModels
 				{
 					// Manual decisions are persisted only after validation succeeds, so an
 					// unconfirmed review is not saved.
-					if (CurrentStep == 6 && CurrentStepViewModel is ImportConfirmationViewModel mw)
+					if (CurrentStep == 6 && CurrentStepViewModel is ImportConfirmationViewModel confirmationVm)
 					{
-						mw.PersistManualDecisions();
+						confirmationVm.PersistManualDecisions();
 					}
 
 					if (CurrentStep == TotalSteps)

@@ -155,11 +155,11 @@ public partial class SharePointListSelectionViewModel : ObservableObject, IDispo
         // matched, ignoring case, against the display name, name, web URL and description.
         if (string.IsNullOrWhiteSpace(SearchText)) return true;
 
-        var searchLower = SearchText.Trim();
-        return (list.DisplayName?.Contains(searchLower, StringComparison.OrdinalIgnoreCase) == true) ||
-               (list.Name?.Contains(searchLower, StringComparison.OrdinalIgnoreCase) == true) ||
-               (list.WebUrl?.Contains(searchLower, StringComparison.OrdinalIgnoreCase) == true) ||
-               (list.Description?.Contains(searchLower, StringComparison.OrdinalIgnoreCase) == true);
+        var searchTerm = SearchText.Trim();
+        return (list.DisplayName?.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) == true) ||
+               (list.Name?.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) == true) ||
+               (list.WebUrl?.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) == true) ||
+               (list.Description?.Contains(searchTerm, StringComparison.OrdinalIgnoreCase) == true);
     }
 
     /// <summary>

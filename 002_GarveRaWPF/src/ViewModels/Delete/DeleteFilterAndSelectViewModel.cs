@@ -195,10 +195,9 @@ public partial class DeleteFilterAndSelectViewModel : ObservableObject
             {
                 // Only every LoadingProgressReportInterval items, and without waiting, so page reports
                 // do not flood the dispatcher.
-                const int ReportInterval = LoadingProgressReportInterval;
                 // Example with an interval of 200: reports at 200, 400 and 600 update the message,
                 // while 150 or 399 are ignored. A report of zero never updates it.
-                if (pp.Loaded <= 0 || pp.Loaded % ReportInterval != 0)
+                if (pp.Loaded <= 0 || pp.Loaded % LoadingProgressReportInterval != 0)
                 {
                     return;
                 }

@@ -155,7 +155,7 @@ namespace GarveRa.WPF.ViewModels.Restore
                 // Iterating the view rather than SnapshotRows means Select all and Select none
                 // only touch rows the current search filter shows; hidden rows keep their state
                 // and still count in SelectedCount.
-                foreach (RestoreSelectableSnapshotRow row in SnapshotRowsView.Cast<RestoreSelectableSnapshotRow>())
+                foreach (RestoreSelectableSnapshotRow row in SnapshotRowsView)
                     row.IsSelected = isSelected;
             }
             finally
