@@ -17,7 +17,7 @@ public static class SharePointColumnMapper
     {
         var detectedType = DetectType(column);
 
-        var meta = new SharePointColumnMetadata
+        return new SharePointColumnMetadata
         {
             Id = column.Id ?? string.Empty,
             InternalName = column.Name ?? string.Empty,
@@ -35,7 +35,6 @@ public static class SharePointColumnMapper
             SourceContentTypeName = column.SourceContentType?.Name,
             Validation = ExtractValidation(column, detectedType)
         };
-        return meta;
     }
 
     public static SharePointColumnType DetectType(GraphColumnDefinition? column)

@@ -35,7 +35,7 @@ public class BusinessImportOptions
     public List<string> InFileDuplicatePriorityFilePaths { get; set; } = new();
 
     /// <summary>
-    /// Manual gate-2 outcomes keyed by partition hash (same key used during analysis).
+    /// Manual in-file duplicate decisions keyed by business key (same key used during analysis).
     /// </summary>
     public Dictionary<string, InFileDuplicateGroupDecision> InFileDuplicateManualDecisions { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
