@@ -52,6 +52,7 @@ public sealed class ColumnEntry
     public List<string> Choices { get; init; } = new();
     public string? LookupListId { get; init; }
     public string LookupColumnName { get; init; } = "Title";
+    public string? DefaultValue { get; init; }
 
     /// <summary>The column as GET .../columns answers it (facet per kind).</summary>
     public JsonObject ToJson()
@@ -78,6 +79,7 @@ public sealed class ColumnEntry
                 break;
             case ColumnKind.Person: o["personOrGroup"] = new JsonObject { ["allowMultipleSelection"] = false, ["chooseFromType"] = "peopleOnly" }; break;
         }
+        if (DefaultValue != null) o["defaultValue"] = new JsonObject { ["value"] = DefaultValue };
         return o;
     }
 }

@@ -114,6 +114,8 @@ public sealed class SharePointListCatalogPresenter : ISharePointListCatalogPrese
                 throw new InvalidOperationException("No access token available. Please authenticate first.");
             }
 
+            // Marks the in-memory lists stale, so the get-or-load below fetches instead of serving them.
+            _listsService.LastRefreshTime = null;
             List<SharePointListInfo> listsData = (await _listsService.GetOrLoadListsAsync(token).ConfigureAwait(false))
                 .OrderBy(l => l.DisplayName)
                 .ToList();

@@ -35,6 +35,7 @@ public sealed class SharePointJobsTests : IDisposable
     [Fact]
     public async Task Reads_list_schema_columns_required_system_and_content_type_metadata()
     {
+        _g.Orders.Columns.Add(new ColumnEntry { Name = "Region", DisplayName = "Region", Kind = ColumnKind.Text, DefaultValue = "EU" });
         var columns = await _g.Import.GetListColumnsAsync(Token, _g.Site.Id, _g.Orders.Id);
         var required = await _g.Import.GetRequiredColumnsAsync(Token, _g.Site.Id, _g.Orders.Id);
         var system = await _g.Import.GetSystemColumnsAsync(Token, _g.Site.Id, _g.Orders.Id);
@@ -42,6 +43,7 @@ public sealed class SharePointJobsTests : IDisposable
 
         Assert.Equal("microsoft.graph.lookupColumn", columns.Single(c => c.Name == "Customer").DataType);
         Assert.Equal("Order No", columns.Single(c => c.Name == "OrderNo").DisplayName);
+        Assert.Equal("microsoft.graph.textColumn", columns.Single(c => c.Name == "Region").DataType);
         Assert.Equal(new[] { "Title" }, required.Select(c => c.Name));
         Assert.Contains(system, c => c.Name == "Created");
         Assert.DoesNotContain(system, c => c.Name == "Amount");

@@ -188,9 +188,9 @@ public sealed class ImportTemplatesDrawerViewModel : TemplatesDrawerViewModelBas
         var options = ((ImportTemplate)target).BusinessImportOptions;
         if (options is null)
         {
-            // Edits to a template saved without options are dropped here, because there is no
-            // options object to write into.
-            return;
+            // A template saved without options gets an options object here, so the edits made in
+            // the editor (opened with default values) are kept.
+            options = ((ImportTemplate)target).BusinessImportOptions = new BusinessImportOptions();
         }
 
         options.DuplicatePolicy = e.DuplicatePolicy;

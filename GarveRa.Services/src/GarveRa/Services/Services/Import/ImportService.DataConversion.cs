@@ -919,11 +919,8 @@ public partial class ImportService : IImportService
             return "microsoft.graph.dateTimeColumn";
         
         // The order of checks sets the result when several facets are set, because the first
-        // non-null facet wins. DefaultValue and Validation are tested as if they were types, so
-        // they can be reported ahead of later facets.
-        if (column.DefaultValue != null)
-            return "microsoft.graph.defaultColumnValue";
-        
+        // non-null facet wins. DefaultValue and Validation are not types, so they are tested
+        // after every type facet.
         if (column.Geolocation != null)
             return "microsoft.graph.geolocationColumn";
         
@@ -947,6 +944,9 @@ public partial class ImportService : IImportService
         
         if (column.Thumbnail != null)
             return "microsoft.graph.thumbnailColumn";
+        
+        if (column.DefaultValue != null)
+            return "microsoft.graph.defaultColumnValue";
         
         if (column.Validation != null)
             return "microsoft.graph.columnValidation";
